@@ -22,6 +22,14 @@ public static partial class Program
         return i < 0 || i + 1 >= a.Length ? null : a[i + 1];
     }
 
+    /// <summary>
+    /// The arguments after the command that are neither options nor the value of one, so that
+    /// "extract --dir D OUT" takes OUT.
+    /// </summary>
+    private static List<string> Positional(string[] a) => a.Skip(1)
+        .Where((x, i) => !x.StartsWith('-') && a[i] is not ("--dir" or "--types" or "--mirror" or "--backend" or "--every"))
+        .ToList();
+
     public static async Task<int> Main(string[] args)
     {
         // A leading option is never taken as the command, so a call made only of options falls
@@ -73,22 +81,24 @@ public static partial class Program
         Console.WriteLine(M(
             "SECCAV Downloader – ClamAV-Signaturen (Hash, Muster, Logik, PE) laden und aktuell halten\n" +
             "\n" +
-            "  nemesis-seccav update  [--backend auto|freshclam|cvdupdate|mirror] [--mirror URL] [--force] [--dir ORDNER]\n" +
+            "  nemesis-seccav update  [--backend auto|freshclam|cvdupdate|mirror|system] [--mirror URL] [--force] [--dir ORDNER]\n" +
             "  nemesis-seccav check                         Gibt es Neues? (nur DNS-Abfrage, kein Download)\n" +
             "  nemesis-seccav status                        Versionen, Prüfsummen, Anzahl je Signaturart\n" +
             "  nemesis-seccav verify                        Dateien prüfen (Prüfsumme und Aufbau)\n" +
             "  nemesis-seccav extract AUSGABEORDNER [--types hash,pattern,logic,pe,allow]\n" +
+            "  nemesis-seccav scan    PFAD…                 Dateien und Ordner mit den Signaturen prüfen\n" +
             "  nemesis-seccav watch   [--every 4h]          Dauerlauf, lädt nur bei Neuem\n" +
             "\n" +
             "Hinweis: Die ClamAV-Verteilung (database.clamav.net) akzeptiert nur freshclam und cvdupdate. SECCAV ruft eines davon auf\n" +
             "oder liest von einem eigenen Spiegel (--mirror). Standardordner: ",
             "SECCAV Downloader – download ClamAV signatures (hash, pattern, logic, PE) and keep them current\n" +
             "\n" +
-            "  nemesis-seccav update  [--backend auto|freshclam|cvdupdate|mirror] [--mirror URL] [--force] [--dir FOLDER]\n" +
+            "  nemesis-seccav update  [--backend auto|freshclam|cvdupdate|mirror|system] [--mirror URL] [--force] [--dir FOLDER]\n" +
             "  nemesis-seccav check                         Anything new? (DNS lookup only, no download)\n" +
             "  nemesis-seccav status                        Versions, checksums, counts per signature kind\n" +
             "  nemesis-seccav verify                        Check files (checksum and structure)\n" +
             "  nemesis-seccav extract OUTPUT_FOLDER [--types hash,pattern,logic,pe,allow]\n" +
+            "  nemesis-seccav scan    PATH…                 Scan files and folders with the signatures\n" +
             "  nemesis-seccav watch   [--every 4h]          Run continuously, download only when something is new\n" +
             "\n" +
             "Note: the ClamAV distribution (database.clamav.net) only accepts freshclam and cvdupdate. SECCAV runs one of them\n" +
@@ -109,7 +119,7 @@ public static partial class Program
         return r.Ok ? 0 : 1;
     }
 
-    private static async Task<int> Check(SeccavDownloader dl, CancellationToken ct)
+    internal static async Task<int> Check(SeccavDownloader dl, CancellationToken ct)
     {
         SeccavDownloader.Check c = await dl.CheckAsync(ct);
         if (!c.Reachable)
@@ -198,8 +208,7 @@ public static partial class Program
 
     private static int Extract(SeccavDownloader dl, string[] a)
     {
-        // The output folder is the first argument after the command that does not start with '-'.
-        string? output = a.Skip(1).FirstOrDefault(x => !x.StartsWith('-'));
+        string? output = Positional(a).FirstOrDefault();
         if (output == null) return Help();
         string[] types = (Opt(a, "--types") ?? "hash,pattern,logic,pe,allow")
             .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);

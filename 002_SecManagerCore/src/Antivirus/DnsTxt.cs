@@ -37,7 +37,7 @@ public static class DnsTxt
                 var answers = ParseAnswer(r.Buffer, r.Buffer.Length);
                 if (answers.Count > 0) return answers;
             }
-            catch (Exception ex) when (ex is SocketException or OperationCanceledException)
+            catch (Exception ex) when (ex is SocketException || ex is OperationCanceledException && !ct.IsCancellationRequested)
             {
                 // nächsten Server probieren
             }

@@ -5,14 +5,6 @@ using System.Text.Json;
 
 namespace SecManager.Core.Antivirus;
 
-/// <summary>Zustand einer Schaufensterkopie (Seccav/lokaler Spiegel): was vorliegt.</summary>
-public sealed record SeccavDb(string Name, int Version, DateTime BuildTime, int Signatures,
-    bool ChecksumOk, string File);
-
-/// <summary>Was ein SECCAV-Lauf bewirkt hat.</summary>
-public sealed record SeccavUpdateResult(bool Ok, string Message,
-    IReadOnlyList<SeccavDb> Databases, string Backend, bool Updated);
-
 /// <summary>
 /// SECCAV-Kernstück: lädt die ClamAV-Signaturdatenbanken (main, daily) in ein lokales
 /// Verzeichnis. Das Laden läuft über einen Lademeister – eigener Spiegel, <c>freshclam</c>,
@@ -36,7 +28,7 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
             .Select(ClamVersions.Parse).FirstOrDefault(v => v is not null));
 
     /// <summary>Ergebnis der Versionsprüfung gegen ClamAVs TXT-Zeile.</summary>
-    public sealed record Check(ClamVersions? Remote, IReadOnlyList<(string, int, int)> Outdated,
+    public sealed record Check(ClamVersions? Remote, IReadOnlyList<(string Name, int Local, int Remote)> Outdated,
         bool Reachable);
 
     /// <summary>Läufer für die Lademeister – in Tests ersetzt, praktisch der Prozessstart.</summary>
@@ -77,11 +69,11 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
     public async Task<Check> CheckAsync(CancellationToken ct = default)
     {
         ClamVersions? remote = null;
-        // Only socket errors, cancellation and InvalidOperationException count as "unreachable".
-        // Other exceptions propagate.
+        // Only socket errors, timeouts and InvalidOperationException count as "unreachable".
+        // Other exceptions, and the caller's own cancellation, propagate.
         try { remote = await _versions(ct); }
-        catch (Exception ex) when (ex is System.Net.Sockets.SocketException
-            or OperationCanceledException or InvalidOperationException) { }
+        catch (Exception ex) when (ex is System.Net.Sockets.SocketException or InvalidOperationException
+            || ex is OperationCanceledException && !ct.IsCancellationRequested) { }
         if (remote is null) return new Check(null, Array.Empty<(string, int, int)>(), false);
         var local = Status().ToDictionary(d => d.Name, d => d.Version);
         var outdated = Databases
@@ -177,7 +169,7 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
 
                 // Heberegeln: nur ganze, echte Datenbanken – und niemals ein Rückschritt.
                 var rejected = new List<string>();
-                var ready = new List<string>();
+                var ready = new List<(string File, int Version)>();
                 foreach (var f in Directory.EnumerateFiles(stage)
                     .Where(f => Path.GetExtension(f) is ".cvd" or ".cld"))
                 {
@@ -193,7 +185,7 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
                         if (old is not null && h.Version < old.Version)
                         { rejected.Add($"{Path.GetFileName(f)}: Version {h.Version} " +
                             $"ist älter als die vorhandene {old.Version}"); continue; }
-                        ready.Add(f);
+                        ready.Add((f, h.Version));
                     }
                     catch (Exception ex) when (ex is IOException or InvalidDataException or FormatException)
                     { rejected.Add($"{Path.GetFileName(f)}: {ex.Message}"); }
@@ -201,7 +193,12 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
                 if (rejected.Count > 0) Log("verworfen", string.Join("; ", rejected));
 
                 bool updated = false;
-                foreach (var f in ready)
+                // Liegen beide Bauformen einer Datenbank im Vorraum (etwa die alte .cld und eine frisch
+                // geladene .cvd), kommt nur die neueste ins Schaufenster; bei gleicher Version die
+                // schon vorhandene Bauform.
+                foreach (var f in ready.GroupBy(r => Path.GetFileNameWithoutExtension(r.File))
+                    .Select(g => g.OrderByDescending(r => r.Version)
+                        .ThenByDescending(r => File.Exists(Path.Combine(_dir, Path.GetFileName(r.File)))).First().File))
                 {
                     string dest = Path.Combine(_dir, Path.GetFileName(f));
                     // Identical content is not moved, so a run that fetched the same versions
@@ -447,8 +444,8 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
     {
         var want = kinds.ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Kinds are matched case-insensitively. Unknown kinds add no extensions.
-        var exts = SeccavInventory.Kinds.Where(k => want.Contains(k.Kind))
-            .SelectMany(k => k.Ext).ToHashSet();
+        var exts = SeccavInventory.Kinds.Where(k => want.Contains(k.Key))
+            .SelectMany(k => k.Exts).ToHashSet();
         Directory.CreateDirectory(outDir);
         int n = 0;
         foreach (var db in Databases)

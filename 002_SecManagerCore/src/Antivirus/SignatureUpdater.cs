@@ -32,7 +32,7 @@ public sealed class SignatureUpdater
         var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
         try
         {
-            http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("NEMESIS Shield", "0.1"));
+            http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("NEMESIS-Shield", "0.1"));
             var messages = new List<string>();
             var ok = true;
             foreach (var db in Databases)

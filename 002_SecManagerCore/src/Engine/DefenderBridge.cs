@@ -3,6 +3,8 @@ using System.IO;
 
 namespace SecManager.Core.Engine;
 
+public enum DefenderOutcome { Unavailable, Clean, ThreatFound, Failed }
+
 /// <summary>
 /// Output holds stdout and stderr combined, or a message when the scanner could not run.
 /// </summary>

@@ -37,6 +37,34 @@ public sealed class PeLayout
     public sealed record Section(string Name, uint RawSize, uint RawPtr, uint VirtAddr, uint VirtSize);
     public IReadOnlyList<Section> Sections { get; init; } = Array.Empty<Section>();
     public long EntryPoint { get; init; }   // file offset, -1 = none
+
+    /// <summary>Liest die Abschnittstabelle aus den ersten <paramref name="len"/> Byte;
+    /// null, wenn der Puffer keine PE-Datei ist.</summary>
+    public static PeLayout? TryParse(byte[] d, int len)
+    {
+        if (len < 64 || d[0] != 'M' || d[1] != 'Z') return null;
+        int pe = BitConverter.ToInt32(d, 0x3C);
+        if (pe <= 0 || pe > len - 24 || BitConverter.ToUInt32(d, pe) != 0x00004550) return null;
+        int count = BitConverter.ToUInt16(d, pe + 6);
+        int optSize = BitConverter.ToUInt16(d, pe + 20);
+        long rva = optSize >= 20 ? BitConverter.ToUInt32(d, pe + 24 + 16) : 0;
+        int table = pe + 24 + optSize;
+        if (count == 0 || count > 96 || table + count * 40L > len) return null;
+        var sections = new List<Section>();
+        for (int i = 0, o = table; i < count; i++, o += 40)
+            sections.Add(new Section(System.Text.Encoding.ASCII.GetString(d, o, 8).TrimEnd('\0'),
+                BitConverter.ToUInt32(d, o + 16), BitConverter.ToUInt32(d, o + 20),
+                BitConverter.ToUInt32(d, o + 12), BitConverter.ToUInt32(d, o + 8)));
+        // Der Einsprungpunkt ist eine RVA: über den Abschnitt, der sie enthält, in einen
+        // Dateiversatz umrechnen; vor dem ersten Abschnitt liegen die Köpfe 1:1 in der Datei.
+        long ep = -1;
+        if (rva > 0 && rva < sections.Min(s => s.VirtAddr)) ep = rva;
+        else if (rva > 0)
+            foreach (var s in sections)
+                if (rva >= s.VirtAddr && rva < s.VirtAddr + Math.Max(s.VirtSize, s.RawSize))
+                { ep = rva - s.VirtAddr + s.RawPtr; break; }
+        return new PeLayout { Sections = sections, EntryPoint = ep };
+    }
 }
 
 /// <summary>Byte offsets in ClamAV's notation. Any of:

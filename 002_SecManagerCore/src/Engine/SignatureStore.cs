@@ -27,6 +27,39 @@ public sealed class SignatureStore
     private static readonly HashSet<string> Exts = new()
         { ".hdb", ".hsb", ".mdb", ".msb", ".ndb", ".ldb", ".fp", ".sfp" };
 
+    /// <summary>Lädt main und daily (.cld vor .cvd) aus <paramref name="dir"/> und ersetzt, was
+    /// vorher geladen war. Wirft nur IOException oder InvalidDataException.</summary>
+    public void Load(string dir)
+    {
+        _hashes.Clear();
+        _sources.Clear();
+        var patterns = new PatternStore();
+        var exts = AllowExtended ? Exts : new HashSet<string> { ".hdb", ".hsb" };
+        DateTime? newest = null;
+        foreach (var db in Antivirus.SeccavDownloader.Databases)
+        {
+            var file = new[] { ".cld", ".cvd" }.Select(e => Path.Combine(dir, db + e)).FirstOrDefault(File.Exists);
+            if (file is null) continue;
+            try
+            {
+                var h = Antivirus.CvdReader.ReadHeader(file);
+                foreach (var (name, line) in Antivirus.CvdReader.ReadLines(file, exts))
+                    Route(_hashes, patterns, Path.GetExtension(name).ToLowerInvariant(), line.Trim());
+                if (newest is null || h.BuildTime > newest) newest = h.BuildTime;
+                _sources.Add(file);
+            }
+            catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
+            {
+                throw new InvalidDataException(Path.GetFileName(file) + ": " + ex.Message, ex);
+            }
+        }
+        // Ohne Freeze findet die Mustersuche nichts.
+        patterns.Freeze();
+        _patterns = patterns;
+        Newest = newest;
+        Loaded = true;
+    }
+
     private static void Route(Dictionary<string, (long, string)> hashes, PatternStore p, string ext, string line)
     {
         // Blank and '#' lines are skipped, and unknown extensions fall through the switch

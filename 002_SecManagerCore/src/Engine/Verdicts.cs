@@ -1,5 +1,14 @@
 namespace SecManager.Core.Engine;
 
+/// <summary>Gesamturteil einer Datei, nach Schwere geordnet.</summary>
+public enum Verdict { Clean, Suspicious, Malicious }
+
+/// <summary>Ein Detektor prüft eine Datei und meldet seine Befunde.</summary>
+public interface IDetector
+{
+    IEnumerable<Detection> Inspect(FileContext ctx);
+}
+
 /// <summary>Ein einzelner Befund eines Detektors.</summary>
 public sealed record Detection(string Detector, string Name, int Score, bool Definitive = false);
 
