@@ -1,5 +1,11 @@
 namespace SecManager.Core.Compliance;
 
+/// <summary>One check of the catalog; Weight counts toward the score.</summary>
+public sealed record CheckDef(string Id, string Title, string Category, int Weight, string Remedy);
+
+/// <summary>The member names are also the CSS classes of the HTML report.</summary>
+public enum CheckStatus { Pass, Fail, Unknown, Skipped }
+
 public sealed record CheckResult(CheckDef Def, CheckStatus Status, string Detail);
 
 /// <summary>One point in time of the compliance catalog — score based on the weight.</summary>

@@ -8,6 +8,27 @@ namespace SecManager.Core.Integrity
     // Datenmodell + gemeinsame Abweichungs-Signatur
     // ============================================================
 
+    /// <summary>Gewicht eines Eintrags oder einer Änderung, aufsteigend.</summary>
+    public enum Severity
+    {
+        Info,
+        Low,
+        Medium,
+        High,
+        /// <summary>Name der Oberfläche für die höchste Stufe.</summary>
+        Alert = High,
+    }
+
+    /// <summary>Art einer Änderung gegenüber der Grundlinie.</summary>
+    public enum ChangeKind { Added, Changed, Removed }
+
+    /// <summary>Eine Quelle des Snapshots (Autostart, Dienste, Ports, …).</summary>
+    public interface ICollector
+    {
+        string Category { get; }
+        CollectorResult Collect(System.Threading.CancellationToken ct);
+    }
+
     /// <summary>
     /// Ein einzelnes Prüfergebnis aus einem Collector.
     /// `Category` = Collector/Kategorie (Hardening, Dienste, Ports, …),

@@ -8,6 +8,25 @@ using Microsoft.Win32;
 namespace SecManager.Core.Integrity
 {
     /// <summary>
+    /// Liest einen Registry-Schlüssel (Windows). null, wenn er fehlt oder nicht geöffnet werden darf.
+    /// </summary>
+    static class Reg
+    {
+        public static RegistryKey? Open(RegistryHive hive, string path)
+        {
+            try
+            {
+                using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
+                return root.OpenSubKey(path);
+            }
+            catch (Exception ex) when (ex is SecurityException || ex is UnauthorizedAccessException || ex is System.IO.IOException)
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
     /// Installierte Software (Registry Uninstall).
     /// </summary>
     public sealed class SoftwareCollector : ICollector

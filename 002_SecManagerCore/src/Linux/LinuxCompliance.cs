@@ -34,7 +34,7 @@ public static class LinuxCompliance
     /// </summary>
     public sealed record Facts(
         (bool? Enabled, string Detail) Firewall, bool? Disk, (int? Seconds, bool? On) Screen, bool? SecureBoot,
-        string? SshPw, string? SshRoot, List<string> Admins, (int Security, int Total)? Updates, int? PatchAge,
+        string? SshPw, string? SshRoot, List<string> Admins, (int Total, int Security)? Updates, int? PatchAge,
         bool AutoUpdates, (bool? Enabled, string Detail) Mac, (bool Installed, bool Running, string Detail) Av);
 
     private static CheckResult Pass(CheckDef d, string t) => new(d, CheckStatus.Pass, t);
@@ -79,8 +79,8 @@ public static class LinuxCompliance
             case "UPDATE":
                 // When a pending-update count is available it decides alone and patch age is not
                 // consulted; any nonzero total fails, e.g. (0 security, 2 total) fails.
-                if (f.Updates is (var s, var tot))
-                    return tot != 0 ? Fail(d, $"{tot} ausstehende Sicherheitsupdate(s).") : Pass(d, "Keine ausstehenden Sicherheitsupdates.");
+                if (f.Updates is (var tot, var s))
+                    return tot != 0 ? Fail(d, $"{tot} ausstehende Update(s), davon {s} Sicherheitsupdate(s).") : Pass(d, "Keine ausstehenden Sicherheitsupdates.");
                 // Fallback when no count could be read: an age equal to the limit still passes,
                 // e.g. limit 30 passes at 30 days and fails at 31.
                 if (f.PatchAge is int a)

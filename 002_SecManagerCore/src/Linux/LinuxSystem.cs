@@ -58,14 +58,16 @@ public static class LinuxSystem
     /// </summary>
     public static bool? DiskEncrypted()
     {
-        var src = (Run("findmnt", "-no SOURCE /") ?? "").Trim();
+        // -v (--nofsroot) leaves out a btrfs subvolume or bind root, e.g. "/dev/sda2[/@]".
+        var src = (Run("findmnt", "-nvo SOURCE /") ?? "").Trim();
         // Only a block device has an lsblk stack; any other source stays unknown rather than being
         // reported as unencrypted.
         if (!src.StartsWith("/dev/")) return null;   // overlayfs (containers), zfs, btrfs
         // -s lists the source and then the devices beneath it, so a crypt layer under LVM still
         // shows up.
         var chain = Run("lsblk", "-sno TYPE " + src);
-        return chain == null ? null : Devices.UnixPosture.IsCryptChain(chain);
+        // lsblk prints nothing for a source it cannot find: that is unknown, not unencrypted.
+        return string.IsNullOrWhiteSpace(chain) ? null : Devices.UnixPosture.IsCryptChain(chain);
     }
 
     // ====================== secure boot ======================
@@ -161,7 +163,7 @@ public static class LinuxSystem
     /// The desktop's own lock settings. Cinnamon keeps its own schema; GNOME and
     /// MATE keep idle-delay in the session schema. The first desktop that answers wins.
     /// </summary>
-    public static (int? Minutes, bool? Locks) ScreenLock()
+    public static (int? Seconds, bool? Locks) ScreenLock()
     {
         // Which schemas this account actually has, in preference order.
         var schemas = new[]
