@@ -33,7 +33,7 @@ namespace SecManager.Core.Integrity
         }
 
         /// <summary>Die Collectors des Betriebssystems.</summary>
-        public static IReadOnlyList<ICollector> DefaultCollectors() => OperatingSystem.IsWindows()
+        private static IReadOnlyList<ICollector> DefaultCollectors() => OperatingSystem.IsWindows()
             ? new ICollector[]
             {
                 new SoftwareCollector(),
