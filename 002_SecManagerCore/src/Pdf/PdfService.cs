@@ -102,7 +102,7 @@ public sealed class PdfService
   }
 
   /// <summary>Gibt einen Pfad zurück, der noch nicht existiert – hängt sonst " (1)", " (2)" … an.</summary>
-  public static string EnsureNew(string path, IEnumerable<string> originals)
+  public static string EnsureNew(string path, params IEnumerable<string> originals)
   {
     // Full paths and case-insensitive comparison make "A.pdf" and ".\a.pdf" match the same source.
     var full = Path.GetFullPath(path);

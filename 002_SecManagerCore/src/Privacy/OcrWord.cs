@@ -3,8 +3,18 @@ using System.Text.RegularExpressions;
 
 namespace SecManager.Core.Privacy;
 
-/// <summary>Ein per OCR erkanntes Wort samt Lage im Bild (Pixel).</summary>
+/// <summary>Ein per OCR erkanntes Wort samt Lage auf der Seite (PDF-Punkte, von oben links).</summary>
 public sealed record OcrWord(string Text, double X, double Y, double W, double H, int Line);
+
+/// <summary>Texterkennung für PDF-Seiten ohne Textebene; stellt der Aufrufer der Bibliothek.</summary>
+public interface IPdfOcr
+{
+    /// <summary>Sprache der Erkennung, z. B. "de".</summary>
+    string Language { get; }
+
+    /// <summary>Die erkannten Wörter einer Seite.</summary>
+    IReadOnlyList<OcrWord> RecognizePage(string pdfPath, int zeroBasedPage);
+}
 
 /// <summary>
 /// Aufbereitung des OCR-Textes: typische Verwechslungen werden zurückgewandelt

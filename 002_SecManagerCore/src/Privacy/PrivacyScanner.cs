@@ -2,6 +2,9 @@ using System.Text.RegularExpressions;
 
 namespace SecManager.Core.Privacy;
 
+/// <summary>Art eines Fundes.</summary>
+public enum FindingKind { Iban, CreditCard, Email, Phone, Credential, PrivateKey }
+
 /// <summary>Ein Fund in einer Datei.</summary>
 public sealed record Finding(string File, int Line, FindingKind Kind, string Preview, string? Where = null);
 
@@ -42,7 +45,7 @@ public sealed class PrivacyScanner
         @"-----BEGIN [A-Z ]*PRIVATE KEY-----", RegexOptions.Compiled);
 
     private static readonly Regex PhoneRx = new(
-        @"(?<!\d)(?:\+49|0049|0)[ /-]?\d{2,5}[ /-]?\d{4,10}(?!\d)", RegexOptions.Compiled);
+        @"(?<!\d ?)(?:\+49|0049|0)[ /-]?\d{2,5}[ /-]?\d{4,10}(?!\d)", RegexOptions.Compiled);
 
     /// <summary>
     /// Optionale Texterkennung für gescannte PDFs. <b>null = aus</b> – dann bleibt
@@ -159,8 +162,8 @@ public sealed class PrivacyScanner
         if (KeyRx.IsMatch(line))
             yield return new Finding(file, lineNo, FindingKind.PrivateKey, "Privater Schlüssel (PEM)");
 
-        // The lookarounds keep the pattern from matching inside a longer digit run. The prefix may
-        // be +49, 0049 or a single 0.
+        // The lookarounds keep the pattern from matching inside a longer digit run, or in a group
+        // of a spaced IBAN or card number. The prefix may be +49, 0049 or a single 0.
         foreach (Match m in PhoneRx.Matches(line))
             yield return new Finding(file, lineNo, FindingKind.Phone, Mask(m.Value));
     }

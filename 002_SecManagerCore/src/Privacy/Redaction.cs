@@ -55,6 +55,13 @@ public sealed record RedactionSpec(
 /// <summary>A rectangular redaction box.</summary>
 public readonly record struct RedactBox(double X, double Y, double W, double H);
 
+/// <summary>Stellt eine PDF-Seite als PNG dar, mit schwarzen Rechtecken über den Fundstellen;
+/// stellt der Aufrufer der Bibliothek. Rechtecke und Seitenmaße in PDF-Punkten, von oben links.</summary>
+public interface IPdfPageRenderer
+{
+    byte[] RenderPng(string path, int page, double dpi, IReadOnlyList<RedactBox> boxes, double width, double height);
+}
+
 public sealed record RedactionReport(
     string OutputPath,
     int Replacements,

@@ -213,17 +213,19 @@ public static class TextExtractor
     /// </summary>
     internal static IEnumerable<List<XElement>> Paragraphs(XDocument x)
     {
-        // Jeder Absatz ist ein Vaterknoten: Word und PowerPoint `p`, Excel `si` (gemeinsame Tabelle)
-        // und `is` (Zellen). `t`-Knoten werden geordnet und dem nächsten umschließenden Absatz zugeordnet.
+        // Jeder Absatz ist ein Vaterknoten: Word und PowerPoint `p`, Excel `si` (gemeinsame Tabelle),
+        // `is` (Zellen) und `text` (Kommentare). `t`-Knoten werden geordnet und dem nächsten
+        // umschließenden Absatz zugeordnet; PowerPoints `p:text` hält den Text selbst.
         foreach (var p in x.Descendants().Where(e =>
-            e.Name.LocalName is "p" or "si" or "is"))
+            e.Name.LocalName is "p" or "si" or "is" or "text"))
         {
             // Each t counts only for its nearest enclosing paragraph, so nested paragraphs never
             // repeat their text in the outer one.
             var pieces = p.Descendants()
                 .Where(t => t.Name.LocalName == "t" && t.Ancestors().FirstOrDefault(a =>
-                    a.Name.LocalName is "p" or "si" or "is") == p)
+                    a.Name.LocalName is "p" or "si" or "is" or "text") == p)
                 .ToList();
+            if (p.Name.LocalName == "text" && !p.HasElements) pieces.Add(p);
             if (pieces.Count > 0)
             {
                 yield return pieces;
