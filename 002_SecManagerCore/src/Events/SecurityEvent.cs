@@ -5,6 +5,10 @@ using System.Text.Json.Serialization;
 
 namespace SecManager.Core.Events;
 
+/// <summary>How serious an event is, least first: filters compare with &gt;= and the worst
+/// unread one is the Max. Stored by name.</summary>
+public enum EventLevel { Info, Warning, Alert, Critical }
+
 /// <summary>One recorded event. Already the SIEM unit of the suite — see docs/siem-contract.md.</summary>
 public sealed record SecurityEvent(
     DateTime   Time,

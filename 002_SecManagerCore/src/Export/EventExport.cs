@@ -3,6 +3,13 @@ using SecManager.Core.Siem;
 
 namespace SecManager.Core.Export;
 
+/// <summary>Somewhere events are exported to.</summary>
+public interface IEventSink
+{
+    string Name { get; }
+    void Write(SecurityEvent e);
+}
+
 /// <summary>The JSON projection of an event. <c>schema</c> is the contract version — bump it if the
 /// shape ever changes, so a pipeline can branch on it.</summary>
 public sealed record ExportedEvent(
@@ -32,7 +39,7 @@ public sealed record ExportedEvent(
     public static ExportedEvent From(SecurityEvent e, string host, string version) => new(
         Schema:   SchemaName,
         Id:       e.EventId,
-        TimeUtc:  e.Time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+        TimeUtc:  e.Time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
         Host:     host,
         Product:  "NEMESIS Shield",
         Version:  version,
@@ -151,16 +158,15 @@ public sealed class EventExportHub : IDisposable
     private string _builtKey = "";
 
     /// <summary>
-    /// Both gates return before Sinks is called, so they apply to every sink in the list.
+    /// The enabled and level gates apply to the built-in sinks only; registered sinks take every event.
     /// </summary>
     public void OnEvent(SecurityEvent e)
     {
         var s = _settings();
-        if (!s.Enabled) return;
-        if (e.Level == EventLevel.Info && !s.IncludeInfo) return;
+        var gated = !s.Enabled || (e.Level == EventLevel.Info && !s.IncludeInfo);
 
         // A sink is an extension point — a buggy one must not take the event path down with it.
-        foreach (var sink in Sinks(s))
+        foreach (var sink in Sinks(s, gated))
         {
             // Only OutOfMemoryException escapes; any other sink failure is dropped and the loop
             // moves on to the next sink.
@@ -172,7 +178,7 @@ public sealed class EventExportHub : IDisposable
     // Sinks are not free — the built-in ones open a file per event — so cache them against the
     // settings and only rebuild when an output actually changes. Case to a string first, or
     // the kind/format difference would serve a stale hit.
-    private System.Collections.Generic.IEnumerable<IEventSink> Sinks(ExportSettings s)
+    private System.Collections.Generic.IEnumerable<IEventSink> Sinks(ExportSettings s, bool customOnly)
     {
         // The key uses the resolved directory, so clearing the setting switches to the default
         // path and forces a rebuild. Example key: "D:\x\export|True|False|cef".
@@ -189,7 +195,7 @@ public sealed class EventExportHub : IDisposable
         List<IEventSink> custom;
         // Taking a copy means a Register call during the write loop cannot break the enumeration.
         lock (_custom) custom = [.. _custom];
-        return _builtIn.Concat(custom);
+        return customOnly ? custom : _builtIn.Concat(custom);
     }
 
     /// <summary>Suite-managed on purpose: the path is what the Live Collector tails, so we never

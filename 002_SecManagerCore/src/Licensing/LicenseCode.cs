@@ -14,7 +14,7 @@ public static class LicenseCode
 {
     public static LicenseCheck Validate(string? input)
     {
-        var invalid = new LicenseCheck(false, Edition.Basis);
+        var invalid = new LicenseCheck(false, Edition.Free);
         if (string.IsNullOrWhiteSpace(input)) return invalid;
 
         // aceita só dígitos, traço e espaço
@@ -30,8 +30,8 @@ public static class LicenseCode
         int sum = digits[..12].Sum(c => c - '0');
         int marcador = int.Parse(digits[12..]);
 
-        if (marcador == sum) return new LicenseCheck(true, Edition.Standard);
-        if (marcador == sum + 500) return new LicenseCheck(true, Edition.Premium);
+        if (marcador == sum) return new LicenseCheck(true, Edition.Pro);
+        if (marcador == sum + 500) return new LicenseCheck(true, Edition.Business);
         return invalid;
     }
 

@@ -28,8 +28,8 @@ public static class NemesisLicenseIssuer
             Id = "L-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)),
             Customer = customer,
             Tier = tier == Tier.Business ? "business" : "pro",
-            Issued = DateTime.Today.ToString("yyyy-MM-dd"),
-            Expires = expires?.ToString("yyyy-MM-dd") ?? "",
+            Issued = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+            Expires = expires?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "",
         };
         // Business carries seat counts and no devices; Pro carries up to two device ids and no
         // seats.

@@ -136,9 +136,9 @@ public static class NemesisLicenseToken
         DateTime? exp = null;
         if (!string.IsNullOrWhiteSpace(p.Expires))
         {
-            // Parsed with the current culture and turned to UTC. A date that doesn't parse rejects
-            // the token rather than being ignored.
-            if (!DateTime.TryParse(p.Expires, null,
+            // Parsed with the invariant culture, as issued, and turned to UTC. A date that doesn't
+            // parse rejects the token rather than being ignored.
+            if (!DateTime.TryParse(p.Expires, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AdjustToUniversal, out var d))
                 return NemesisLicenseState.Free("Ungültiges Ablaufdatum.");
             exp = d;

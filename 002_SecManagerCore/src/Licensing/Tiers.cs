@@ -3,9 +3,6 @@ using System.Text.Json;
 
 namespace SecManager.Core.Licensing;
 
-/// <summary>Stufe des NEMESIS-Guard-Servers.</summary>
-public enum Tier { Free, Pro, Business }
-
 /// <summary>Anzeige- und Freigabedaten einer Stufe.</summary>
 public sealed record TierInfo(string Id, string Name, string Price, string Audience,
                               string[] Features, string[] NotIncluded);
