@@ -18,7 +18,18 @@ public enum Tier
 /// One edition, reachable as a property: «if (license.Edition >= Edition.Pro)» reads
 /// as what it means.
 /// </summary>
-public enum Edition { Free, Pro, Business }
+public enum Edition
+{
+    Free, Pro, Business,
+    // The desktop views' names for the same editions.
+    Standard = Pro, Professional = Pro, Premium = Business, Enterprise = Business,
+}
+
+/// <summary>The outcome of <see cref="LicenseService.Activate"/>; true when the licence was taken.</summary>
+public readonly record struct Activation(bool Ok, string Err)
+{
+    public static implicit operator bool(Activation a) => a.Ok;
+}
 
 /// <summary>
 /// The one license file on a machine and the edition it gives. Every component asks
@@ -59,6 +70,10 @@ public sealed class LicenseService
 
     public bool IsPro => Edition >= Edition.Pro;
     public bool IsBusiness => Edition == Edition.Business;
+    /// <summary>The views' gate for the paid parts: any paid licence, as the suite licence grants.</summary>
+    public bool IsPremium => IsPro;
+    /// <summary>The stored licence, as the licence view shows it (masked).</summary>
+    public string Code => Token ?? "";
     public string Customer => State.Customer;
     public string Expires => State.Expires;
     public string LastError => State.Error;
@@ -91,10 +106,10 @@ public sealed class LicenseService
     /// Verify and store.
     /// Returns (false, error) without touching the file on any problem.
     /// </summary>
-    public (bool Ok, string Err) Activate(string token)
+    public Activation Activate(string token)
     {
         var st = NemesisLicenseToken.Verify(token, _pub, now: null, myHostId: _deviceId());
-        if (!st.Valid) return (false, st.Error);
+        if (!st.Valid) return new(false, st.Error);
         // Stored without whitespace, so a token pasted over several lines reads back exactly as it
         // verified.
         var clean = new string((token ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
@@ -103,11 +118,11 @@ public sealed class LicenseService
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             File.WriteAllText(_path, clean);
         }
-        catch (IOException) { return (false, "Die Lizenz konnte nicht gespeichert werden."); }
+        catch (IOException) { return new(false, "Die Lizenz konnte nicht gespeichert werden."); }
         // State changes only after the write has succeeded, so memory and file never disagree.
         State = st; Token = clean;
         Changed?.Invoke();
-        return (true, "");
+        return new(true, "");
     }
 
     public void Remove()

@@ -43,7 +43,7 @@ public sealed class LicenseTests : IDisposable
 
         var tok = Token(Tier.Pro, DateTime.Today.AddDays(30), Host);
         // pasted over several lines
-        Assert.Equal((true, ""), svc.Activate(tok[..20] + "\n  " + tok[20..]));
+        Assert.Equal(new Activation(true, ""), svc.Activate(tok[..20] + "\n  " + tok[20..]));
         Assert.Equal((Edition.Pro, true, false, "Muster GmbH"), (svc.Edition, svc.IsPro, svc.IsBusiness, svc.Customer));
         Assert.Equal(tok, File.ReadAllText(path));
         Assert.Equal(Edition.Pro, new LicenseService(path, _pub, () => Host).Edition);
@@ -62,7 +62,7 @@ public sealed class LicenseTests : IDisposable
     {
         var path = _t["license.txt"];
         var svc = new LicenseService(path, deviceId: () => Host);
-        Assert.Equal((false, "Ungültige Lizenz-Signatur."), svc.Activate(Token(Tier.Business)));
+        Assert.Equal(new Activation(false, "Ungültige Lizenz-Signatur."), svc.Activate(Token(Tier.Business)));
         File.WriteAllText(path, Token(Tier.Business));
         Assert.Equal(Edition.Free, new LicenseService(path, deviceId: () => Host).Edition);
     }
