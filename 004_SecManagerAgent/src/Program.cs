@@ -167,7 +167,7 @@ public static class Program
                     Console.WriteLine(M("Nicht angebunden.", "Not enrolled."));
                     return 1;
                 }
-                Console.WriteLine($"{M("Master", "Master")}: {st.Url} ({st.MasterName})\n{M("Gerät", "Device")}: {st.DeviceId}\n{M("Zustand", "State")}: {st.Status} · {(st.Access ? M("Zugriff erlaubt", "access allowed") : M("Zugriff verweigert", "access denied"))}\n{M("Zuletzt gemeldet", "Last reported")}: {st.LastCheckin:g}");
+                Console.WriteLine($"{M("Master", "Master")}: {st.BaseUrl} ({st.MasterName})\n{M("Gerät", "Device")}: {st.DeviceId}\n{M("Zustand", "State")}: {st.Status} · {(st.Access ? M("Zugriff erlaubt", "access allowed") : M("Zugriff verweigert", "access denied"))}\n{M("Zuletzt gemeldet", "Last reported")}: {st.LastCheckin:g}");
                 foreach (var f in st.Failed) Console.WriteLine("  ✗ " + f);
                 if (st.LastError.Length > 0) Console.WriteLine("  ⚠ " + st.LastError);
                 return st.Status == "compliant" ? 0 : 4;

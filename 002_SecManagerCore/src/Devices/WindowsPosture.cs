@@ -42,7 +42,7 @@ public static class WindowsPosture
         var f = new Dictionary<string, string>();
         if (OperatingSystem.IsWindows())
         {
-            foreach (var kv in ParseLines(SecManager.Core.Util.Ps.Lines(SecManager.Core.Util.Ps.Run(Script, 45).output)))
+            foreach (var kv in ParseLines(SecManager.Core.Util.Ps.Lines(SecManager.Core.Util.Ps.Run(Script, 45).Out)))
                 f[kv.Key] = kv.Value;
             f["screenLock"] = ScreenLock() ? "true" : "false";
             f["remoteDesktop"] = RemoteDesktop() ? "true" : "false";
