@@ -1,4 +1,5 @@
 using System.Text.Json;
+using SecManager.Core.Notifications;
 
 namespace SecManager.Core;
 
@@ -39,6 +40,7 @@ public sealed class AppSettings
     public bool RequireSignedProfiles { get; set; }
 
     public SiemSettings Siem { get; set; } = new();
+    public NotifySettings Notify { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string DefaultPath => Path.Combine(

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using SecManager.Core.Events;
+using SecManager.Core.Siem;
 
 namespace SecManager.Core.Monitoring;
 

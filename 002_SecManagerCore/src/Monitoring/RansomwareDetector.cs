@@ -28,8 +28,9 @@ public sealed class RansomwareDetector : IDisposable
     public const int SlowChangedThreshold = 200;
 
     /// <summary>
-    /// Matched as substrings of the lower-cased full path, so each entry needs its backslashes. For
-    /// example, "\bin\" matches "c:\proj\bin\x.dll" but not "c:\cabinet\x".
+    /// Matched as substrings of the lower-cased full path with '/' read as '\', so each entry needs
+    /// its backslashes. For example, "\bin\" matches "c:\proj\bin\x.dll" and "/home/a/bin/x" but
+    /// not "c:\cabinet\x".
     /// </summary>
     static readonly string[] NoiseFolders =
     [
@@ -101,7 +102,7 @@ public sealed class RansomwareDetector : IDisposable
     public static bool IsNoise(string path)
     {
         var p = path.ToLowerInvariant();
-        return NoiseFolders.Any(p.Contains)
+        return NoiseFolders.Any(p.Replace('/', '\\').Contains)
             || NoiseExtensions.Contains(Path.GetExtension(p))
             || Path.GetFileName(p).StartsWith("~$");
     }
@@ -191,7 +192,11 @@ public sealed class RansomwareDetector : IDisposable
                                    .DefaultIfEmpty(0).Max();
             int changed = _slow.Select(x => x.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count();
 
-            if (appended2 >= SlowAppendedThreshold || sameSlowExt >= SlowSameExtThreshold || changed >= SlowChangedThreshold)
+            // Neue Endungen, die noch alle im schnellen Fenster liegen, sind ein Schub: den
+            // beurteilt die Regel oben. Langsam heisst ueber das Fenster hinaus gestreckt.
+            bool stretched = _slow.Any(x => x.Ext != null && now - x.When > Window);
+
+            if ((stretched && (appended2 >= SlowAppendedThreshold || sameSlowExt >= SlowSameExtThreshold)) || changed >= SlowChangedThreshold)
             {
                 _lastSlowAlert = now;
                 _log.Write(EventLevel.Warning, "Ransomware",

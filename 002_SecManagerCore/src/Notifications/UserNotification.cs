@@ -2,7 +2,10 @@ using SecManager.Core.Events;
 
 namespace SecManager.Core.Notifications;
 
-public sealed record UserNotification(DateTime Time, NotifyKind Kind, EventLevel Level, string Title, string Message, string Target);
+public sealed record UserNotification(DateTime Time, NotifyKind Kind, EventLevel Level, string Title, string Message, string? Target);
+
+/// <summary>What a notification is about; each kind has its switch in NotifySettings.</summary>
+public enum NotifyKind { Security, Status, Report, Tip, Promo }
 
 /// <summary>
 /// Every switch starts enabled except UseWindowsToast.
