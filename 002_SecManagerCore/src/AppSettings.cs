@@ -39,6 +39,8 @@ public sealed class AppSettings
     public bool RequireSignedProfiles { get; set; }
 
     public SiemSettings Siem { get; set; } = new();
+    /// <summary>The AI assistant (AiService); its type lives in Ai/.</summary>
+    public Ai.AiSettings Ai { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string DefaultPath => Path.Combine(

@@ -1,5 +1,7 @@
 namespace SecManager.Core.Ai;
-public enum DeviceRole { Workstation, Laptop, Server, DomainController, BuildAgent }
+public enum DeviceRole { Workstation, Laptop, Server, DomainController, BuildAgent, UserPC, AdminPC }
+/// <summary>What PolicyEngine allows for one action.</summary>
+public enum Decision { ShowOnly, Deny, UserConfirm, ApprovalRequired }
 /// <summary>
 /// Defaults describe a non-critical device with no recent actions and one run.
 /// </summary>

@@ -204,18 +204,20 @@ public sealed class AiService : IDisposable
 
         var since = _now().AddHours(-24);
         var input = _events.Recent(500)
-            .Where(e => e.Time >= since && e.Level >= EventLevel.Warnung && e.Source != "KI")
+            .Where(e => e.Time >= since && e.Level >= EventLevel.Warning && e.Source != "KI")
             .Reverse().ToList();
         // With no qualifying events there is no provider call, no audit entry and no proposal.
         if (input.Count == 0)
             return new AnalysisOutcome(AiOutcome.Ok, "Keine auffälligen Ereignisse in den letzten 24 Stunden.", null);
 
         _lastAnalysis = _now();
+        // The month's totals before the call: the audit entry records what this call booked.
+        long in0 = Ledger.InputTokens, out0 = Ledger.OutputTokens;
         var r = await Gateway.AnalyzeAsync(input, ct);
         // Every provider attempt is audited, successful or not.
         Audit.Append("analysis", new { result = r.Outcome.ToString(), events = input.Count,
                                        provider = s.Provider, model = s.Model,
-                                       inputTokens = Ledger.InputTokens, outputTokens = Ledger.OutputTokens });
+                                       inputTokens = Ledger.InputTokens - in0, outputTokens = Ledger.OutputTokens - out0 });
         if (!r.Ok)
         {
             Changed?.Invoke();
@@ -231,7 +233,7 @@ public sealed class AiService : IDisposable
         _lastSignature = sig;
 
         var eff = Effective();
-        var ctx = new PolicyContext(_role(), ActionsInLast15Min(), false, Runs: _runs);
+        var ctx = new PolicyContext(_role(), ActionsInLast15Min(), false, ConsistentRuns: _runs);
         var decisions = PolicyEngine.Decide(f, eff, ctx);
         // Message and detail are flattened pairwise, with a null detail becoming "". The executor
         // receives this text on approval.
@@ -244,9 +246,9 @@ public sealed class AiService : IDisposable
                                       actions = decisions.Select(d => new { type = d.Action.Type.ToString(),
                                                                             decision = d.Decision.ToString(),
                                                                             reason = d.Reason }) });
-        // Findings of severity Hoch and above are raised as Warnung, under source "KI", which
+        // Findings of severity High and above are raised as Warning, under source "KI", which
         // StartAuto ignores.
-        _events.Write(f.Severity >= FindingSeverity.Hoch ? EventLevel.Warnung : EventLevel.Info,
+        _events.Write(f.Severity >= FindingSeverity.High ? EventLevel.Warning : EventLevel.Info,
                       "KI", "KI-Befund: " + f.Title, f.Summary);
         Changed?.Invoke();
         return new AnalysisOutcome(AiOutcome.Ok, "Befund erstellt.", p);
@@ -276,9 +278,9 @@ public sealed class AiService : IDisposable
                                      new PolicyContext(_role(), ActionsInLast15Min(), false,
                                                        Math.Max(_runs, 1)))[actionIndex];
         // Only UserConfirm and ApprovalRequired pass, or any decision whose action type is
-        // NoAction.
+        // NoAction or Notify (a hint, always ShowOnly).
         if (d0.Decision != Decision.UserConfirm && d0.Decision != Decision.ApprovalRequired
-            && d0.Action.Type != ActionType.NoAction)
+            && d0.Action.Type is not (ActionType.NoAction or ActionType.Notify))
             return new ExecResult(false, "Die Policy erlaubt diese Maßnahme aktuell nicht: " + d0.Reason);
         // An action requiring service approval can never run without that service — even
         // when the user asked to approve and go. Refuse rather than silently downgrade.
@@ -287,7 +289,7 @@ public sealed class AiService : IDisposable
         // Placeholders are resolved against the local mapping here, at execution time,
         // behind all of the above checks. The model never saw these names.
         var act = d0.Action with { Target = Pseudonymizer.Resolve(d0.Action.Target) };
-        // A ShowOnly decision only gets here for NoAction, and it is handed to the executor as
+        // A ShowOnly decision only gets here for NoAction or Notify, and it is handed to the executor as
         // UserConfirm.
         var r = _exec.Execute(act, d0.Decision == Decision.ShowOnly ? Decision.UserConfirm : d0.Decision,
                               dryRun, approvedBy, p.ObservedText);
@@ -296,7 +298,8 @@ public sealed class AiService : IDisposable
         {
             lock (_lock)
             {
-                p.Results.Add(r.Message);
+                // A shown hint is no result, so it never closes a proposal that has other actions.
+                if (act.Type != ActionType.Notify) p.Results.Add(r.Message);
                 // A proposal is executed after one success if it has a single decision; otherwise
                 // once successes reach the number of UserConfirm decisions. With 3 decisions, 2 of
                 // them UserConfirm, that happens after the second success.

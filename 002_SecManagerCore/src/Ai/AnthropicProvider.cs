@@ -8,6 +8,12 @@ namespace SecManager.Core.Ai;
 /// </summary>
 public sealed record AiCallResult(AiOutcome Outcome, string? Text = null, int InputTokens = 0, int OutputTokens = 0, string? Error = null);
 
+/// <summary>A model that answers the gateway's system prompt and event JSON.</summary>
+public interface IAiProvider
+{
+    Task<AiCallResult> CompleteAsync(string system, string userJson, CancellationToken ct);
+}
+
 /// <summary>Anthropic über das Messages-API. Der Schlüssel kommt zur Laufzeit.</summary>
 public sealed class ClaudeProvider : IAiProvider
 {

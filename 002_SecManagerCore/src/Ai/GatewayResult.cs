@@ -1,5 +1,7 @@
 namespace SecManager.Core.Ai;
 
+public enum AiOutcome { Ok, Disabled, Error, BudgetExceeded, RateLimited, Invalid, Refused }
+
 public sealed record GatewayResult(AiOutcome Outcome, Finding? Finding, string? Message)
 {
     /// <summary>

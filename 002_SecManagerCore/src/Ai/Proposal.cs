@@ -1,5 +1,8 @@
 namespace SecManager.Core.Ai;
 
+/// <summary>Pending first: a new proposal is pending.</summary>
+public enum ProposalStatus { Pending, Executed, Rejected, Expired }
+
 /// <summary>
 /// Eine eingefrorene Maßnahmenliste.
 /// </summary>

@@ -2,3 +2,7 @@ namespace SecManager.Core.Ai;
 
 /// <summary>One proposed remedial step (SPEC section 10.5).</summary>
 public sealed record ProposedAction(ActionType Type, string Target, string Rationale);
+
+/// <summary>The steps the finding schema and the executor know; NoAction proposes nothing.</summary>
+public enum ActionType { NoAction, Notify, ScanFile, QuarantineFile, TerminateProcess, BlockUsb, IsolateNetwork, BlockAddress }
+

@@ -99,7 +99,7 @@ public sealed class ResponseExecutor : IActionExecutor
 
         // The kill switch is checked first, so it overrides any policy decision or approval.
         if (_settings().KillSwitch) return Audited(new(false, "Notaus ist aktiv."));
-        if (decision is Decision.Denied or Decision.ConfirmationRequired)
+        if (decision is Decision.Deny or Decision.ShowOnly)
             return Audited(new(false, "Die Policy erlaubt keine Ausführung."));
         if (!Allowlist.Contains(action.Type)) return Audited(new(false, "Maßnahmentyp wird hier nicht unterstützt."));
         if (string.IsNullOrWhiteSpace(approvedBy)) return Audited(new(false, "Keine freigebende Person angegeben."));
