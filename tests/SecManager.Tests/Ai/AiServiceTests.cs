@@ -3,12 +3,13 @@ using System.Text.Json.Nodes;
 using SecManager.Core;
 using SecManager.Core.Ai;
 using SecManager.Core.Events;
+using SecManager.Core.Util;
 
 namespace SecManager.Tests.Ai;
 
 /// <summary>AiService as the app joins it: events in the log, a provider on loopback, proposals,
 /// their approval and execution.</summary>
-[Collection("Console")]
+[Collection("Console")]   // sets ANTHROPIC_BASE_URL and Secret.KeyFile
 public sealed class AiServiceTests : IDisposable
 {
     private readonly TempDir _t = new();
@@ -19,6 +20,7 @@ public sealed class AiServiceTests : IDisposable
 
     public AiServiceTests()
     {
+        Secret.KeyFile = _t["secret.key"];
         _log = new EventLog(_t["data/events.jsonl"]);
         _evil = _t.Write("dl/evil.exe", "MZ payload");
         _log.Write(EventLevel.Info, "Scan", "Prüfung gestartet");
@@ -26,7 +28,7 @@ public sealed class AiServiceTests : IDisposable
         _log.Write(EventLevel.Critical, "Ransomware", "Viele Dateien umbenannt", "Meldung an chef@example.com");
     }
 
-    public void Dispose() { _model.Dispose(); _t.Dispose(); }
+    public void Dispose() { Secret.KeyFile = null; _model.Dispose(); _t.Dispose(); }
 
     private AiService Service(string provider, int autonomy = 2)
     {
