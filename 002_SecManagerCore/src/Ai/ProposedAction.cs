@@ -5,4 +5,3 @@ public sealed record ProposedAction(ActionType Type, string Target, string Ratio
 
 /// <summary>The steps the finding schema and the executor know; NoAction proposes nothing.</summary>
 public enum ActionType { NoAction, Notify, ScanFile, QuarantineFile, TerminateProcess, BlockUsb, IsolateNetwork, BlockAddress }
-
