@@ -1,4 +1,5 @@
 using System.Text.Json;
+using SecManager.Core.Ai;
 using SecManager.Core.Notifications;
 
 namespace SecManager.Core;
@@ -41,6 +42,7 @@ public sealed class AppSettings
 
     public SiemSettings Siem { get; set; } = new();
     public NotifySettings Notify { get; set; } = new();
+    public AiSettings Ai { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string DefaultPath => Path.Combine(
