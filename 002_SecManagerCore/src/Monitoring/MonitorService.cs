@@ -28,6 +28,8 @@ public sealed class MonitorService : IDisposable
     /// </summary>
     public bool Running => _cts != null;
     public DateTime? LastIntegrityRun { get; private set; }
+    /// <summary>What the signature update asks for the current versions; null: ClamAV's DNS TXT record.</summary>
+    public Func<CancellationToken, Task<ClamVersions?>>? VersionLookup { get; init; }
 
     private readonly HashSet<string> _reportedChanges = new();
     private readonly HashSet<string> _reportedRisks = new();
@@ -183,7 +185,7 @@ public sealed class MonitorService : IDisposable
             // „auto“ als Kanal zieht jede veröffentlichte Aktualisierung, auch eine
             // noch nicht freigegebene – sonst ginge ein Hotfix in einer kostenpflichtigen
             // Version für immer in eine kostenlose, die vermeintlich aktuell bleibt.
-            var result = await new SeccavDownloader(SignatureStore.DefaultDir, _settings.MirrorUrl, null, null)
+            var result = await new SeccavDownloader(SignatureStore.DefaultDir, _settings.MirrorUrl, null, VersionLookup)
                 .UpdateAsync("auto", false, ct: _cts?.Token ?? default);
             if (!result.Ok)
             {

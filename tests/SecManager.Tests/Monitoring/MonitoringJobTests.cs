@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using SecManager.Core;
+using SecManager.Core.Antivirus;
 using SecManager.Core.Engine;
 using SecManager.Core.Events;
 using SecManager.Core.Integrity;
@@ -43,7 +44,9 @@ public sealed class MonitoringJobTests : IDisposable
             settings.MirrorUrl = mirror.Url;
             var items = new List<IntegrityItem> { new("Dienste", "ssh.service", "aktiv", Severity.Low) };
             var engine = new ScanEngine();
-            using var monitor = new MonitorService(settings, engine, new IntegrityService(_t["data"], [new ListCollector(items)]), _log, () => true);
+            // The version lookup answers nothing, as without DNS: the update loads from the mirror anyway.
+            using var monitor = new MonitorService(settings, engine, new IntegrityService(_t["data"], [new ListCollector(items)]), _log, () => true)
+            { VersionLookup = _ => Task.FromResult<ClamVersions?>(null) };
 
             monitor.Start();
             Assert.True(monitor.Running);
