@@ -1,5 +1,7 @@
 using System.Text.Json;
 using SecManager.Core.Ai;
+using SecManager.Core.Backup;
+using SecManager.Core.Deception;
 using SecManager.Core.Notifications;
 
 namespace SecManager.Core;
@@ -43,6 +45,8 @@ public sealed class AppSettings
     public SiemSettings Siem { get; set; } = new();
     public NotifySettings Notify { get; set; } = new();
     public AiSettings Ai { get; set; } = new();
+    public BackupSettings Backup { get; set; } = new();
+    public DeceptionSettings Deception { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string DefaultPath => Path.Combine(

@@ -259,7 +259,8 @@ public sealed partial class BackupService : IDisposable
     public VerifyResult Verify(string id, CancellationToken ct = default)
     {
         var g = Generations.FirstOrDefault(x => x.Id == id);
-        if (g == null) return new VerifyResult(id, 0, 0, 0, false);
+        // An unknown id has no manifest to trust, so it is reported as damaged, not as OK.
+        if (g == null) return new VerifyResult(id, 0, 0, 0, true);
 
         var manifestPath = Path.Combine(TargetRoot, "gen-" + id, "manifest.json");
         // If the manifest is missing or its hash differs from the index, no file is checked and
@@ -347,7 +348,7 @@ public sealed partial class BackupService : IDisposable
             var src = Path.Combine(TargetRoot, "gen-" + e.Stored, "files", e.Label, e.Rel);
             // Label und Rel kommen aus dem Manifest. Ein manipuliertes
             // Manifest darf sonst aus dem neuen Ordner hinausschreiben.
-            var label = m.Sources.FirstOrDefault(s => s.Label == e.Label)?.Root is { } r ? Path.GetFileName(r.TrimEnd('\\')) : e.Label;
+            var label = m.Sources.FirstOrDefault(s => s.Label == e.Label)?.Root is { } r ? Path.GetFileName(r.TrimEnd('\\', '/')) : e.Label;
             var labelDir = SafeJoin(dest, label);
             var target = labelDir == null ? null : SafeJoin(labelDir, e.Rel);
             if (target == null || !File.Exists(src)) continue;
@@ -538,6 +539,7 @@ public sealed partial class BackupService : IDisposable
         }
         // Every Stored is rewritten to this id because the copy holds all files itself and must
         // not point at other generations.
+        Directory.CreateDirectory(dest);
         var own = new BackupManifest { Id = m.Id, TimeUtc = m.TimeUtc, Kind = m.Kind, Reason = m.Reason, Sources = m.Sources, Complete = m.Complete, Entries = m.Entries.Select(e => e with { Stored = id }).ToList() };
         File.WriteAllText(Path.Combine(dest, "manifest.json"), JsonSerializer.Serialize(own, Json));
         _events.Write(EventLevel.Info, Source, "Rettungskopie angelegt: Generation " + id, dest + " | Laufwerk jetzt abziehen und sicher aufbewahren.");

@@ -16,6 +16,9 @@ public sealed class DeceptionSettings
     public bool RegistryBait { get; set; } = true;
 }
 
+/// <summary>Art eines Köders: Datei in einem der Ordner oder Registrierungsschlüssel.</summary>
+public enum CanaryKind { File, Registry }
+
 /// <summary>Was ausgelegt wurde.</summary>
 /// <param name="Kind">Art des Köders.</param>
 /// <param name="Location">Ort (Pfad bzw. Registrierungsschlüssel).</param>

@@ -1,0 +1,192 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using SecManager.Core.Events;
+
+namespace SecManager.Tests.Backup;
+
+/// <summary>Each backup job as a caller joins the service: generations, verify, restore, rollback
+/// and undo, rescue copy, alert snapshots.</summary>
+public sealed class BackupJobTests : IDisposable
+{
+    private readonly BackupRig _r = new();
+    public void Dispose() => _r.Dispose();
+
+    private static string Sha(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+
+    [Fact]
+    public async Task Backup_SecondGenerationStoresOnlyTheChangedFile_AndPublishesItsMetadata()
+    {
+        _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("docs/sub/b.txt", "bravo");
+        _r.T.Write("docs/c.txt", "charlie");
+        _r.T.Write("docs/~$a.docx", "lock");
+        _r.T.Write("docs/x.tmp", "temp");
+        _r.T.Write("docs/desktop.ini", "ini");
+        var sink = new ListSink();
+        _r.Service.RegisterMetadataSink(sink);
+
+        var g1 = await _r.Run();
+        _r.T.Write("docs/a.txt", "alpha 2");
+        File.Delete(_r.Src("c.txt"));
+        File.SetLastWriteTimeUtc(_r.Src("sub/b.txt"), DateTime.UtcNow.AddHours(2)); // touched, same content
+        var g2 = await _r.Run();
+
+        Assert.Equal((3, 3, true), (g1.Files, g1.Stored, g1.Complete));
+        Assert.Equal((2, 1, true), (g2.Files, g2.Stored, g2.Complete));
+        var m = _r.Manifest(g2.Id);
+        Assert.Equal([("a.txt", Sha("alpha 2"), g2.Id), ("sub/b.txt", Sha("bravo"), g1.Id)],
+            m.Entries.OrderBy(e => e.Rel).Select(e => (e.Rel, e.Sha256, e.Stored)));
+        Assert.False(File.Exists(_r.Gen(g2.Id, "files/docs/sub/b.txt")));
+        // The older generation stays as it was.
+        Assert.Equal("alpha", File.ReadAllText(_r.Gen(g1.Id, "files/docs/a.txt")));
+        Assert.Equal(3, _r.Manifest(g1.Id).Entries.Count);
+        Assert.Equal([g2.Id, g1.Id], _r.Service.Generations.Select(g => g.Id));
+        var meta = JsonDocument.Parse(sink.Json[^1]).RootElement;
+        Assert.Equal("secbackup/1", meta.GetProperty("format").GetString());
+        Assert.Equal(2, meta.GetProperty("generations").GetArrayLength());
+        Assert.Equal(2, sink.Json.Count);
+    }
+
+    [Fact]
+    public async Task Verify_CatchesACorruptedOrMissingStoredFile_AChangedManifest_AndAnUnknownId()
+    {
+        _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("docs/b.txt", "bravo");
+        var g = await _r.Run();
+        var g2 = await _r.Run();
+        Assert.Null(_r.Service.LastClean());
+        Assert.True(_r.Service.Verify(g.Id).Ok);
+        Assert.Equal(g.Id, _r.Service.LastClean()?.Id);
+
+        _r.Damage(_r.Gen(g.Id, "files/docs/a.txt"), "encrypted");
+        File.Delete(_r.Gen(g.Id, "files/docs/b.txt"));
+        var v = _r.Service.Verify(g.Id);
+
+        Assert.Equal((1, 1, 1, false, false), (v.Checked, v.Missing, v.Corrupt, v.ManifestChanged, v.Ok));
+        Assert.Null(_r.Service.LastClean());
+        var e = _r.Log.Recent(1)[0];
+        Assert.Equal((EventLevel.Critical, "Sicherung beschädigt oder verändert: Generation " + g.Id), (e.Level, e.Message));
+
+        File.AppendAllText(_r.Gen(g2.Id, "manifest.json"), " ");
+        Assert.True(_r.Service.Verify(g2.Id).ManifestChanged);
+        Assert.False(_r.Service.Verify("20000101-000000").Ok);
+        Assert.All(_r.Service.VerifyAll(), x => Assert.False(x.Ok));
+    }
+
+    [Fact]
+    public async Task Restore_WritesTheWholeGenerationIntoAFreshFolder_EvenForASourceEndingInSlash()
+    {
+        _r.Settings.Backup.Sources[0] = _r.T["docs"] + "/";
+        _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("docs/sub/b.txt", "bravo");
+        await _r.Run();
+        _r.T.Write("docs/a.txt", "alpha 2");
+        var g2 = await _r.Run();
+        File.Delete(_r.Src("sub/b.txt"));
+
+        var (n, folder) = _r.Service.RestoreToFolder(g2.Id, _r.T["restore"]);
+
+        Assert.Equal(2, n);
+        Assert.Equal(_r.T["restore/SEC-Wiederherstellung-" + g2.Id], folder);
+        Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(folder, "docs/a.txt")));
+        Assert.Equal("bravo", File.ReadAllText(Path.Combine(folder, "docs/sub/b.txt")));
+        Assert.False(File.Exists(_r.Src("sub/b.txt")));
+    }
+
+    [Fact]
+    public async Task Rollback_RestoresTheSourcesAndSetsTwinsAside_UndoPutsItAllBack()
+    {
+        _r.T.Write("docs/report.txt", "quarterly");
+        _r.T.Write("docs/keep.txt", "same");
+        _r.T.Write("docs/gone.txt", "deleted later");
+        var g = await _r.Run();
+        _r.T.Write("docs/report.txt", "x9$#encrypted");
+        _r.T.Write("docs/report.txt.locked", "encrypted twin");
+        _r.T.Write("docs/new.txt", "made after the backup");
+        File.Delete(_r.Src("gone.txt"));
+
+        var j = _r.Service.Rollback(g.Id);
+
+        Assert.Equal(g.Id, j.GenerationId);
+        Assert.Equal(["restored", "restored", "twin"], j.Items.Select(i => i.Kind).Order());
+        Assert.Equal("quarterly", File.ReadAllText(_r.Src("report.txt")));
+        Assert.Equal("deleted later", File.ReadAllText(_r.Src("gone.txt")));
+        Assert.False(File.Exists(_r.Src("report.txt.locked")));
+        Assert.True(File.Exists(_r.Src("new.txt")));
+        Assert.Equal([j.Id], _r.Service.Rollbacks());
+
+        Assert.Equal((3, 0), _r.Service.UndoRollback(j.Id));
+        Assert.Equal("x9$#encrypted", File.ReadAllText(_r.Src("report.txt")));
+        Assert.Equal("encrypted twin", File.ReadAllText(_r.Src("report.txt.locked")));
+        Assert.False(File.Exists(_r.Src("gone.txt")));
+        Assert.Equal("same", File.ReadAllText(_r.Src("keep.txt")));
+    }
+
+    [Fact]
+    public async Task Rollback_RefusesADamagedGeneration_AndTouchesNoFile()
+    {
+        _r.T.Write("docs/a.txt", "alpha");
+        var g = await _r.Run();
+        _r.T.Write("docs/a.txt", "now");
+        _r.Damage(_r.Gen(g.Id, "files/docs/a.txt"), "bad");
+
+        Assert.Throws<InvalidOperationException>(() => _r.Service.Rollback(g.Id));
+        Assert.Equal("now", File.ReadAllText(_r.Src("a.txt")));
+        Assert.Empty(_r.Service.Rollbacks());
+    }
+
+    [Fact]
+    public async Task RescueCopy_IsPinnedAndExportedWithEveryFile_AlsoWhenTheGenerationHoldsNone()
+    {
+        _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("docs/b.txt", "bravo");
+        var g1 = await _r.Run();
+        _r.T.Write("docs/a.txt", "alpha 2");
+        var g2 = await _r.Run();
+
+        Assert.True(_r.Service.PinRescue(g1.Id));
+        Assert.True(_r.Service.PinRescue(g2.Id));
+        Assert.False(_r.Service.PinRescue("20000101-000000"));
+        Assert.Equal([g2.Id], _r.Service.Generations.Where(g => g.Rescue).Select(g => g.Id));
+        var dest = _r.Service.ExportRescueCopy(g2.Id, _r.T["usb"]);
+
+        Assert.Equal(_r.T["usb/SEC-Rettungskopie-" + g2.Id], dest);
+        Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(dest, "files/docs/a.txt")));
+        Assert.Equal("bravo", File.ReadAllText(Path.Combine(dest, "files/docs/b.txt")));
+        var own = System.Text.Json.JsonSerializer.Deserialize<SecManager.Core.Backup.BackupManifest>(File.ReadAllText(Path.Combine(dest, "manifest.json")))!;
+        Assert.All(own.Entries, e => Assert.Equal(g2.Id, e.Stored));
+
+        foreach (var f in Directory.GetFiles(_r.T["docs"])) File.Delete(f);
+        var empty = await _r.Run();
+        var emptyDest = _r.Service.ExportRescueCopy(empty.Id, _r.T["usb"]);
+        Assert.True(File.Exists(Path.Combine(emptyDest, "manifest.json")));
+    }
+
+    [Fact]
+    public async Task Attach_TakesAnAlertGenerationOnARansomwareOrDeceptionAlarm_AtMostOnceInFiveMinutes()
+    {
+        _r.Settings.Backup.Enabled = true;
+        _r.T.Write("docs/a.txt", "alpha");
+        _r.Service.Attach(_r.Log);
+
+        _r.Log.Write(EventLevel.Critical, "Ransomware", "Massenänderung");
+        await Until(() => _r.Service.Generations.Count == 1);
+        _r.Log.Write(EventLevel.Warning, "Ransomware", "noch einmal");
+        _r.Now = _r.Now.AddMinutes(10);
+        _r.Log.Write(EventLevel.Info, "Ransomware", "aktiv");
+        _r.Log.Write(EventLevel.Warning, "Deception", "nur Warnung");
+        _r.Log.Write(EventLevel.Critical, "Deception", "Köder berührt");
+        await Until(() => _r.Service.Generations.Count == 2);
+        await Task.Delay(200);
+
+        Assert.Equal(["Deception: Köder berührt", "Ransomware: Massenänderung"], _r.Service.Generations.Select(g => g.Reason));
+        Assert.All(_r.Service.Generations, g => Assert.Equal("alert", g.Kind));
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+}
