@@ -1,6 +1,7 @@
 using System.Text.Json;
 using SecManager.Core.Ai;
 using SecManager.Core.Notifications;
+using SecManager.Core.Policy;
 
 namespace SecManager.Core;
 
@@ -39,6 +40,10 @@ public sealed class AppSettings
     public string? ProfileSyncPath { get; set; }
     public int ProfileSyncMinutes { get; set; } = 5;
     public bool RequireSignedProfiles { get; set; }
+    /// <summary>Keys whose signed profiles count as trusted.</summary>
+    public List<TrustedKey> TrustedKeys { get; set; } = new();
+    /// <summary>The profile applied last; null until one is applied.</summary>
+    public AppliedProfileInfo? AppliedProfile { get; set; }
 
     public SiemSettings Siem { get; set; } = new();
     public NotifySettings Notify { get; set; } = new();

@@ -56,6 +56,9 @@ public sealed record ExportOptions(
     bool Monitoring = true, bool Notifications = true, bool Siem = true,
     bool Heartbeat = true, bool Compliance = true, bool Ai = false);
 
+/// <summary>Ergebnis der Signaturprüfung eines geladenen Profils.</summary>
+public enum SignatureStatus { Unsigned, Invalid, ValidUnknownKey, ValidTrusted }
+
 /// <summary>
 /// Verification and Sha256 must use RawPayload; re-serializing Payload can change the bytes and
 /// break the signature.

@@ -30,9 +30,9 @@ public sealed class ProfileService
     };
     /// <summary>
     /// Reading ignores case, so the camelCase names written by WriteOpts bind to the PascalCase
-    /// properties.
+    /// properties. A null where the types allow none is a malformed file, like a wrong type.
     /// </summary>
-    static readonly JsonSerializerOptions ReadOpts = new() { PropertyNameCaseInsensitive = true };
+    static readonly JsonSerializerOptions ReadOpts = new() { PropertyNameCaseInsensitive = true, RespectNullableAnnotations = true };
 
     // --- Gruppen (für den Exportumfang) --------------------------------------------------------
 
@@ -210,7 +210,7 @@ public sealed class ProfileService
 
         var payload = JsonSerializer.Serialize(new
         {
-            Meta = new { o.Name, o.Description, o.Issuer, CreatedAt = DateTime.Now, Version = 1 },
+            Meta = new { o.Name, o.Description, o.Issuer, Created = DateTime.Now, Version = 1 },
             Settings = values,
             Compliance = o.Compliance ? policy : null,
         }, WriteOpts);
@@ -242,7 +242,7 @@ public sealed class ProfileService
         {
             var root = doc.RootElement;
             // The format must equal "secprofile/1" exactly. Any other version is rejected.
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("format", out var fm) || fm.GetString() != Format)
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("format", out var fm) || fm.ValueKind != JsonValueKind.String || fm.GetString() != Format)
                 throw new ProfileException("Unbekanntes Dateiformat (erwartet „" + Format + "“).");
             if (!root.TryGetProperty("payload", out var payloadEl) || payloadEl.ValueKind != JsonValueKind.Object)
                 throw new ProfileException("Die Profildatei enthält keinen Inhalt.");
@@ -260,7 +260,9 @@ public sealed class ProfileService
             // If the signature is missing or is not an object, the status stays Unsigned.
             if (root.TryGetProperty("signature", out var sigEl) && sigEl.ValueKind == JsonValueKind.Object)
             {
-                sig = JsonSerializer.Deserialize<ProfileSignatureData>(sigEl, ReadOpts);
+                // A signature object that does not read as one counts as invalid, like a null one.
+                try { sig = JsonSerializer.Deserialize<ProfileSignatureData>(sigEl, ReadOpts); }
+                catch (JsonException) { }
                 // The public key is taken from the file itself, so a valid signature only proves
                 // the payload fits that key. Trust comes from the lookup below.
                 if (sig is null || sig.Alg != "ES256" || !ProfileSigner.Verify(raw, sig.Value, sig.PublicKey))
