@@ -82,6 +82,6 @@ public sealed class SiemSettings
     public string Format { get; set; } = "CEF";
     public string Url { get; set; } = "";
     public string Token { get; set; } = "";
-    /// <summary>"Info", "Warning" or "Critical".</summary>
+    /// <summary>"Info", "Warning", "Alert" or "Critical".</summary>
     public string MinLevel { get; set; } = "Warning";
 }

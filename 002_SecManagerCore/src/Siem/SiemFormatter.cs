@@ -22,10 +22,11 @@ public static class SiemFormatter
     private const int FacilityAuth = 4;
 
     /// <summary>EventLevel → CEF severity 0..10 (Trend/ArcSight convention:
-    /// 3 informational · 6 warning · 9 critical).</summary>
+    /// 3 informational · 6 warning · 8 alert · 9 critical).</summary>
     public static int CefSeverity(EventLevel l) => l switch
     {
         EventLevel.Warning  => 6,
+        EventLevel.Alert    => 8,
         EventLevel.Critical => 9,
         _                   => 3,
     };
@@ -34,6 +35,7 @@ public static class SiemFormatter
     public static int SyslogSeverity(EventLevel l) => l switch
     {
         EventLevel.Warning  => 4,   // warning
+        EventLevel.Alert    => 3,   // error: between warning and critical, as Alert is here
         EventLevel.Critical => 2,   // critical
         _                   => 6,   // informational
     };
@@ -49,12 +51,12 @@ public static class SiemFormatter
             .Replace("\r", " ").Replace("\n", " ");
 
     /// <summary>Slugifies the source into a stable CEF signature-id /
-    /// RFC structured-data id token ("sec-events" → "SECEVENTS"; letters and
-    /// digits only, upper-cased, at most 24 characters).</summary>
+    /// RFC structured-data id token ("sec-events" → "SECEVENTS"; ASCII letters and
+    /// digits only, as an RFC 5424 MSGID needs, upper-cased, at most 24 characters).</summary>
     public static string Slug(string s)
     {
         // An empty result falls back to "EVENT", so the CEF signature id is never a bare "SEC-".
-        var id = new string(s.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
+        var id = new string(s.Where(char.IsAsciiLetterOrDigit).ToArray()).ToUpperInvariant();
         return id.Length == 0 ? "EVENT" : id[..Math.Min(id.Length, 24)];
     }
 

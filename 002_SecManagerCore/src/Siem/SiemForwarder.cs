@@ -72,7 +72,7 @@ public sealed partial class SiemForwarder : IDisposable
 
     public void Dispose() => Stop();
 
-    private static int Rank(string level) => level switch { "Critical" => 2, "Warning" => 1, _ => 0 };
+    private static int Rank(string level) => level switch { "Critical" => 3, "Alert" => 2, "Warning" => 1, _ => 0 };
 
     private void OnEvent(SecurityEvent e)
     {
@@ -80,7 +80,7 @@ public sealed partial class SiemForwarder : IDisposable
         // Source) and the forwarder's own messages are never queued and forwarded again.
         if (!Active || e.Source == "SIEM") return;        // am Gate melden, bevor etwas in den Puffer fällt (Review #20)
         // Unknown level strings rank 0 like Info. With MinLevel "Warning", Info (0 < 1) is
-        // skipped, while Warning and Critical pass. An unrecognised MinLevel lets everything
+        // skipped, while Warning, Alert and Critical pass. An unrecognised MinLevel lets everything
         // through.
         if (Rank(e.Level.ToString()) < Rank(_settings.Siem.MinLevel)) return;   // das SIEM filtert, nicht der Log
         lock (_lock)
