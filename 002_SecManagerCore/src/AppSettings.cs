@@ -1,5 +1,6 @@
 using System.Text.Json;
 using SecManager.Core.Ai;
+using SecManager.Core.Detection;
 using SecManager.Core.Notifications;
 
 namespace SecManager.Core;
@@ -43,6 +44,7 @@ public sealed class AppSettings
     public SiemSettings Siem { get; set; } = new();
     public NotifySettings Notify { get; set; } = new();
     public AiSettings Ai { get; set; } = new();
+    public DetectionSettings Detection { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string DefaultPath => Path.Combine(

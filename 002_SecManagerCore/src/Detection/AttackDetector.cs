@@ -66,7 +66,7 @@ public static class AttackDetector
     {
         // Events from this detector and from "KI" are skipped, so the detector's own alerts cannot
         // feed back into its score. Information-level events never become indicators.
-        if (e.Level == EventLevel.Information || e.Source == OwnSource || e.Source == "KI") return null;
+        if (e.Level == EventLevel.Info || e.Source == OwnSource || e.Source == "KI") return null;
 
         // Paths are searched in message plus detail, while rule matching looks only at the
         // message.
@@ -87,7 +87,8 @@ public static class AttackDetector
                 msg.StartsWith("Defender-Einstellung") ? ("defender-excl", Stage.DefenseEvasion, 3, "Defender-Ausschluss oder -Einstellung geändert") :
                 msg.StartsWith("Geplante Aufgabe") ? ("task-new", Stage.Persistence, e.Level == EventLevel.Warning ? 3 : 1, "Neue geplante Aufgabe erstellt") :
                 null,
-            "Dateiwächter" or "Downloads" when msg.StartsWith("Download nur teilweise") || msg.StartsWith("Download nicht prüfbar") => null,
+            "Dateiwächter" or "Downloads" when msg.StartsWith("Download nur teilweise") || msg.StartsWith("Download nicht prüfbar")
+                || msg.StartsWith("Downloadordner") || msg.StartsWith("Überwachung des Downloadordners") => null,
             "Dateiwächter" or "Downloads" => ("malware-file", Stage.Delivery, crit ? 5 : 3, crit ? "Schadsoftware in einer Datei erkannt" : "Verdächtige Datei gefunden"),
             "USB" => ("usb", Stage.Delivery, crit ? 5 : 3, crit ? "Schadsoftware auf einem USB-Datenträger" : "Auffälliger USB-Datenträger"),
             "Sicherheitseinstellung" => ("setting", Stage.DefenseEvasion, crit ? 4 : 2, "Sicherheitseinstellung geschwächt"),

@@ -36,6 +36,13 @@ public sealed record DefenderDetection(
         : ExecutionStatus == 1 ? "blockiert" : "bereinigt";
 }
 
+/// <summary>Woher Zustand und Funde von Defender kommen (Windows: PowerShell, sonst <see cref="NoDefender"/>).</summary>
+public interface IDefenderSource
+{
+    DefenderStatus GetStatus();
+    List<DefenderDetection> GetDetections(DateTime since);
+}
+
 public sealed class PowerShellDefenderSource : IDefenderSource
 {
     public DefenderStatus GetStatus()

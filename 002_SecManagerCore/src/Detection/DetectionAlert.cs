@@ -1,5 +1,11 @@
 namespace SecManager.Core.Detection;
 
+/// <summary>Schwere einer Warnung, aufsteigend; die Schwellen setzt <see cref="AttackDetector.Thresholds"/>.</summary>
+public enum AlertSeverity { Notice, Suspicious, Critical, Intrusion }
+
+/// <summary>Bearbeitungsstand einer Warnung; New ist der Anfang.</summary>
+public enum AlertStatus { New, Acknowledged, Handled, Dismissed, Resolved }
+
 /// <summary>
 /// Ein Verdachtsfall – immer mit handfesten Gründen.
 /// Reine Datenklasse.

@@ -100,8 +100,8 @@ public sealed class DetectionService : IDisposable
     /// <summary>Anzahl offener Warnungen.</summary>
     public int OpenCount
     {
-        // Only New and Acknowledged alerts at Low or higher are counted.
-        get { lock (_lock) return _alerts.Count(a => a.Status is AlertStatus.New or AlertStatus.Acknowledged && a.Severity >= AlertSeverity.Low); }
+        // Only New and Acknowledged alerts at Suspicious or higher are counted; a Notice is a single hint.
+        get { lock (_lock) return _alerts.Count(a => a.Status is AlertStatus.New or AlertStatus.Acknowledged && a.Severity >= AlertSeverity.Suspicious); }
     }
 
     /// <summary>Höchste offene Schwere.</summary>
@@ -112,7 +112,7 @@ public sealed class DetectionService : IDisposable
             List<DetectionAlert> open;
             lock (_lock)
                 open = _alerts.Where(a => a.Status is AlertStatus.New or AlertStatus.Acknowledged).ToList();
-            // Unlike OpenCount, this has no Low filter, so it can return a severity below Low
+            // Unlike OpenCount, this has no Suspicious filter, so it can return Notice
             // while OpenCount is 0.
             return open.Count == 0 ? null : open.Max(a => a.Severity);
         }
@@ -267,7 +267,7 @@ public sealed class DetectionService : IDisposable
                     // Dismissed alerts are still updated with new evidence and severity, but they
                     // never produce a notification.
                     if (existing.Status == AlertStatus.Dismissed) continue;
-                    if (existing.Severity < AlertSeverity.Low) continue;
+                    if (existing.Severity < AlertSeverity.Suspicious) continue;
                     // NotifiedSeverity works as a high-water mark. If severity drops and later
                     // returns to the same level, no second notification is sent. Only a level
                     // above every earlier one is reported.
@@ -291,8 +291,8 @@ public sealed class DetectionService : IDisposable
             // Bedeutsames ins Protokoll, damit es im Ablauf steht.
             foreach (var a in fresh)
             {
-                // Medium and above go to the log as Alert, everything else as Warning.
-                _events.Write(a.Severity >= AlertSeverity.Medium ? SecManager.Core.Events.EventLevel.Alert : SecManager.Core.Events.EventLevel.Warning,
+                // Critical and above go to the log as Alert, everything else as Warning.
+                _events.Write(a.Severity >= AlertSeverity.Critical ? SecManager.Core.Events.EventLevel.Alert : SecManager.Core.Events.EventLevel.Warning,
                     "Angriffserkennung",
                     $"Angriffserkennung ({SeverityName(a.Severity)}): {a.Title}",
                     a.Summary,
@@ -307,13 +307,14 @@ public sealed class DetectionService : IDisposable
     }
 
     /// <summary>
-    /// Every value other than Low, Medium and High, including undefined ones, is named "kritisch".
+    /// Undefined values, such as the never-notified -1, are named "kritisch".
     /// </summary>
     public static string SeverityName(AlertSeverity s) => s switch
     {
-        AlertSeverity.Low => "niedrig",
-        AlertSeverity.Medium => "mittel",
-        AlertSeverity.High => "hoch",
+        AlertSeverity.Notice => "Hinweis",
+        AlertSeverity.Suspicious => "niedrig",
+        AlertSeverity.Critical => "mittel",
+        AlertSeverity.Intrusion => "hoch",
         _ => "kritisch",
     };
 
@@ -460,17 +461,17 @@ public sealed class DetectionService : IDisposable
                     result = new(false, "Datei existiert nicht (mehr).", null);
                 else result = dryRun
                     ? new(true, "Testlauf: Defender würde die Datei prüfen.", null)
-                    : new(true, _defenderFileScan(t), null);
+                    : Started(_defenderFileScan(t));
                 break;
 
             case MeasureKind.OpenDefender:
                 result = dryRun ? new(true, "Testlauf: Windows-Sicherheit würde geöffnet.", null)
-                                : new(true, _openDefender(), null);
+                                : Started(_openDefender());
                 break;
 
             case MeasureKind.DefenderQuickScan:
                 result = dryRun ? new(true, "Testlauf: Der Schnellscan würde gestartet.", null)
-                                : new(true, _defenderScan(), null);
+                                : Started(_defenderScan());
                 break;
 
             case MeasureKind.Undo:
@@ -509,6 +510,9 @@ public sealed class DetectionService : IDisposable
         return result;
     }
 
+
+    /// <summary>Die Startfunktionen melden per Text; „konnte nicht …“ heißt, es ist nichts gestartet.</summary>
+    static ExecResult Started(string message) => new(!message.Contains("konnte nicht"), message, null);
 
     /// <summary>Startet eine gezielte Datei-Prüfung mit Defender.</summary>
     static string StartDefenderFileScan(string path)

@@ -6,3 +6,12 @@ namespace SecManager.Core.Detection;
 public sealed record FileFacts(
     bool Exists, long Size, DateTime? Created,
     string Sha256, string Signature, string ZoneText, string SourceUrl);
+
+/// <summary>Was der Angriffsweg über eine Datei auf dem Rechner nachsieht.</summary>
+public interface IFileProbe
+{
+    FileFacts Facts(string path);
+    bool IsRunning(string path);
+    bool IsRemovable(string path);
+    IReadOnlyList<string> Neighbors(string path, DateTime around, TimeSpan window, int max);
+}

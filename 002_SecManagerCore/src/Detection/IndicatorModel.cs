@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace SecManager.Core.Detection;
 
+/// <summary>Angriffsphasen in der Reihenfolge des Vorgehens; der Bericht sortiert danach.</summary>
+public enum Stage { Delivery, Execution, Persistence, DefenseEvasion, CredentialAccess, Impact }
+
 /// <summary>
 /// Immutable; use a with-expression to derive a changed copy.
 /// </summary>

@@ -1,5 +1,8 @@
 namespace SecManager.Core.Detection;
 
+/// <summary>Art einer Gegenmaßnahme; Advice und OpenPage führt die Oberfläche aus, nicht Apply.</summary>
+public enum MeasureKind { Advice, ScanFile, Quarantine, Terminate, Undo, DefenderFileScan, DefenderQuickScan, OpenDefender, OpenPage }
+
 /// <summary>
 /// Eine vorgeschlagene Maßnahme.
 /// </summary>

@@ -66,9 +66,9 @@ public sealed class PersistenceProbe
                      : "Autostart";
             // Text after the first bar, e.g. "Aufgabe|\Foo\Bar" gives "\Foo\Bar".
             var item = key[(key.IndexOf('|') + 1)..];
-            // Hosts values are always "aktiv", so hosts entries never match and stay at Notice.
+            // Hosts values are always "aktiv", so hosts entries never match and stay at Warning.
             var neu = kind == "Administrator" || SuspiciousPath.IsMatch(val);
-            _events.Write(neu ? EventLevel.Suspicious : EventLevel.Notice, Source,
+            _events.Write(neu ? EventLevel.Critical : EventLevel.Warning, Source,
                 $"{(isNew ? "Neu" : "Geändert")}: {kind} – {item}",
                 val.Length > 400 ? val[..400] : val);
             // Updating the baseline here reports each change only once.
@@ -100,7 +100,7 @@ public sealed class PersistenceProbe
         // Hosts-Datei: jede aktive Zeile ohne Kommentar wird erfasst.
         try
         {
-            var hosts = Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts");
+            var hosts = OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts") : "/etc/hosts";
             if (File.Exists(hosts)) foreach (var raw in File.ReadLines(hosts))
             {
                 var line = Regex.Replace(raw.Split('#')[0].Trim(), @"\s+", " ");

@@ -6,6 +6,7 @@ using System.Runtime.Versioning;
 using SecManager.Core.Ai;
 using SecManager.Core.Events;
 using SecManager.Core.Util;
+using EventLog = SecManager.Core.Events.EventLog;
 
 namespace SecManager.Core.Detection;
 

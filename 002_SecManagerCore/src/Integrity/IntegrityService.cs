@@ -36,8 +36,7 @@ namespace SecManager.Core.Integrity
         private static IReadOnlyList<ICollector> DefaultCollectors() => OperatingSystem.IsWindows()
             ? new ICollector[]
             {
-                new SoftwareCollector(),
-                // Windows-Autostart: der AutostartCollector der Angriffserkennung gehört hierher.
+                new SoftwareCollector(), new AutostartCollector(),
             }
             : new ICollector[]
             {

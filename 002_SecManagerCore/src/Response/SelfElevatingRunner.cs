@@ -12,6 +12,8 @@ public sealed class SelfElevatingRunner : IElevatedRunner
     {
         get
         {
+            // Ohne Windows gibt es keine Administratorrolle zu prüfen.
+            if (!OperatingSystem.IsWindows()) return false;
             try
             {
                 using var id = WindowsIdentity.GetCurrent();
@@ -30,6 +32,7 @@ public sealed class SelfElevatingRunner : IElevatedRunner
         // An invalid request is rejected before any UAC prompt appears. The helper validates again
         // before running it.
         if (ElevatedActions.Validate(request) is { } err) return new(false, err);
+        if (!OperatingSystem.IsWindows()) return new(false, "Nur unter Windows verfügbar.");
         // When already running as administrator, the request runs in this process without a
         // helper.
         if (IsElevated) return (_direct ?? (r => ElevatedActions.Execute(r)))(request);

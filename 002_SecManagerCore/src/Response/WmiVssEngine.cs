@@ -1,0 +1,22 @@
+using SecManager.Core.Util;
+
+namespace SecManager.Core.Backup;
+
+/// <summary>
+/// VSS-Schattenkopie des Systemlaufwerks über WMI (Win32_ShadowCopy.Create). Braucht
+/// Administratorrechte, deshalb ruft sie der erhöhte Hilfsprozess (<c>vss-create</c>) auf.
+/// Ohne Windows oder bei einem Fehler: null.
+/// </summary>
+public sealed class WmiVssEngine
+{
+    /// <summary>Legt die Schattenkopie an und gibt ihre ShadowID zurück.</summary>
+    public string? CreateSnapshot()
+    {
+        var (ok, output) = Ps.Run(
+            "$r = Invoke-CimMethod -ClassName Win32_ShadowCopy -MethodName Create " +
+            "-Arguments @{ Volume = $env:SystemDrive + '\\'; Context = 'ClientAccessible' } -ErrorAction Stop; " +
+            "if ($r.ReturnValue -ne 0) { exit 1 }; $r.ShadowID", 170);
+        var id = Ps.Lines(output).LastOrDefault();
+        return ok && !string.IsNullOrEmpty(id) ? id : null;
+    }
+}
