@@ -9,14 +9,15 @@ namespace SecManager.Core.Backup;
 /// </summary>
 public sealed class WmiVssEngine
 {
-    /// <summary>Legt die Schattenkopie an und gibt ihre ShadowID zurück.</summary>
+    /// <summary>Legt die Schattenkopie an und liefert ihren Stammpfad (\\?\GLOBALROOT\Device\…\).</summary>
     public string? CreateSnapshot()
     {
         var (ok, output) = Ps.Run(
             "$r = Invoke-CimMethod -ClassName Win32_ShadowCopy -MethodName Create " +
             "-Arguments @{ Volume = $env:SystemDrive + '\\'; Context = 'ClientAccessible' } -ErrorAction Stop; " +
-            "if ($r.ReturnValue -ne 0) { exit 1 }; $r.ShadowID", 170);
-        var id = Ps.Lines(output).LastOrDefault();
-        return ok && !string.IsNullOrEmpty(id) ? id : null;
+            "if ($r.ReturnValue -ne 0) { exit 1 }; " +
+            "(Get-CimInstance Win32_ShadowCopy -Filter \"ID='$($r.ShadowID)'\").DeviceObject + '\\'", 170);
+        var root = Ps.Lines(output).LastOrDefault();
+        return ok && !string.IsNullOrEmpty(root) ? root : null;
     }
 }
