@@ -2,7 +2,9 @@ using System.Text.Json;
 using SecManager.Core.Ai;
 using SecManager.Core.Backup;
 using SecManager.Core.Deception;
+using SecManager.Core.Detection;
 using SecManager.Core.Notifications;
+using SecManager.Core.Policy;
 
 namespace SecManager.Core;
 
@@ -41,12 +43,17 @@ public sealed class AppSettings
     public string? ProfileSyncPath { get; set; }
     public int ProfileSyncMinutes { get; set; } = 5;
     public bool RequireSignedProfiles { get; set; }
+    /// <summary>Keys whose signed profiles count as trusted.</summary>
+    public List<TrustedKey> TrustedKeys { get; set; } = new();
+    /// <summary>The profile applied last; null until one is applied.</summary>
+    public AppliedProfileInfo? AppliedProfile { get; set; }
 
     public SiemSettings Siem { get; set; } = new();
     public NotifySettings Notify { get; set; } = new();
     public AiSettings Ai { get; set; } = new();
     public BackupSettings Backup { get; set; } = new();
     public DeceptionSettings Deception { get; set; } = new();
+    public DetectionSettings Detection { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string DefaultPath => Path.Combine(
@@ -86,6 +93,6 @@ public sealed class SiemSettings
     public string Format { get; set; } = "CEF";
     public string Url { get; set; } = "";
     public string Token { get; set; } = "";
-    /// <summary>"Info", "Warning" or "Critical".</summary>
+    /// <summary>"Info", "Warning", "Alert" or "Critical".</summary>
     public string MinLevel { get; set; } = "Warning";
 }

@@ -72,6 +72,20 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
         @"(?i)(bitcoin|\bbtc\b|monero|wallet|decrypt|ransom|lösegeld|loesegeld|entschlüssel|entschluessel|tor browser|\.onion|your files|ihre dateien|verschlüsselt|encrypted)",
         RegexOptions.Compiled);
 
+    /// <summary>
+    /// A ransom note: a name like one (NoteName), not an executable type, and text within its first
+    /// 64 KiB that speaks of ransom (NoteText). The text is handed back for the keywords.
+    /// </summary>
+    private static bool IsNote(FileInfo fi, out string text)
+    {
+        text = "";
+        if (!NoteName.IsMatch(fi.Name) || Executable.Contains(fi.Extension.ToLowerInvariant())) return false;
+        using var r = new StreamReader(new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        var buf = new char[65536];
+        text = new string(buf, 0, r.ReadBlock(buf, 0, buf.Length));
+        return NoteText.IsMatch(text);
+    }
+
     public EvidenceResult Collect(DetectionAlert alert, string outputDir, EvidenceOptions? opts = null,
         CancellationToken ct = default)
     {
