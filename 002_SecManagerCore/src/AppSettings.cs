@@ -1,5 +1,7 @@
 using System.Text.Json;
 using SecManager.Core.Ai;
+using SecManager.Core.Backup;
+using SecManager.Core.Deception;
 using SecManager.Core.Detection;
 using SecManager.Core.Notifications;
 using SecManager.Core.Policy;
@@ -49,6 +51,8 @@ public sealed class AppSettings
     public SiemSettings Siem { get; set; } = new();
     public NotifySettings Notify { get; set; } = new();
     public AiSettings Ai { get; set; } = new();
+    public BackupSettings Backup { get; set; } = new();
+    public DeceptionSettings Deception { get; set; } = new();
     public DetectionSettings Detection { get; set; } = new();
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };

@@ -7,7 +7,7 @@ namespace SecManager.Core.Backup;
 /// Administratorrechte, deshalb ruft sie der erhöhte Hilfsprozess (<c>vss-create</c>) auf.
 /// Ohne Windows oder bei einem Fehler: null.
 /// </summary>
-public sealed class WmiVssEngine
+public sealed class WmiVssEngine : IVssEngine
 {
     /// <summary>Legt die Schattenkopie an und liefert ihren Stammpfad (\\?\GLOBALROOT\Device\…\).</summary>
     public string? CreateSnapshot()
