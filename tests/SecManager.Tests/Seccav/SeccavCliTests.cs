@@ -78,6 +78,39 @@ public sealed class SeccavCliTests : IDisposable
     }
 
     [Fact]
+    public async Task Update_ThroughFreshclamAndCvdupdate_AsTheDownloaderRunsThem()
+    {
+        var calls = new List<string>();
+        string? dbdir = null;
+        var dl = new SeccavDownloader(Db)
+        {
+            // Plays the outside tools: freshclam loads into --datadir, cvdupdate into the folder set before.
+            Run = (exe, args, ct) =>
+            {
+                calls.Add(exe + " " + string.Join(' ', args));
+                if (args is ["config", "set", "--dbdir", var d]) dbdir = d;
+                else WriteDatabases(args.FirstOrDefault(a => a.StartsWith("--datadir="))?[10..] ?? dbdir!, dailyVersion: 27000 + calls.Count);
+                return Task.FromResult((true, "ok"));
+            }
+        };
+        var r = await dl.UpdateAsync("freshclam", force: true);
+        Assert.True(r.Ok, r.Message);
+        Assert.Equal(("freshclam", true), (r.Backend, r.Changed));
+        Assert.Contains(calls, c => c.Contains("--config-file="));
+
+        r = await dl.UpdateAsync("cvdupdate", force: true);
+        Assert.True(r.Ok, r.Message);
+        Assert.Equal(new[] { "cvdupdate config set --dbdir " + dbdir, "cvdupdate update" }, calls.Skip(1));
+        Assert.Equal(27003, dl.Status().Single(d => d.Name == "daily").Version);
+
+        dl.Run = (_, _, _) => Task.FromResult((false, "freshclam: Can't connect"));
+        r = await dl.UpdateAsync("freshclam", force: true);
+        Assert.False(r.Ok);
+        Assert.Contains("Can't connect", r.Message);
+        Assert.Empty(dl.Candidates("nonsense"));
+    }
+
+    [Fact]
     public async Task Check_ReportsOutdated_Unreachable_AndCancellation()
     {
         WriteDatabases(Db);
