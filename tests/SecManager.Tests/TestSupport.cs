@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace SecManager.Tests;
@@ -10,6 +12,35 @@ public sealed class TempDir : IDisposable
     public string Write(string name, string text) { Directory.CreateDirectory(System.IO.Path.GetDirectoryName(this[name])!); File.WriteAllText(this[name], text); return this[name]; }
     public string Write(string name, byte[] data) { Directory.CreateDirectory(System.IO.Path.GetDirectoryName(this[name])!); File.WriteAllBytes(this[name], data); return this[name]; }
     public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+}
+
+/// <summary>An HTTP listener on 127.0.0.1 that hands each request to the test.</summary>
+internal sealed class Loopback : IDisposable
+{
+    private readonly HttpListener _l = new();
+    public string Url { get; }
+
+    public Loopback(Action<HttpListenerContext> handle)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        _l.Prefixes.Add(Url);
+        _l.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext c;
+                try { c = await _l.GetContextAsync(); } catch (Exception) { return; }
+                handle(c);
+                c.Response.Close();
+            }
+        });
+    }
+
+    public void Dispose() => _l.Close();
 }
 
 /// <summary>Tests that redirect the console run one at a time.</summary>

@@ -11,25 +11,15 @@ namespace SecManager.Tests.Ai;
 /// of request and answer.</summary>
 public sealed class LoopbackModel : IDisposable
 {
-    private readonly HttpListener _http = new();
-    public string Url { get; }
+    private readonly Loopback _server;
+    public string Url => _server.Url.TrimEnd('/');
     public List<(string Path, string Body, System.Collections.Specialized.NameValueCollection Headers)> Requests { get; } = [];
     public List<(int In, int Out)> Booked { get; } = [];
     /// <summary>Turns the received events into the finding; the default is described above.</summary>
     public Func<JsonArray, JsonObject> Finding { get; set; } = Default;
     public string StopReason { get; set; } = "end_turn";
 
-    public LoopbackModel()
-    {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}";
-        _http.Prefixes.Add(Url + "/");
-        _http.Start();
-        _ = Task.Run(Serve);
-    }
+    public LoopbackModel() => _server = new Loopback(Serve);
 
     private static JsonObject Default(JsonArray events) => new()
     {
@@ -45,36 +35,30 @@ public sealed class LoopbackModel : IDisposable
                 .Prepend(new JsonObject { ["type"] = "notify", ["target"] = "Benutzer", ["rationale"] = "Hinweis" }).ToArray()),
     };
 
-    private async Task Serve()
+    private void Serve(HttpListenerContext c)
     {
-        while (_http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = await _http.GetContextAsync(); } catch (Exception) { return; }
-            var body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
-            lock (Requests) Requests.Add((c.Request.Url!.AbsolutePath, body, c.Request.Headers));
-            var req = JsonNode.Parse(body)!;
-            var user = req["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"]!;
-            // Anthropic may send the content as text blocks.
-            var userJson = user is JsonArray blocks ? string.Concat(blocks.Select(b => (string?)b!["text"])) : (string)user!;
-            var finding = Finding(JsonNode.Parse(userJson)!.AsArray());
-            var text = finding.ToJsonString();
-            var (tin, tout) = (body.Length / 4, text.Length / 4);
-            lock (Requests) Booked.Add((tin, tout));
-            var answer = c.Request.Url.AbsolutePath == "/api/chat"
-                ? new JsonObject { ["model"] = (string?)req["model"], ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = text },
-                                   ["done"] = true, ["prompt_eval_count"] = tin, ["eval_count"] = tout }
-                : new JsonObject { ["id"] = "msg_" + Requests.Count, ["type"] = "message", ["role"] = "assistant", ["model"] = (string?)req["model"],
-                                   ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = text }),
-                                   ["stop_reason"] = StopReason, ["stop_sequence"] = null,
-                                   ["usage"] = new JsonObject { ["input_tokens"] = tin, ["output_tokens"] = tout } };
-            var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
-            c.Response.ContentType = "application/json";
-            c.Response.ContentLength64 = bytes.Length;
-            await c.Response.OutputStream.WriteAsync(bytes);
-            c.Response.Close();
-        }
+        var body = new StreamReader(c.Request.InputStream).ReadToEnd();
+        lock (Requests) Requests.Add((c.Request.Url!.AbsolutePath, body, c.Request.Headers));
+        var req = JsonNode.Parse(body)!;
+        var user = req["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"]!;
+        // Anthropic may send the content as text blocks.
+        var userJson = user is JsonArray blocks ? string.Concat(blocks.Select(b => (string?)b!["text"])) : (string)user!;
+        var finding = Finding(JsonNode.Parse(userJson)!.AsArray());
+        var text = finding.ToJsonString();
+        var (tin, tout) = (body.Length / 4, text.Length / 4);
+        lock (Requests) Booked.Add((tin, tout));
+        var answer = c.Request.Url.AbsolutePath == "/api/chat"
+            ? new JsonObject { ["model"] = (string?)req["model"], ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = text },
+                               ["done"] = true, ["prompt_eval_count"] = tin, ["eval_count"] = tout }
+            : new JsonObject { ["id"] = "msg_" + Requests.Count, ["type"] = "message", ["role"] = "assistant", ["model"] = (string?)req["model"],
+                               ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = text }),
+                               ["stop_reason"] = StopReason, ["stop_sequence"] = null,
+                               ["usage"] = new JsonObject { ["input_tokens"] = tin, ["output_tokens"] = tout } };
+        var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
+        c.Response.ContentType = "application/json";
+        c.Response.ContentLength64 = bytes.Length;
+        c.Response.OutputStream.Write(bytes);
     }
 
-    public void Dispose() { _http.Stop(); _http.Close(); }
+    public void Dispose() => _server.Dispose();
 }

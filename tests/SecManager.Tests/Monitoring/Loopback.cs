@@ -1,38 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using SecManager.Core.Events;
 using SecManager.Core.Integrity;
 
 namespace SecManager.Tests.Monitoring;
-
-/// <summary>An HTTP listener on 127.0.0.1 that hands each request to the test.</summary>
-internal sealed class Loopback : IDisposable
-{
-    private readonly HttpListener _l = new();
-    public string Url { get; }
-
-    public Loopback(Action<HttpListenerContext> handle)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _l.Prefixes.Add(Url);
-        _l.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                HttpListenerContext c;
-                try { c = await _l.GetContextAsync(); } catch (Exception) { return; }
-                handle(c);
-                c.Response.Close();
-            }
-        });
-    }
-
-    public void Dispose() => _l.Close();
-}
 
 /// <summary>A collector whose items the test sets.</summary>
 internal sealed class ListCollector(List<IntegrityItem> items) : ICollector

@@ -26,12 +26,7 @@ public sealed class MonitoringJobTests : IDisposable
     {
         var served = _t["mirror"];
         SeccavCliTests.WriteDatabases(served);
-        var paths = new List<string>();
-        using var mirror = new Loopback(c =>
-        {
-            lock (paths) paths.Add(c.Request.Url!.AbsolutePath);
-            c.Response.OutputStream.Write(File.ReadAllBytes(Path.Combine(served, c.Request.Url.AbsolutePath.TrimStart('/'))));
-        });
+        using var mirror = new Mirror(served);
         // The default signature folder lies under the user's config folder.
         var oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(_t["config"]).FullName);
@@ -66,7 +61,7 @@ public sealed class MonitoringJobTests : IDisposable
             Assert.NotNull(monitor.LastIntegrityRun);
 
             Assert.True(await monitor.UpdateSignaturesAsync());
-            Assert.Contains("/main.cvd", paths);
+            Assert.Contains(mirror.Requests, r => r.Path == "/main.cvd");
             Assert.StartsWith("Signaturen aktualisiert", _log.Recent()[0].Message);
             // The new signatures are used at once: the file that main.hdb names is caught.
             File.WriteAllBytes(Path.Combine(downloads, "tool.bin"), SeccavCliTests.EvilBytes);

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using SecManager.Core.Antivirus;
 using SecManager.Seccav;
@@ -210,52 +209,29 @@ public sealed class SeccavCliTests : IDisposable
         Assert.Equal(0, code);
         Assert.Contains("nemesis-seccav scan", text);
     }
+}
 
-    /// <summary>A loopback mirror that serves a folder and answers If-Modified-Since with 304.</summary>
-    private sealed class Mirror : IDisposable
+/// <summary>A loopback mirror that serves a folder and answers If-Modified-Since with 304.</summary>
+internal sealed class Mirror : IDisposable
+{
+    private readonly Loopback _server;
+    public string Url => _server.Url.TrimEnd('/');
+    public List<(string Path, bool Ims)> Requests { get; } = new();
+
+    public Mirror(string dir) => _server = new Loopback(c =>
     {
-        private readonly HttpListener _l = new();
-        public string Url { get; }
-        public List<(string Path, bool Ims)> Requests { get; } = new();
-
-        public Mirror(string dir)
+        var file = Path.Combine(dir, c.Request.Url!.AbsolutePath.TrimStart('/'));
+        var ims = c.Request.Headers["If-Modified-Since"];
+        lock (Requests) Requests.Add((c.Request.Url.AbsolutePath, ims != null));
+        var modified = File.GetLastWriteTimeUtc(file);
+        if (!File.Exists(file)) c.Response.StatusCode = 404;
+        else if (ims != null && DateTime.Parse(ims).ToUniversalTime() >= modified.AddSeconds(-1)) c.Response.StatusCode = 304;
+        else
         {
-            var port = FreePort();
-            Url = $"http://127.0.0.1:{port}";
-            _l.Prefixes.Add(Url + "/");
-            _l.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_l.IsListening)
-                {
-                    HttpListenerContext c;
-                    try { c = await _l.GetContextAsync(); } catch (Exception) { return; }
-                    var file = Path.Combine(dir, c.Request.Url!.AbsolutePath.TrimStart('/'));
-                    var ims = c.Request.Headers["If-Modified-Since"];
-                    lock (Requests) Requests.Add((c.Request.Url.AbsolutePath, ims != null));
-                    var modified = File.GetLastWriteTimeUtc(file);
-                    if (!File.Exists(file)) c.Response.StatusCode = 404;
-                    else if (ims != null && DateTime.Parse(ims).ToUniversalTime() >= modified.AddSeconds(-1)) c.Response.StatusCode = 304;
-                    else
-                    {
-                        c.Response.Headers["Last-Modified"] = modified.ToString("R");
-                        var data = File.ReadAllBytes(file);
-                        await c.Response.OutputStream.WriteAsync(data);
-                    }
-                    c.Response.Close();
-                }
-            });
+            c.Response.Headers["Last-Modified"] = modified.ToString("R");
+            c.Response.OutputStream.Write(File.ReadAllBytes(file));
         }
+    });
 
-        private static int FreePort()
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        public void Dispose() => _l.Close();
-    }
+    public void Dispose() => _server.Dispose();
 }

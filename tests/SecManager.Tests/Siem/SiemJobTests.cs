@@ -47,7 +47,7 @@ public sealed class SiemJobTests : IDisposable
     public async Task SendTest_ReportsWhetherTheTargetIsReached_AndQueuesNothing()
     {
         var bodies = new List<string>();
-        using (var hook = new Monitoring.Loopback(c => { lock (bodies) bodies.Add(new StreamReader(c.Request.InputStream).ReadToEnd()); }))
+        using (var hook = new Loopback(c => { lock (bodies) bodies.Add(new StreamReader(c.Request.InputStream).ReadToEnd()); }))
         {
             using var siem = new SiemForwarder(Settings("Webhook (JSON)", url: hook.Url + "siem"), _log, _t["data"], () => true, "2.0");
             Assert.Equal((true, "Testmeldung gesendet."), await siem.SendTestAsync());

@@ -77,7 +77,7 @@ public sealed class SiemRulesTests : IDisposable
         File.AppendAllText(_t["data/siem-queue.jsonl"], "{kaputt\n");
 
         var bodies = new List<string>();
-        using var hook = new Monitoring.Loopback(c => { lock (bodies) bodies.Add(new StreamReader(c.Request.InputStream).ReadToEnd()); });
+        using var hook = new Loopback(c => { lock (bodies) bodies.Add(new StreamReader(c.Request.InputStream).ReadToEnd()); });
         settings.Siem.Url = hook.Url;
         bool premium = false;
         using var second = new SiemForwarder(settings, _log, _t["data"], () => premium, "2.0");
@@ -99,7 +99,7 @@ public sealed class SiemRulesTests : IDisposable
     public async Task HttpModes_PostTheirJson_WithTheirAuthorization(string mode, string token, string? authorization)
     {
         var got = new List<(string? Auth, string Body)>();
-        using var http = new Monitoring.Loopback(c => { lock (got) got.Add((c.Request.Headers["Authorization"], new StreamReader(c.Request.InputStream).ReadToEnd())); });
+        using var http = new Loopback(c => { lock (got) got.Add((c.Request.Headers["Authorization"], new StreamReader(c.Request.InputStream).ReadToEnd())); });
         var settings = Settings(mode, url: http.Url + "services/collector/event");
         settings.Siem.Token = token;
         using var siem = new SiemForwarder(settings, _log, _t["data"], () => true, "2.0");
@@ -128,7 +128,7 @@ public sealed class SiemRulesTests : IDisposable
     public async Task FailedSends_KeepTheEventQueued_WithTheReason(string mode, string server, string reason)
     {
         using var tls = server == "tls" ? new Receiver("tls") : null;
-        using var http = server == "http503" ? new Monitoring.Loopback(c => c.Response.StatusCode = 503) : null;
+        using var http = server == "http503" ? new Loopback(c => c.Response.StatusCode = 503) : null;
         var settings = Settings(mode, tls?.Port ?? 9, url: server == "ftp" ? "ftp://127.0.0.1/siem" : http?.Url ?? "");
         if (server == "nohost") settings.Siem.Host = " ";
         using var siem = new SiemForwarder(settings, _log, _t["data"], () => true, "2.0");
