@@ -38,6 +38,10 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
     public TimeSpan MinInterval { get; set; } = TimeSpan.FromMinutes(55);
     public string Dir => _dir;
 
+    /// <summary>The file of a database in a folder: .cld before .cvd, null if neither is there.</summary>
+    public static string? DbFile(string dir, string db) =>
+        new[] { ".cld", ".cvd" }.Select(e => Path.Combine(dir, db + e)).FirstOrDefault(File.Exists);
+
     string StateFile => Path.Combine(_dir, "seccav-state.json");
     string LogFile => Path.Combine(_dir, "seccav.log");
 
@@ -50,8 +54,7 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
         foreach (var db in Databases)
         {
             // If both forms exist, .cld is read in preference to .cvd.
-            string? file = new[] { ".cld", ".cvd" }.Select(e => Path.Combine(_dir, db + e))
-                .FirstOrDefault(File.Exists);
+            string? file = DbFile(_dir, db);
             if (file is null) continue;
             try
             {
@@ -86,8 +89,7 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
     /// <summary>Inventar einer Datenbank: Zeilen je Signaturdatei.</summary>
     public SeccavInventory Inventory(string db)
     {
-        string? file = new[] { ".cld", ".cvd" }.Select(e => Path.Combine(_dir, db + e))
-            .FirstOrDefault(File.Exists);
+        string? file = DbFile(_dir, db);
         return new SeccavInventory(db, file is null ? new() : CvdReader.CountLines(file));
     }
 
@@ -450,8 +452,7 @@ public sealed class SeccavDownloader(string dir, string? mirrorUrl = null,
         int n = 0;
         foreach (var db in Databases)
         {
-            string? file = new[] { ".cld", ".cvd" }.Select(e => Path.Combine(_dir, db + e))
-                .FirstOrDefault(File.Exists);
+            string? file = DbFile(_dir, db);
             if (file is null) continue;
             foreach (var (name, data) in CvdReader.ReadEntries(file, exts))
             { File.WriteAllBytes(Path.Combine(outDir, Path.GetFileName(name)), data); n++; }

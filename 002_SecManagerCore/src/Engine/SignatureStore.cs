@@ -38,7 +38,7 @@ public sealed class SignatureStore
         DateTime? newest = null;
         foreach (var db in Antivirus.SeccavDownloader.Databases)
         {
-            var file = new[] { ".cld", ".cvd" }.Select(e => Path.Combine(dir, db + e)).FirstOrDefault(File.Exists);
+            var file = Antivirus.SeccavDownloader.DbFile(dir, db);
             if (file is null) continue;
             try
             {
