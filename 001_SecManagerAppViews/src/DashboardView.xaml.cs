@@ -133,7 +133,7 @@ public partial class DashboardView : UserControl, IRefreshable
         var evRecent = Services.Events.Recent(300).Where(x => x.Level != EventLevel.Info && (System.DateTime.Now - x.Time).TotalHours < 24).ToList();
         // Only non-Info events under 24 hours old are counted, taken from the 300 returned by
         // `Recent`.
-        int alerts = evRecent.Count(x => x.Level == EventLevel.Alert);
+        int alerts = evRecent.Count(x => x.Level >= EventLevel.Alert);
         Add("Ereignisse (24 Std.)", evRecent.Count == 0 ? "Keine" : $"{evRecent.Count} Meldung(en)",
             alerts > 0 ? $"{alerts} kritisch" : (evRecent.Count == 0 ? "Keine Warnungen" : "Warnungen vorhanden"),
             "\uE81C", alerts > 0 ? Health.Alert : evRecent.Count > 0 ? Health.Warning : Health.Good, "Ereignisse");

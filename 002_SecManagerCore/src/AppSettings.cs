@@ -66,7 +66,7 @@ public sealed class AppSettings
         path ??= DefaultPath;
         AppSettings s;
         try { s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path)) ?? new(); }
-        catch (Exception ex) when (ex is IOException or JsonException) { s = new(); }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { s = new(); }
         s._path = path;
         return s;
     }

@@ -42,10 +42,13 @@ public sealed partial class BackupService
         long bytes = 0;
         string? snap = null;
         var snapTried = false;
+        var roots = SourceFolders.Select(Path.GetFullPath).ToList();
+        // Ein benannter Quellordner, der fehlt (abgezogenes Laufwerk), gilt als nicht gelesen; fehlende Standardordner nicht.
+        var missing = b.Sources.Count > 0 ? roots.Where(r => !Directory.Exists(r)).ToList() : new();
         Directory.CreateDirectory(genDir);
         try
         {
-            foreach (var root in SourceFolders.Select(Path.GetFullPath).Where(Directory.Exists))
+            foreach (var root in roots.Where(Directory.Exists))
             {
                 var name = Path.GetFileName(root.TrimEnd('\\', '/')) is { Length: > 0 } n ? n : "root";
                 var label = name;
@@ -94,6 +97,8 @@ public sealed partial class BackupService
             }
         }
         catch (OperationCanceledException) { man.Complete = false; }
+        var cancelled = !man.Complete;
+        if (missing.Count > 0) man.Complete = false;
 
         var manifestPath = Path.Combine(genDir, "manifest.json");
         File.WriteAllText(manifestPath, JsonSerializer.Serialize(man, Json));
@@ -101,7 +106,7 @@ public sealed partial class BackupService
         lock (_lock) { _index.Add(gen); SaveIndex(); }
         _events.Write(man.Complete && failed == 0 ? EventLevel.Info : EventLevel.Warning, Source,
             $"Sicherung erstellt: Generation {id} ({man.Entries.Count} Dateien, {stored} neu gespeichert)",
-            $"{failed} nicht lesbar, {tooBig} über 2 GB übersprungen{(man.Complete ? "" : ", abgebrochen")} | {TargetRoot}");
+            $"{failed} nicht lesbar, {tooBig} über 2 GB übersprungen{(cancelled ? ", abgebrochen" : "")}{(missing.Count > 0 ? ", Quelle fehlt: " + string.Join(", ", missing) : "")} | {TargetRoot}");
         PromoteRescue();
         Prune(b, id);
         Publish();

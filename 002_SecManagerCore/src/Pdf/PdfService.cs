@@ -96,6 +96,8 @@ public sealed class PdfService
     doc.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
     // JPEG images are not re-encoded with Flate.
     doc.Options.UseFlateDecoderForJpegImages = PdfUseFlateDecoderForJpegImages.Never;
+    // PDFsharp re-encodes a page's content stream only once its Contents have been read.
+    foreach (PdfPage page in doc.Pages) _ = page.Contents;
     doc.Save(outputPath);
     // Both sizes are read after saving, so the result reflects the written file.
     return new CompressResult(outputPath, new FileInfo(input).Length, new FileInfo(outputPath).Length);

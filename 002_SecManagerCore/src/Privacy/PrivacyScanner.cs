@@ -45,7 +45,7 @@ public sealed class PrivacyScanner
         @"-----BEGIN [A-Z ]*PRIVATE KEY-----", RegexOptions.Compiled);
 
     private static readonly Regex PhoneRx = new(
-        @"(?<!\d ?)(?:\+49|0049|0)[ /-]?\d{2,5}[ /-]?\d{4,10}(?!\d)", RegexOptions.Compiled);
+        @"(?<!\d)(?<!\d{4} )(?:\+49|0049|0)[ /-]?\d{2,5}[ /-]?\d{4,10}(?!\d)", RegexOptions.Compiled);
 
     /// <summary>
     /// Optionale Texterkennung für gescannte PDFs. <b>null = aus</b> – dann bleibt

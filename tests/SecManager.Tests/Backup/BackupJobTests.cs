@@ -58,6 +58,13 @@ public sealed class BackupJobTests : IDisposable
         Assert.Null(_r.Service.LastClean());
         Assert.True(_r.Service.Verify(g.Id).Ok);
         Assert.Equal(g.Id, _r.Service.LastClean()?.Id);
+        // A named source that is missing (an unplugged drive) was not read, so its generation is not clean.
+        _r.Settings.Backup.Sources.Add(_r.T["usb"]);
+        var cut = await _r.Run();
+        Assert.Equal((false, EventLevel.Warning), (cut.Complete, _r.Log.Recent(1)[0].Level));
+        Assert.EndsWith("Quelle fehlt: " + _r.T["usb"], _r.Log.Recent(1)[0].Detail!.Split(" | ")[0]);
+        Assert.True(_r.Service.Verify(cut.Id).Ok);
+        Assert.Equal(g.Id, _r.Service.LastClean()?.Id);
 
         _r.Damage(_r.Gen(g.Id, "files/docs/a.txt"), "encrypted");
         File.Delete(_r.Gen(g.Id, "files/docs/b.txt"));

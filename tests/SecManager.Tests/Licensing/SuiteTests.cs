@@ -97,6 +97,8 @@ public sealed class SuiteTests : IDisposable
         Assert.Equal((true, 15, "https://hb.example/x", null, "Syslog (TCP)", 6514, "RFC5424"),
             (back.MonitorEnabled, back.IntegrityIntervalMinutes, back.HeartbeatUrl, back.PolicyPath,
              back.Siem.Mode, back.Siem.Port, back.Siem.Format));
+        // A path that may not be read (here a folder, UnauthorizedAccessException as root) gives the defaults.
+        Assert.False(AppSettings.Load(_t["cfg"]).MonitorEnabled);
     }
 
     [Fact]

@@ -111,6 +111,17 @@ public sealed class PrivacyJobTests : IDisposable
         Assert.Equal(_t["a (1) (1).pdf"], c.OutputPath);
         Assert.Equal((new FileInfo(merged).Length, new FileInfo(c.OutputPath).Length), (c.OriginalBytes, c.NewBytes));
         Assert.Equal(5, PdfService.GetPageCount(c.OutputPath));
+        // Five pages of lines whose content streams are written unfiltered.
+        using (var raw = new PdfSharp.Pdf.PdfDocument())
+        {
+            raw.Options.CompressContentStreams = false;
+            for (int p = 0; p < 5; p++)
+                using (var g = PdfSharp.Drawing.XGraphics.FromPdfPage(raw.AddPage()))
+                    for (int i = 0; i < 100; i++) g.DrawLine(PdfSharp.Drawing.XPens.Black, 10, 8 * i, 500, 8 * i);
+            raw.Save(_t["raw.pdf"]);
+        }
+        var small = svc.Compress(_t["raw.pdf"], _t["klein.pdf"]);
+        Assert.True(small.NewBytes < small.OriginalBytes, $"{small.OriginalBytes} -> {small.NewBytes}");
         Assert.Equal(_t["b (1).pdf"], PdfService.EnsureNew(b));
     }
 

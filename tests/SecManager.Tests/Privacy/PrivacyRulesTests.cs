@@ -31,6 +31,8 @@ public sealed class PrivacyRulesTests : IDisposable
     [InlineData("max at example dot com", "")]
     [InlineData("IBAN DE89 3704 0044 0532 0130 00", "Iban")]
     [InlineData("IBAN DE88 3704 0044 0532 0130 00", "")]
+    [InlineData("Pos. 3 +49 30 12345678", "Phone")]
+    [InlineData("Raum 4 030 1234567", "Phone")]
     [InlineData("Karte 5500 0000 0000 0004", "CreditCard")]
     [InlineData("Karte 4111 1111 1111 1112", "")]
     [InlineData("Tel. 030 1234567", "Phone")]
