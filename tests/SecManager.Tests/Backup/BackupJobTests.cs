@@ -179,16 +179,18 @@ public sealed class BackupJobTests : IDisposable
 
         _r.Log.Write(EventLevel.Critical, "Ransomware", "Massenänderung");
         await Until(() => _r.Service.Generations.Count == 1);
+        // A run still in progress turns an alarm away; a manual run let in shows the alert run has ended.
+        while (await _r.Service.RunAsync() == null) await Task.Delay(50);
         _r.Log.Write(EventLevel.Warning, "Ransomware", "noch einmal");
         _r.Now = _r.Now.AddMinutes(10);
         _r.Log.Write(EventLevel.Info, "Ransomware", "aktiv");
         _r.Log.Write(EventLevel.Warning, "Deception", "nur Warnung");
         _r.Log.Write(EventLevel.Critical, "Deception", "Köder berührt");
-        await Until(() => _r.Service.Generations.Count == 2);
+        await Until(() => _r.Service.Generations.Count == 3);
         await Task.Delay(200);
 
-        Assert.Equal(["Deception: Köder berührt", "Ransomware: Massenänderung"], _r.Service.Generations.Select(g => g.Reason));
-        Assert.All(_r.Service.Generations, g => Assert.Equal("alert", g.Kind));
+        Assert.Equal(["Deception: Köder berührt", "Ransomware: Massenänderung"], _r.Service.Generations.Where(g => g.Kind == "alert").Select(g => g.Reason));
+        Assert.Equal(3, _r.Service.Generations.Count);
     }
 
     private static async Task Until(Func<bool> done)
