@@ -36,12 +36,13 @@ public sealed partial class BackupService
         foreach (var e in prev?.Entries ?? new())
             if (prev!.Sources.FirstOrDefault(s => s.Label == e.Label)?.Root is { } r && e.Stored != null) known[Path.Combine(r, e.Rel)] = e;
 
-        var man = new BackupManifest { Id = id, TimeUtc = time, Kind = kind, Reason = reason, Complete = true };
+        var man = new BackupManifest { Id = id, TimeUtc = time, Kind = kind, Reason = reason };
         var skipUnder = Path.GetFullPath(TargetRoot);
         int stored = 0, failed = 0, tooBig = 0;
         long bytes = 0;
         string? snap = null;
         var snapTried = false;
+        var cancelled = false;
         var roots = SourceFolders.Select(Path.GetFullPath).ToList();
         // Ein benannter Quellordner, der fehlt (abgezogenes Laufwerk), gilt als nicht gelesen; fehlende Standardordner nicht.
         var missing = b.Sources.Count > 0 ? roots.Where(r => !Directory.Exists(r)).ToList() : new();
@@ -96,9 +97,8 @@ public sealed partial class BackupService
                 }
             }
         }
-        catch (OperationCanceledException) { man.Complete = false; }
-        var cancelled = !man.Complete;
-        if (missing.Count > 0) man.Complete = false;
+        catch (OperationCanceledException) { cancelled = true; }
+        man.Complete = !cancelled && missing.Count == 0;
 
         var manifestPath = Path.Combine(genDir, "manifest.json");
         File.WriteAllText(manifestPath, JsonSerializer.Serialize(man, Json));
