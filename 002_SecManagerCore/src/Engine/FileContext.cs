@@ -177,7 +177,7 @@ public static class ClamTargets
         2 => len >= 8 && d[0] == 0xD0 && d[1] == 0xCF && d[2] == 0x11 && d[3] == 0xE0 &&
              d[4] == 0xA1 && d[5] == 0xB1,                           // OLE2 (doc/xls/ppt/msi)
         6 => len >= 4 && d[0] == 0x7F && d[1] == 0x45 && d[2] == 0x4C && d[3] == 0x46,   // ELF
-        9 => len >= 4 && ((d[0] == 0xCF && d[1] == 0xFA && d[2] == 0xED && d[3] == 0xFE) || // Mach-O 64 LE
+        9 => len >= 4 && (((d[0] == 0xCE || d[0] == 0xCF) && d[1] == 0xFA && d[2] == 0xED && d[3] == 0xFE) || // Mach-O 32/64 LE
                           (d[0] == 0xFE && d[1] == 0xED && d[2] == 0xFA && (d[3] == 0xCE || d[3] == 0xCF)) || // Mach-O BE
                           (d[0] == 0xCA && d[1] == 0xFE && d[2] == 0xBA && d[3] == 0xBE)), // Mach-O fat
         10 => len >= 5 && System.MemoryExtensions.IndexOf(d.AsSpan(0, Math.Min(len, 1024)), "%PDF-"u8) >= 0,

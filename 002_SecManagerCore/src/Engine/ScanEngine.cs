@@ -75,10 +75,13 @@ public sealed class ScanEngine
                 file =>
                 {
                     ct.ThrowIfCancellationRequested();
+                    // Each file collects its skipped entries on its own; they join the shared list
+                    // under the lock.
+                    var own = new List<string>();
                     try
                     {
                         progress?.Report(file);
-                        var verdicts = ScanFile(file, skipped, ct, out var scanned);
+                        var verdicts = ScanFile(file, own, ct, out var scanned);
                         lock (gate)
                         {
                             // Only files that ran to the end count. Size-skipped and failed files
@@ -88,12 +91,14 @@ public sealed class ScanEngine
                                 count++;
                             }
                             findings.AddRange(verdicts);
+                            skipped.AddRange(own);
                         }
                     }
                     catch (Exception e) when (e is not OperationCanceledException)
                     {
                         lock (gate)
                         {
+                            skipped.AddRange(own);
                             skipped.Add(file + $" ({e.GetType().Name})");
                         }
                     }

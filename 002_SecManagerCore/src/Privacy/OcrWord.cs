@@ -37,7 +37,7 @@ public static class OcrText
         // in the builder, and both patterns search the unchanged text.
         var sb = new StringBuilder(text);
         foreach (Match m in IbanLike.Matches(text))
-            for (int i = m.Index + 4; i < m.Index + m.Length; i++) sb[i] = Digit(sb[i]);
+            for (int i = m.Index + 2; i < m.Index + m.Length; i++) sb[i] = Digit(sb[i]);
         foreach (Match m in NumberLike.Matches(text))
             for (int i = m.Index; i < m.Index + m.Length; i++) sb[i] = Digit(sb[i]);
         return sb.ToString();

@@ -158,8 +158,9 @@ public static class TextExtractor
         using var archive = ZipFile.OpenRead(path);
         var i = 0;
 
-        // Alphabetisch, nicht in der Reihenfolge des Archivs — die ist keine sichere Lesereihenfolge.
-        foreach (var entry in archive.Entries.Where(e => IsTextPart(ext, e.FullName)).OrderBy(e => e.FullName, StringComparer.Ordinal))
+        // Alphabetisch, Zahlen nach ihrem Wert (slide2 vor slide10), nicht in der Reihenfolge des Archivs — die ist keine sichere Lesereihenfolge.
+        foreach (var entry in archive.Entries.Where(e => IsTextPart(ext, e.FullName))
+                     .OrderBy(e => System.Text.RegularExpressions.Regex.Replace(e.FullName, @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.Ordinal))
         {
             XDocument doc;
             using (var stream = entry.Open())

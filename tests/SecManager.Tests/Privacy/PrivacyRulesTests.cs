@@ -107,6 +107,8 @@ public sealed class PrivacyRulesTests : IDisposable
             new("1lll", 115, 60, 25, 12, 1), new("1111", 145, 60, 25, 12, 1), new("1lI1", 175, 60, 25, 12, 1));
         var f = Assert.Single(new PrivacyScanner { Ocr = ocr }.Scan([pdf]).Findings);
         Assert.Equal((FindingKind.CreditCard, "Seite 1 (Texterkennung)"), (f.Kind, f.Where));
+        // The same holds for an IBAN's check digits.
+        Assert.Equal("IBAN DE11 3704 0044 0532 0130 46", OcrText.Normalize("IBAN DEl1 3704 0044 0532 0130 46"));
 
         // Redaction places its boxes where the recognizer saw the words, in points from the top left.
         var renderer = new BoxRenderer();
