@@ -31,8 +31,8 @@ public sealed class AutopilotService : IDisposable
     /// </summary>
     private List<AutopilotDecision> _log = [];
     /// <summary>
-    /// Keys are a prefix plus "|" plus target ("q|", "p|", "b|", "h|", "i|"), or just "n" for
-    /// network isolation. Undo finds entries by their "|"+target suffix.
+    /// Keys are a prefix plus "|" plus target ("q|", "p|", "b|", "h|", "i|", "n|" for network
+    /// isolation). Undo finds entries by their "|"+target suffix.
     /// </summary>
     private readonly Dictionary<string, DateTime> _cooldown = [];
     private readonly List<DateTime> _actions = [];
@@ -270,8 +270,8 @@ public sealed class AutopilotService : IDisposable
                     }
             }
 
-            // Isolates only while no network-stage measure is active. The key "n" also limits it
-            // to once per hour.
+            // Isolates only while no network-stage measure is active. The key "n|Netzwerkadapter"
+            // also limits it to once per hour, and an undo of it holds it back.
             if (c.IsolateNetwork && c.Level >= 3 && a.Severity >= SeverityLevel.Critical &&
                 !_host.ActiveMeasures().Any(m => m.Stage == ResponseStage.Network))
             {
@@ -281,13 +281,15 @@ public sealed class AutopilotService : IDisposable
                 else if (await Act("netzwerk-trennen", "Netzwerk vorübergehend trennen", "Netzwerkadapter",
                     "Kritische Warnung „" + a.Title + "“; wird automatisch wieder aktiviert.", dry, limited: true,
                     () => Task.FromResult<(ExecResult, string?, string?)>((ToExec(_host.CutNetwork()), "measure", LatestMeasureId())),
-                    "n"))
+                    "n|Netzwerkadapter"))
                     did++;
             }
 
             // TryAdd runs first, so integrity runs at most once per alert id for the life of this
-            // instance, even if starting it fails.
-            if (!dry && _cooldown.TryAdd("i|" + a.Id, _now()) && _host.RunIntegrity(0))
+            // instance, even if starting it fails. It runs under the lock that Undo also takes.
+            bool firstForAlert = false;
+            if (!dry) lock (_lock) firstForAlert = _cooldown.TryAdd("i|" + a.Id, _now());
+            if (firstForAlert && _host.RunIntegrity(0))
                 Record("integritaet", "Integritätsprüfung", a.Title, "Nach der Warnung.", "Aktiv", "gestartet", true);
         }
 

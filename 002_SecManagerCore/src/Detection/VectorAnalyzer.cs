@@ -57,6 +57,7 @@ public sealed class VectorAnalyzer
         foreach (var path in paths)
         {
             string name = Path.GetFileName(path);
+            var fileHandled = false;
             var fact = _probe.Facts(path);
 
             // Herkunft: webbasiert markierte Datei ist aus dem Internet geladen worden.
@@ -84,9 +85,9 @@ public sealed class VectorAnalyzer
                 steps.Add(new(d.Time, Stage.Execution,
                     $"Defender erkannte „{d.ThreatName}“ ({d.Outcome})" +
                     (d.Process is null ? "" : $"; beteiligter Prozess: {Path.GetFileName(d.Process)}")));
-                // handled is shared across the whole loop. Once set, it also suppresses the "still
-                // on the computer" trace for every later path.
-                if (d.Handled) handled = true;
+                // handled counts for the advice; fileHandled suppresses the "still on the
+                // computer" trace for this path only.
+                if (d.Handled) handled = fileHandled = true;
             }
             foreach (var e in recent.Where(e => e.Source == "Telemetrie" && Mentions(e, path, name)))
                 steps.Add(new(e.Time, Stage.Execution, e.Message));
@@ -118,7 +119,7 @@ public sealed class VectorAnalyzer
                 // time.
                 var near = _probe.Neighbors(path, fact.Created ?? DateTime.Now, TimeSpan.FromMinutes(5), 8);
                 if (near.Count > 0) facts.Add("Weitere Dateien im selben Ordner zur selben Zeit: " + string.Join(", ", near));
-                if (!handled) { traces.Add($"„{name}“ liegt noch auf dem Rechner"); residual = true; }
+                if (!fileHandled) { traces.Add($"„{name}“ liegt noch auf dem Rechner"); residual = true; }
             }
         }
 
@@ -237,9 +238,10 @@ public sealed partial class LocalFileProbe : IFileProbe
         string ext = Path.GetExtension(path).ToLowerInvariant();
         // Other extensions return null without starting PowerShell.
         if (ext is not (".exe" or ".dll" or ".msi" or ".scr" or ".ps1")) return null;
-        // Single quotes are doubled so the path stays inside the PowerShell literal string. The
-        // script prints "Status|Subject".
-        var (ok, raw) = Ps.Run("$s=Get-AuthenticodeSignature -LiteralPath '" + path.Replace("'", "''") +
+        // Every character PowerShell takes as a single quote (' and the typographic ‘ ’ ‚ ‛) is
+        // doubled so the path stays inside the PowerShell literal string. The script prints
+        // "Status|Subject".
+        var (ok, raw) = Ps.Run("$s=Get-AuthenticodeSignature -LiteralPath '" + Regex.Replace(path, "['\u2018\u2019\u201A\u201B]", "$0$0") +
             "' -ErrorAction SilentlyContinue; if($s){ '{0}|{1}' -f $s.Status, $s.SignerCertificate.Subject }", 15);
         if (!ok) return null;
         string? line = Ps.Lines(raw).FirstOrDefault();

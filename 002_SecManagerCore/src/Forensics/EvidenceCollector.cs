@@ -41,14 +41,14 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
     // Keep only the outermost folders of a nested set
     private static List<string> Outermost(IEnumerable<string> dirs)
     {
-        // Paths are normalized and trailing separators are trimmed before deduplication, so
-        // "C:\Data\" and "c:\data" count as one.
-        var all = dirs.Select(d => Path.GetFullPath(d).TrimEnd('/', '\\'))
+        // Paths are normalized and a trailing separator is trimmed before deduplication, so
+        // "C:\Data\" and "c:\data" count as one. A root such as "C:\" or "/" keeps its separator.
+        var all = dirs.Select(d => Path.TrimEndingDirectorySeparator(Path.GetFullPath(d)))
                       .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         char sep = Path.DirectorySeparatorChar;
         // The appended separator keeps "C:\Data2" from being treated as inside "C:\Data".
         return all.Where(d => !all.Any(o => o != d
-            && d.StartsWith(o + sep, StringComparison.OrdinalIgnoreCase))).ToList();
+            && d.StartsWith(o.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))).ToList();
     }
     private static readonly string[] Benign =
     [
@@ -109,7 +109,8 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
             {
                 ct.ThrowIfCancellationRequested();
                 // The counter is shared across all roots, and break leaves only the current root.
-                if (++scanned > 60000) { warnings.Add("Sehr viele Dateien: die Suche wurde bei 60.000 Dateien beendet."); break; }
+                // The warning is added once.
+                if (++scanned > 60000) { if (!warnings.Contains(CountWarning)) warnings.Add(CountWarning); break; }
                 try
                 {
                     var fi = new FileInfo(f);
@@ -195,12 +196,12 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
                     if (backup != null && TryPair(c.Path, out var o))
                     {
                         bool copied = false;
-                        // Pairing metadata is recorded even when the original is not copied.
-                        // Original entries are not listed in hashes.sha256.
+                        // Pairing metadata is recorded even when the original is not copied, also
+                        // when it cannot be read. Original entries are not listed in hashes.sha256.
                         if (opts.IncludeOriginals && File.Exists(o.SourcePath))
                         {
-                            AddFile(zip, "originals/" + id + ".orig", o.SourcePath, opts.MaxFileBytes);
-                            copied = true;
+                            try { AddFile(zip, "originals/" + id + ".orig", o.SourcePath, opts.MaxFileBytes); copied = true; }
+                            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                         }
                         orig = new { sha256 = o.Sha256, size = o.Size, ext = Path.GetExtension(o.Rel).ToLowerInvariant(), included = copied };
                     }
@@ -466,6 +467,7 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
         return c.Size >= 64 && c.Entropy >= (c.Size >= 4096 ? 7.0 : 5.5);
     }
     public const string Schema = "secevidence/1";
+    private const string CountWarning = "Sehr viele Dateien: die Suche wurde bei 60.000 Dateien beendet.";
     private const string SizeWarning = "Gesamtgröße begrenzt: nicht alle Stichproben konnten aufgenommen werden.";
     private sealed record Cand(string Path, long Size, DateTime Created, DateTime Modified, string Ext, double Entropy, string Magic, bool Exe);
     private static string Readme(EvidenceOptions o) => $"""

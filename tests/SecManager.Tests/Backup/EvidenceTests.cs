@@ -94,6 +94,13 @@ public sealed class EvidenceTests : IDisposable
     }
 
     [Fact]
+    public void Roots_KeepAFilesystemOrDriveRootWhole()
+    {
+        var root = Path.GetPathRoot(_r.T.Path)!;
+        Assert.Equal([root], Collector(() => [root, _r.T.Path]).Roots());
+    }
+
+    [Fact]
     public void TheSearch_StopsAtSixtyThousandFiles()
     {
         // Memory-backed where Linux offers it: 60,001 files take seconds to make on a disk.

@@ -190,6 +190,20 @@ public sealed class DetectionRulesTests : IDisposable
     }
 
     [Fact]
+    public void AnalyzeVector_AFileLeftBesideOneDefenderHandled_IsStillAnOpenTrace()
+    {
+        var done = _t.Write("drop/done.exe", "MZ");
+        var left = _t.Write("drop/left.exe", "MZ");
+        var handled = PsDefender.Detection("h1", DateTime.Now.AddMinutes(-1), $"\"file:_{done}\"", ok: true, clean: 2);
+        _log.Write(EventLevel.Critical, "Downloads", "Schadsoftware erkannt: done.exe", done + " – Trojan");
+        _log.Write(EventLevel.Critical, "Downloads", "Schadsoftware erkannt: left.exe", left + " – Trojan");
+        var svc = Service(new PsDefender(PsDefender.Active, "[" + handled + "]"));
+        var a = Assert.Single(svc.RunOnce());
+        Assert.Equal(["„done.exe“ läuft noch", "„left.exe“ läuft noch", "„left.exe“ liegt noch auf dem Rechner"],
+            svc.AnalyzeVector(a.Id, new FixedProbe()).OpenTraces);
+    }
+
+    [Fact]
     public void Apply_RefusesAdviceAndPages_AndAFailedDefenderStartIsNoSuccess()
     {
         var svc = Service(quickScan: () => "Schnellscan konnte nicht gestartet werden.");
@@ -232,6 +246,22 @@ public sealed class DetectionRulesTests : IDisposable
             "Enable-NetAdapter -Name 'Ethernet' -Confirm:$false -ErrorAction SilentlyContinue"], calls);
         Assert.Equal("1 Netzwerkadapter deaktiviert; sie werden nach 5 Minuten automatisch wieder aktiviert.", interim!.Message);
         Assert.Equal("Netzwerk war 5 Minuten getrennt und ist wieder aktiv.", r.Message);
+    }
+
+    [Fact]
+    public void FileProbe_SignatureCheck_DoublesEveryPowerShellQuoteInThePath()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        // A stand-in pwsh first on PATH writes down the script it is handed and fails, as a missing one does.
+        var bin = Directory.CreateDirectory(_t["bin"]).FullName;
+        File.WriteAllText(_t["bin/pwsh"], $"#!/bin/sh\necho \"$6\" >> '{_t["scripts"]}'\nexit 1\n");
+        File.SetUnixFileMode(_t["bin/pwsh"], UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try { new LocalFileProbe().Facts(_t.Write("Peter’s ‚Setup‘ v2.exe", "MZ")); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Contains(File.ReadLines(_t["scripts"]).Select(l => System.Text.Encoding.Unicode.GetString(Convert.FromBase64String(l))),
+            s => s.Contains("-LiteralPath '" + _t["Peter’’s ‚‚Setup‘‘ v2.exe"] + "' "));
     }
 
     [Fact]
