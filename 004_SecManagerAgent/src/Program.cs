@@ -188,9 +188,10 @@ public static class Program
                 var (vok, vpnText) = await Create().FetchVpnConfigAsync();
                 if (!vok) { Console.Error.WriteLine(vpnText); return 1; }
                 // --out overrides the default path. The default on Linux and macOS is the wg-quick
-                // config directory.
-                var path = Opt(args, "out") ?? (OperatingSystem.IsWindows()
-                    ? Path.Combine(StateDir, "sec-vpn.conf") : "/etc/wireguard/sec-vpn.conf");
+                // config directory. The full path gives a bare file name its folder, and wg-quick
+                // a path rather than an interface name.
+                var path = Path.GetFullPath(Opt(args, "out") ?? (OperatingSystem.IsWindows()
+                    ? Path.Combine(StateDir, "sec-vpn.conf") : "/etc/wireguard/sec-vpn.conf"));
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 File.WriteAllText(path, vpnText);
                 // The config is limited to owner read and write.
@@ -201,9 +202,9 @@ public static class Program
                 {
                     // Takes any tunnel with this config down first so that "up" starts a fresh
                     // one. The result of "down" is ignored.
-                    UnixPosture.Run("wg-quick", "down " + path, 20000);
+                    UnixPosture.Run("wg-quick", "", 20000, ["down", path]);
                     // The install hint is printed when Run returns null.
-                    Console.WriteLine(UnixPosture.Run("wg-quick", "up " + path, 20000)
+                    Console.WriteLine(UnixPosture.Run("wg-quick", "", 20000, ["up", path])
                         ?? "wg-quick fehlt (apt install wireguard-tools)");
                 }
                 return 0;

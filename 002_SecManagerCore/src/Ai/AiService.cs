@@ -55,6 +55,9 @@ public sealed class AiService : IDisposable
     int _runs;
     DateTime _lastAnalysis = DateTime.MinValue;
     System.Threading.Timer? _debounce;
+    Action<SecurityEvent>? _onEvent;
+    /// <summary>Actions that ran, per proposal and index: each runs and counts once.</summary>
+    readonly HashSet<(Proposal, int)> _done = new();
 
     public AiService(Func<AppSettings> settings, EventLog events, string dataDir,
                      Func<DeviceRole>? role = null,
@@ -149,8 +152,9 @@ public sealed class AiService : IDisposable
     /// runs in the background either.</summary>
     public void StartAuto()
     {
-        // Each call adds another handler to Raised.
-        _events.Raised += e =>
+        // A later call replaces the handler; Dispose removes it.
+        _events.Raised -= _onEvent;
+        _events.Raised += _onEvent = e =>
         {
             // Events from "KI" are ignored, including this service's own finding events, so an
             // analysis does not schedule another. Enabled is checked per event, so turning AI off
@@ -273,6 +277,7 @@ public sealed class AiService : IDisposable
         if (p.Status != ProposalStatus.Pending) return new ExecResult(false, p.Status == ProposalStatus.Expired
             ? "Vorschlag ist abgelaufen." : "Vorschlag ist bereits bearbeitet.");
         if (actionIndex < 0 || actionIndex >= p.Decisions.Count) return new ExecResult(false, "Maßnahme nicht gefunden.");
+        lock (_lock) if (_done.Contains((p, actionIndex))) return new ExecResult(false, "Maßnahme ist bereits ausgeführt.");
         // Re-evaluate policy at approval time (state may have changed); never skip.
         var d0 = PolicyEngine.Decide(p.Finding!, Effective(),
                                      new PolicyContext(_role(), ActionsInLast15Min(), false,
@@ -298,6 +303,7 @@ public sealed class AiService : IDisposable
         {
             lock (_lock)
             {
+                _done.Add((p, actionIndex));
                 // A shown hint is no result, so it never closes a proposal that has other actions.
                 if (act.Type != ActionType.Notify) p.Results.Add(r.Message);
                 // A proposal is executed after one success if it has a single decision; otherwise
@@ -327,7 +333,7 @@ public sealed class AiService : IDisposable
     }
 
     /// <summary>
-    /// Only the debounce timer is released here.
+    /// Releases the debounce timer and the event handler of StartAuto.
     /// </summary>
-    public void Dispose() { lock (_lock) _debounce?.Dispose(); }
+    public void Dispose() { _events.Raised -= _onEvent; lock (_lock) _debounce?.Dispose(); }
 }

@@ -271,8 +271,8 @@ public sealed class DeviceAgent : IDisposable
         catch (JsonException) { return (false, "Antwort des Device-Service nicht lesbar."); }
     }
 
-    /// <summary>§66.9: lokalen Gerätezustand löschen + zurück in Ersteinrichtung.</summary>
-    public void Unenroll() { lock (_lock) { _s = new(); Save(); } Changed?.Invoke(); }
+    /// <summary>§66.9: lokalen Gerätezustand und gepufferte Ergebnisse löschen + zurück in Ersteinrichtung.</summary>
+    public void Unenroll() { lock (_lock) { _s = new(); _results.Clear(); Save(); } Changed?.Invoke(); }
 
     /// <summary>Check-in mit Posture und gepufferten Ergebnissen; übernimmt den Takt und führt neue Befehle aus.</summary>
     public async Task<(bool ok, string reason)> CheckInAsync()

@@ -8,11 +8,14 @@ namespace SecManager.Core.Devices;
 /// </summary>
 public static class UnixPosture
 {
-    public static string? Run(string file, string args, int timeoutMs = 20000)
+    /// <summary>argList: Argumente einzeln übergeben (bei leerem args), ein Pfad mit Leerzeichen bleibt ein Argument.</summary>
+    public static string? Run(string file, string args, int timeoutMs = 20000, IEnumerable<string>? argList = null)
     {
         try
         {
-            using var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false })!;
+            var psi = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (var a in argList ?? []) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi)!;
             var o = p.StandardOutput.ReadToEndAsync();
             _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(timeoutMs)) { try { p.Kill(true); } catch (InvalidOperationException) { } return null; }
@@ -143,7 +146,7 @@ public static class UnixPosture
         var scr = Run("defaults", "read com.apple.screensaver askForPassword");
         if (scr != null) f["screenLock"] = B(scr.Trim() == "1");
         var hb = Run("system_profiler", "SPiBridgeDataType", 30000);
-        if (hb != null) f["secureBoot"] = B(SecureBootMac(hb) || hb.Contains("Secure Boot")); // Intel T2 / Apple Silicon
+        if (hb != null) f["secureBoot"] = B(SecureBootMac(hb)); // Intel T2 / Apple Silicon
         f["tpm"] = "true";
         var rl = Run("launchctl", "print-disabled system");
         if (rl != null) f["remoteDesktop"] = B(!System.Text.RegularExpressions.Regex.IsMatch(rl, @"""com.apple.screensharing""\s*=>\s*(true|disabled)"));

@@ -153,6 +153,18 @@ public sealed class AgentCliTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Vpn_BareFileName_IsSavedInTheCurrentFolder()
+    {
+        await Enroll();
+        _m.Answer = (_, _) => (200, new { vpnConfig = "[Interface]\n" });
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = _t.Path;
+        try { Assert.Equal(0, (await Cli("vpn", "--out", "sec-vpn.conf")).Code); }
+        finally { Environment.CurrentDirectory = cwd; }
+        Assert.Equal("[Interface]\n", File.ReadAllText(_t["sec-vpn.conf"]));
+    }
+
+    [Fact]
     public async Task Vpn_WithoutConfigInAnswer_WritesNothing()
     {
         await Enroll();

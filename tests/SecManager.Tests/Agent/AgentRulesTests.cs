@@ -6,7 +6,7 @@ using SecManager.Core.Util;
 namespace SecManager.Tests.Agent;
 
 /// <summary>The rules the agent's commands rest on: commands once per id, interval clamp, rejected
-/// check-ins, the stored secret.</summary>
+/// check-ins, the stored secret, the macOS posture from its tools' output.</summary>
 [Collection("Console")]
 public sealed class AgentRulesTests : IDisposable
 {
@@ -115,6 +115,17 @@ public sealed class AgentRulesTests : IDisposable
         var agent = Program.Create(new Replay());
         Assert.False(agent.State.Enrolled);
         Assert.Equal((false, "Nicht eingerichtet."), await agent.CheckInAsync());
+    }
+
+    [Fact]
+    public void MacPosture_SecureBootFollowsTheHardwareReport()
+    {
+        var tool = _t.Write("bin/system_profiler", "#!/bin/sh\necho 'Secure Boot: No Security'\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", _t["bin"] + ":" + path);
+        try { Assert.Equal("false", UnixPosture.CollectMac()["secureBoot"]); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]

@@ -122,6 +122,26 @@ public sealed class AiServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Approve_SameActionTwice_RunsOnce_AndTheProposalWaitsForTheOther()
+    {
+        JsonObject Act(string type) => new() { ["type"] = type, ["target"] = _evil, ["rationale"] = "in den Ereignissen genannt" };
+        _model.Finding = events => new JsonObject
+        {
+            ["title"] = "Datei", ["category"] = "execution", ["severity"] = "high", ["confidence"] = 0.9,
+            ["summary"] = (string?)events[0]!["message"], ["evidence_ids"] = new JsonArray((string?)events[0]!["id"]),
+            ["actions"] = new JsonArray(Act("scan_file"), Act("quarantine_file")),
+        };
+        using var svc = Service(AiSettings.ProviderLocal);
+        var p = (await svc.AnalyzeAsync()).Proposal!;
+
+        Assert.True(svc.Approve(p.Id, 0, "admin", false).Ok);
+        Assert.Equal("Maßnahme ist bereits ausgeführt.", svc.Approve(p.Id, 0, "admin", false).Message);
+        Assert.Equal(ProposalStatus.Pending, p.Status);
+        Assert.True(svc.Approve(p.Id, 1, "admin", false).Ok);
+        Assert.Equal(ProposalStatus.Executed, p.Status);
+    }
+
+    [Fact]
     public async Task Approve_Notify_ShowsTheHint_AndReject_ClosesTheProposal()
     {
         _model.Finding = events => new JsonObject
