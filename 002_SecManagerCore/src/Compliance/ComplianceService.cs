@@ -161,7 +161,7 @@ public sealed class ComplianceService
                 "Get-CimInstance -Namespace root/SecurityCenter2 -ClassName AntivirusProduct -ErrorAction SilentlyContinue | ForEach-Object { 'AVP|' + $_.displayName + '|' + $_.productState };" +
                 "try { 'BL|' + (New-Object -ComObject Shell.Application).NameSpace($env:SystemDrive + '\\').Self.ExtendedProperty('System.Volume.BitLockerProtection') } catch {};" +
                 "Get-LocalUser -ErrorAction SilentlyContinue | Where-Object { $_.SID.Value -like '*-501' } | ForEach-Object { 'GUEST|' + $_.Enabled };" +
-                "try { 'ADMINS|' + (Get-LocalGroupMember -SID S-1-5-32-544 -ErrorAction SilentlyContinue | Measure-Object).Count } catch {};" +
+                "try { 'ADMINS|' + (Get-LocalGroupMember -SID S-1-5-32-544 -ErrorAction Stop | Measure-Object).Count } catch {};" +
                 "$a = (Get-HotFix | Where-Object InstalledOn | Sort-Object InstalledOn -Descending | Select-Object -First 1).InstalledOn; " +
                 "$b = (Get-WinEvent -FilterHashtable @{LogName='System';ProviderName='Microsoft-Windows-WindowsUpdateClient';Id=19} -MaxEvents 1 -ErrorAction SilentlyContinue).TimeCreated; " +
                 "$u = @($a,$b) | Where-Object { $_ } | Sort-Object -Descending | Select-Object -First 1; if ($u) { 'UPD|' + $u.ToString('yyyy-MM-dd') }";

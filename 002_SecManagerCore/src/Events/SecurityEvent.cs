@@ -69,7 +69,7 @@ public sealed class EventLog
             foreach (var line in File.ReadLines(_path).TakeLast(200))
                 if (JsonSerializer.Deserialize<SecurityEvent>(line, Json) is { } e) _recent.Add(e);
         }
-        catch (Exception ex) when (ex is IOException or JsonException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
     }
     /// <summary>Surface for a simple listener — the UI tray, and later a syslog sink.</summary>
     public event Action<SecurityEvent>? Raised;
@@ -99,7 +99,7 @@ public sealed class EventLog
                     File.Move(_path, _path + ".1", overwrite: true);   // one rotation, keeps .1
                 File.AppendAllText(_path, JsonSerializer.Serialize(e, Json) + Environment.NewLine);
             }
-            catch (IOException) { /* never let logging take the host down */ }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* never let logging take the host down */ }
         }
         // Raised fires outside the lock, and also when the disk write failed, so slow sinks never
         // hold up other writers.

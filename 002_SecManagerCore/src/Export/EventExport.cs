@@ -183,19 +183,25 @@ public sealed class EventExportHub : IDisposable
         // The key uses the resolved directory, so clearing the setting switches to the default
         // path and forces a rebuild. Example key: "D:\x\export|True|False|cef".
         var key = $"{Directory}|{s.Json}|{s.Syslog}|{s.SyslogFormat}";
-        if (key != _builtKey)
+        List<IEventSink> builtIn, custom;
+        // Events arrive on several threads: under the lock one thread at a time rebuilds, so there
+        // is one sink set per settings, and the lists taken here are never changed while they are
+        // enumerated, neither by a rebuild nor by a Register call during the write loop.
+        lock (_custom)
         {
-            _builtKey = key;
-            _builtIn  = [];
-            // The two built-in sinks always write to different fixed file names in the same
-            // directory.
-            if (s.Json)   _builtIn.Add(new JsonLinesSink     (Path.Combine(Directory, "events-export.jsonl"), _host, _version));
-            if (s.Syslog) _builtIn.Add(new SyslogFileSink     (Path.Combine(Directory, "events-export.syslog"), _host, _version, s.SyslogFormat));
+            if (key != _builtKey)
+            {
+                _builtKey = key;
+                _builtIn  = [];
+                // The two built-in sinks always write to different fixed file names in the same
+                // directory.
+                if (s.Json)   _builtIn.Add(new JsonLinesSink     (Path.Combine(Directory, "events-export.jsonl"), _host, _version));
+                if (s.Syslog) _builtIn.Add(new SyslogFileSink     (Path.Combine(Directory, "events-export.syslog"), _host, _version, s.SyslogFormat));
+            }
+            builtIn = _builtIn;
+            custom  = [.. _custom];
         }
-        List<IEventSink> custom;
-        // Taking a copy means a Register call during the write loop cannot break the enumeration.
-        lock (_custom) custom = [.. _custom];
-        return customOnly ? custom : _builtIn.Concat(custom);
+        return customOnly ? custom : builtIn.Concat(custom);
     }
 
     /// <summary>Suite-managed on purpose: the path is what the Live Collector tails, so we never

@@ -78,9 +78,9 @@ public static class LinuxCompliance
                     : Pass(d, $"{f.Admins.Count} Konto/Konten mit Administratorrechten (inkl. root).");
             case "UPDATE":
                 // When a pending-update count is available it decides alone and patch age is not
-                // consulted; any nonzero total fails, e.g. (0 security, 2 total) fails.
+                // consulted; only pending security updates fail, e.g. (0 security, 2 total) passes.
                 if (f.Updates is (var tot, var s))
-                    return tot != 0 ? Fail(d, $"{tot} ausstehende Update(s), davon {s} Sicherheitsupdate(s).") : Pass(d, "Keine ausstehenden Sicherheitsupdates.");
+                    return s != 0 ? Fail(d, $"{tot} ausstehende Update(s), davon {s} Sicherheitsupdate(s).") : Pass(d, "Keine ausstehenden Sicherheitsupdates.");
                 // Fallback when no count could be read: an age equal to the limit still passes,
                 // e.g. limit 30 passes at 30 days and fails at 31.
                 if (f.PatchAge is int a)

@@ -36,10 +36,10 @@ public sealed class BusinessMonitors : IDisposable
         // running ransomware watch.
         if (!_isPremium()) return;
 
-        // Siem and heartbeat must be non-null here and in Stop, even though the constructor
-        // accepts null for both.
-        Siem!.Start();
-        Heartbeat!.Start();
+        // The constructor accepts null for Siem and heartbeat; a missing one is skipped here and
+        // in Stop.
+        Siem?.Start();
+        Heartbeat?.Start();
 
         if (_s.UsbWatchEnabled) Usb!.Start();
         if (_s.RansomwareWatch)
@@ -54,8 +54,8 @@ public sealed class BusinessMonitors : IDisposable
 
     public void Stop()
     {
-        Siem!.Stop();
-        Heartbeat!.Stop();
+        Siem?.Stop();
+        Heartbeat?.Stop();
         Usb!.Stop();
         Ransomware!.Stop();
     }

@@ -18,6 +18,9 @@ public sealed class MonitorService : IDisposable
     private readonly EventLog _log;
     private readonly Func<bool> _isPremium;
     private CancellationTokenSource? _cts;
+    // The token of _cts, taken at Start; None while stopped. A callback still in flight during
+    // Stop reads this copy, which stays usable (cancelled) after Stop has disposed the source.
+    private CancellationToken _ct;
     private Timer? _timer;
     private Timer? _sigTimer;
     private FileSystemWatcher? _watcher;
@@ -53,6 +56,7 @@ public sealed class MonitorService : IDisposable
             return;
         }
         _cts = new CancellationTokenSource();
+        _ct = _cts.Token;
         // Both intervals have floors. An IntegrityIntervalMinutes of 0 or 3 gives 5 minutes, and a
         // SignatureUpdateHours of 0 gives 1 hour. The first runs come 20 s and 45 s after start.
         var interval = TimeSpan.FromMinutes(Math.Max(5, _settings.IntegrityIntervalMinutes));
@@ -73,7 +77,7 @@ public sealed class MonitorService : IDisposable
         if (!Running) return;
         // Cancelling first lets runs already in flight stop. Disposing a timer does not wait for a
         // callback that is already running.
-        _cts!.Cancel(); _cts.Dispose(); _cts = null;
+        _cts!.Cancel(); _cts.Dispose(); _cts = null; _ct = default;
         _timer?.Dispose(); _timer = null;
         _sigTimer?.Dispose(); _sigTimer = null;
         _watcher?.Dispose(); _watcher = null;
@@ -96,7 +100,7 @@ public sealed class MonitorService : IDisposable
         {
             // The token is taken once per run. When the service is stopped, a manual run uses None
             // and Stop cannot cancel it.
-            var ct = _cts?.Token ?? CancellationToken.None;
+            var ct = _ct;
             var report = await Task.Run(() => _integrity.Run(ct), ct);
             LastIntegrityRun = DateTime.Now;
             // Report is only reached while _integrityGate is held, so its HashSets are never
@@ -186,7 +190,7 @@ public sealed class MonitorService : IDisposable
             // noch nicht freigegebene – sonst ginge ein Hotfix in einer kostenpflichtigen
             // Version für immer in eine kostenlose, die vermeintlich aktuell bleibt.
             var result = await new SeccavDownloader(SignatureStore.DefaultDir, _settings.MirrorUrl, null, VersionLookup)
-                .UpdateAsync("auto", false, ct: _cts?.Token ?? default);
+                .UpdateAsync("auto", false, ct: _ct);
             if (!result.Ok)
             {
                 _log.Write(EventLevel.Warning, "Signaturen", "Automatische Aktualisierung fehlgeschlagen.",
@@ -253,7 +257,7 @@ public sealed class MonitorService : IDisposable
             foreach (var k in _recentDownloads.Where(kv => (DateTime.Now - kv.Value).TotalMinutes > 5).Select(kv => kv.Key).ToList())
                 _recentDownloads.Remove(k);
         }
-        var ct = _cts?.Token ?? CancellationToken.None;
+        var ct = _ct;
         _ = Task.Run(() => ScanDownloadAsync(path, ct), ct);
     }
 

@@ -63,9 +63,10 @@ public sealed class RansomwareDetector : IDisposable
         // whose watcher fails to start is skipped silently and doesn't stop the others.
         foreach (var folder in folders.Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase))
         {
+            FileSystemWatcher? w = null;
             try
             {
-                var w = new FileSystemWatcher(folder)
+                w = new FileSystemWatcher(folder)
                 {
                     IncludeSubdirectories = true,
                     InternalBufferSize = 65536,
@@ -83,6 +84,7 @@ public sealed class RansomwareDetector : IDisposable
             }
             catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
             {
+                w?.Dispose();
             }
         }
         if (_watchers.Count > 0)

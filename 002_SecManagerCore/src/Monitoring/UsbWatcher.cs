@@ -37,17 +37,25 @@ public sealed class UsbWatcher : IDisposable
     public void Start()
     {
         if (_timer != null) return;
-        _cts = new CancellationTokenSource();
-        foreach (var d in Removable()) _known.Add(d.Name);   // Bestand nicht melden
+        lock (_known)
+        {
+            _cts = new CancellationTokenSource();
+            foreach (var d in Removable()) _known.Add(d.Name);   // Bestand nicht melden
+        }
         _timer = new Timer(_ => Poll(), null, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3));
     }
 
     public void Stop()
     {
         _timer?.Dispose(); _timer = null;
-        _cts?.Cancel(); _cts?.Dispose(); _cts = null;
-        // Clearing lets the next `Start` treat current drives as existing again.
-        _known.Clear();
+        // Polls run on timer threads and may overlap or outlast Stop, so `_known` and `_cts` are
+        // only touched under the lock.
+        lock (_known)
+        {
+            _cts?.Cancel(); _cts?.Dispose(); _cts = null;
+            // Clearing lets the next `Start` treat current drives as existing again.
+            _known.Clear();
+        }
     }
 
     public void Dispose() => Stop();
@@ -65,15 +73,20 @@ public sealed class UsbWatcher : IDisposable
     {
         var current = Removable();
         HashSet<string> names = [.. current.Select(d => d.Name)];
-        // Forgetting removed drives makes a reinsertion report again.
-        _known.RemoveWhere(n => !names.Contains(n));
-        // `_known.Add` returns false for names already present, so each newly inserted drive is
-        // handled once.
-        foreach (var drive in current.Where(d => _known.Add(d.Name)))
+        lock (_known)
         {
-            var ct = _cts?.Token ?? CancellationToken.None;
-            // Scans run off the timer thread. The token taken here lets `Stop` cancel them.
-            _ = Task.Run(() => Handle(drive, ct), ct);
+            // A poll that ends after Stop reports nothing.
+            if (_cts is null) return;
+            // Forgetting removed drives makes a reinsertion report again.
+            _known.RemoveWhere(n => !names.Contains(n));
+            // `_known.Add` returns false for names already present, so each newly inserted drive is
+            // handled once.
+            foreach (var drive in current.Where(d => _known.Add(d.Name)))
+            {
+                var ct = _cts.Token;
+                // Scans run off the timer thread. The token taken here lets `Stop` cancel them.
+                _ = Task.Run(() => Handle(drive, ct), ct);
+            }
         }
     }
 

@@ -35,9 +35,9 @@ public sealed class NotificationScheduler : IDisposable
   {
     var now = at ?? DateTime.Now;
 
-    // Starting from MinValue guarantees the first call runs. After that, strictly more than 30
-    // minutes must have passed since the last stamp.
-    if (now - _nextStatusCheck > TimeSpan.FromMinutes(30))
+    // Starting from MinValue guarantees the first call runs. After that, at least 29 minutes must
+    // have passed since the last stamp, so a 30-minute tick that lands a little early still runs.
+    if (now - _nextStatusCheck >= TimeSpan.FromMinutes(29))
     {
       // The stamp is set before the Premium check and before awaiting, so even a non-Premium call
       // uses up the window, and an overlapping call skips.

@@ -34,7 +34,8 @@ public sealed class ComplianceRulesTests
         { "SSHROOT", Good with { SshRoot = "no" }, CheckStatus.Pass },
         { "ADMINS", Good with { Admins = ["a", "b", "root"] }, CheckStatus.Pass },
         { "ADMINS", Good with { Admins = ["a", "b", "c", "root"] }, CheckStatus.Fail },
-        { "UPDATE", Good with { Updates = (2, 0) }, CheckStatus.Fail },     // (Total, Security): any pending update fails
+        { "UPDATE", Good with { Updates = (2, 0) }, CheckStatus.Pass },     // (Total, Security): only pending security updates fail
+        { "UPDATE", Good with { Updates = (2, 1) }, CheckStatus.Fail },
         { "UPDATE", Good with { Updates = null, PatchAge = 45 }, CheckStatus.Pass },
         { "UPDATE", Good with { Updates = null, PatchAge = 46 }, CheckStatus.Fail },
         { "UPDATE", Good with { Updates = null, PatchAge = null }, CheckStatus.Unknown },

@@ -86,4 +86,14 @@ public sealed class SiemJobTests : IDisposable
         await Task.Delay(300);
         Assert.Equal((2, 0, 2), (business.Siem!.Sent, business.Siem.Pending, tcp.Got.Count));
     }
+
+    [Fact]
+    public void BusinessMonitors_WithoutSiemOrHeartbeat_StartTheWatchesAndStop()
+    {
+        var settings = new AppSettings { UsbWatchEnabled = false, WatchFolders = [Directory.CreateDirectory(_t["Dokumente"]).FullName] };
+        var business = new BusinessMonitors(settings, new ScanEngine(), _log, null, null, () => true);
+        business.Restart();
+        Assert.StartsWith("Ransomware-Erkennung aktiv für", _log.Recent()[0].Message);
+        business.Dispose();
+    }
 }
