@@ -156,7 +156,8 @@ public sealed partial class BackupService
             var path = Path.Combine(TargetRoot, "gen-" + g.Id, "manifest.json");
             File.WriteAllText(path, JsonSerializer.Serialize(m, Json));
             var own = m.Entries.Where(e => e.Stored == g.Id).ToList();
-            lock (_lock) { _index.RemoveAll(x => x.Id == g.Id); _index.Add(g with { Stored = own.Count, Bytes = own.Sum(e => e.Size), ManifestSha256 = FileHash(path) }); }
+            // The entry is read again under the lock, so a pin or verify made meanwhile is kept.
+            lock (_lock) { var i = _index.FindIndex(x => x.Id == g.Id); if (i >= 0) _index[i] = _index[i] with { Stored = own.Count, Bytes = own.Sum(e => e.Size), ManifestSha256 = FileHash(path) }; }
         }
         TryDelete(vDir);
         lock (_lock) { _index.RemoveAll(x => x.Id == victim.Id); SaveIndex(); }

@@ -244,7 +244,7 @@ public sealed partial class BackupService : IDisposable
             var g = _index.FirstOrDefault(x => x.Id == id);
             if (g == null || !g.Complete) return false;
             for (var i = 0; i < _index.Count; i++) if (_index[i].Rescue) _index[i] = _index[i] with { Rescue = false };
-            _index.Remove(g);
+            _index.RemoveAll(x => x.Id == id);
             _index.Add(g with { Rescue = true });
             SaveIndex();
         }
@@ -287,10 +287,11 @@ public sealed partial class BackupService : IDisposable
         var result = new VerifyResult(id, ok, missing, changed, manifestDamaged);
         lock (_lock)
         {
-            _index.RemoveAll(x => x.Id == id);
+            // The entry is read again under the lock, so a pin or prune made while hashing is kept.
+            var i = _index.FindIndex(x => x.Id == id);
             // VerifiedUtc is set even on failure, so Tick's verify interval counts failed checks
             // too.
-            _index.Add(g with { Verified = result.Ok, VerifiedUtc = _now() });
+            if (i >= 0) _index[i] = _index[i] with { Verified = result.Ok, VerifiedUtc = _now() };
             SaveIndex();
         }
         if (!result.Ok)
@@ -349,6 +350,10 @@ public sealed partial class BackupService : IDisposable
             // Label und Rel kommen aus dem Manifest. Ein manipuliertes
             // Manifest darf sonst aus dem neuen Ordner hinausschreiben.
             var label = m.Sources.FirstOrDefault(s => s.Label == e.Label)?.Root is { } r ? Path.GetFileName(r.TrimEnd('\\', '/')) : e.Label;
+            // Ein Laufwerksstamm hat keinen Ordnernamen, und zwei Quellen können gleich enden:
+            // dann benennt das eindeutige Label der Sicherung den Ordner.
+            if (label.Length == 0 || m.Sources.Any(s => s.Label != e.Label && (string.Equals(s.Label, label, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Path.GetFileName(s.Root?.TrimEnd('\\', '/')), label, StringComparison.OrdinalIgnoreCase)))) label = e.Label;
             var labelDir = SafeJoin(dest, label);
             var target = labelDir == null ? null : SafeJoin(labelDir, e.Rel);
             if (target == null || !File.Exists(src)) continue;
@@ -394,6 +399,14 @@ public sealed partial class BackupService : IDisposable
         var v = Verify(generationId, ct);
         if (!v.Ok) throw new InvalidOperationException("Die Sicherung ist beschädigt und wird nicht verwendet.");
         var man = LoadManifest(generationId) ?? throw new InvalidOperationException("Manifest nicht lesbar.");
+        // Verify checks only the files this generation stores. Inherited ones lie in older
+        // generations and must match this manifest too before any file is touched.
+        foreach (var e in man.Entries.Where(e => e.Stored != null && e.Stored != generationId))
+        {
+            ct.ThrowIfCancellationRequested();
+            if (SafeHash(Path.Combine(TargetRoot, "gen-" + e.Stored, "files", e.Label, e.Rel)) != e.Sha256)
+                throw new InvalidOperationException("Die Sicherung ist beschädigt und wird nicht verwendet.");
+        }
         // The id has one-second resolution and names the folder that holds the moved files and the
         // journal.
         var rbId = _now().ToString("yyyyMMdd-HHmmss");
@@ -401,83 +414,93 @@ public sealed partial class BackupService : IDisposable
 
         var items = new List<RollbackItem>();
         HashSet<string>? genPaths = null;
-        foreach (var e in man.Entries)
+        RollbackJournal j;
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            var root = man.Sources.FirstOrDefault(s => s.Label == e.Label)?.Root;
-            if (root == null) continue;
-            var target = SafeJoin(root, e.Rel);
-            var src = Path.Combine(TargetRoot, "gen-" + e.Stored, "files", e.Label, e.Rel);
-            if (target == null || !File.Exists(src)) continue;
-            string? moved = null;
-            if (File.Exists(target))
+            foreach (var e in man.Entries)
             {
-                // A file whose content already matches is neither touched nor journaled, so undo
-                // leaves it alone too.
-                if (SafeHash(target) == e.Sha256)
+                ct.ThrowIfCancellationRequested();
+                var root = man.Sources.FirstOrDefault(s => s.Label == e.Label)?.Root;
+                if (root == null) continue;
+                var target = SafeJoin(root, e.Rel);
+                var src = Path.Combine(TargetRoot, "gen-" + e.Stored, "files", e.Label, e.Rel);
+                if (target == null || !File.Exists(src)) continue;
+                string? moved = null;
+                if (File.Exists(target))
                 {
-                    continue;
+                    // A file whose content already matches is neither touched nor journaled, so undo
+                    // leaves it alone too.
+                    if (SafeHash(target) == e.Sha256)
+                    {
+                        continue;
+                    }
+                    // The differing current file is moved, not deleted, so UndoRollback can put it
+                    // back from here.
+                    moved = Path.Combine(rbDir, e.Label, e.Rel);
+                    Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
+                    File.Move(target, moved);
+                    // Listed as soon as the original is aside, so a copy that throws below leaves it undoable.
+                    items.Add(new RollbackItem(target, moved, e.Sha256));
                 }
-                // The differing current file is moved, not deleted, so UndoRollback can put it
-                // back from here.
-                moved = Path.Combine(rbDir, e.Label, e.Rel);
-                Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
-                File.Move(target, moved);
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            // The target was just moved away or never existed, so overwrite is false. If a file
-            // appeared in between, Copy throws instead of replacing it.
-            File.Copy(src, target, false);
-            File.SetAttributes(target, FileAttributes.Normal);
-            // Moved is null when no file existed before, which tells undo to delete the restored
-            // copy.
-            items.Add(new RollbackItem(target, moved, e.Sha256));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                // The target was just moved away or never existed, so overwrite is false. If a file
+                // appeared in between, Copy throws instead of replacing it.
+                File.Copy(src, target, false);
+                File.SetAttributes(target, FileAttributes.Normal);
+                // Moved is null when no file existed before, which tells undo to delete the restored
+                // copy.
+                if (moved == null) items.Add(new RollbackItem(target, moved, e.Sha256));
 
-            // Zwillinge: Erpressersoftware legt verschlüsselte Fassungen oft neben
-            // dem Original ab, mit angehängter oder ausgetauschter Endung. Dateien
-            // im selben Ordner, die nicht zur Generation gehören, so heißen und erst
-            // nach der Generation entstanden sind, werden beiseitegelegt.
-            try
-            {
-                // This is built once, on the first restored file. It holds the original full path
-                // of every manifest entry, so files that belong to the generation are never taken
-                // for twins.
-                genPaths ??= man.Entries
-                    .Select(x => SafeJoin(man.Sources.FirstOrDefault(s => s.Label == x.Label)?.Root ?? "", x.Rel))
-                    .OfType<string>()
-                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var dir = Path.GetDirectoryName(target)!;
-                var name = Path.GetFileName(target);
-                var stem = Path.GetFileNameWithoutExtension(target);
-                foreach (var p in Directory.EnumerateFiles(dir))
+                // Zwillinge: Erpressersoftware legt verschlüsselte Fassungen oft neben
+                // dem Original ab, mit angehängter oder ausgetauschter Endung. Dateien
+                // im selben Ordner, die nicht zur Generation gehören, so heißen und erst
+                // nach der Generation entstanden sind, werden beiseitegelegt.
+                try
                 {
-                    if (string.Equals(p, target, StringComparison.OrdinalIgnoreCase)) continue;
-                    if (genPaths.Contains(p)) continue;
-                    var f = Path.GetFileName(p);
-                    // A sibling counts as a twin if its name is the restored file's full name plus
-                    // a further extension, or if it has the same stem with a different extension.
-                    // For "report.docx", both "report.docx.locked" and "report.enc" match. Stems
-                    // under three characters skip the second test, so "a.txt" never pulls in
-                    // "a.pdf".
-                    var verdächtig = f.StartsWith(name + ".", StringComparison.OrdinalIgnoreCase)
-                        || (stem.Length >= 3 && string.Equals(Path.GetFileNameWithoutExtension(f), stem, StringComparison.OrdinalIgnoreCase));
-                    if (!verdächtig) continue;
-                    // Only files created no earlier than one minute before the generation time are
-                    // moved aside. Older look-alikes stay where they are.
-                    if (File.GetCreationTimeUtc(p) < g.TimeUtc.AddMinutes(-1)) continue;
-                    // Twins go into their own "twins" subtree so they cannot collide with
-                    // moved-away originals under the same relative path.
-                    var aside = Path.Combine(rbDir, "twins", e.Label, Path.GetRelativePath(root, p));
-                    Directory.CreateDirectory(Path.GetDirectoryName(aside)!);
-                    File.Move(p, aside);
-                    items.Add(new RollbackItem(p, aside, "", "twin"));
+                    // This is built once, on the first restored file. It holds the original full path
+                    // of every manifest entry, so files that belong to the generation are never taken
+                    // for twins.
+                    genPaths ??= man.Entries
+                        .Select(x => SafeJoin(man.Sources.FirstOrDefault(s => s.Label == x.Label)?.Root ?? "", x.Rel))
+                        .OfType<string>()
+                        .ToHashSet(StringComparer.OrdinalIgnoreCase);
+                    var dir = Path.GetDirectoryName(target)!;
+                    var name = Path.GetFileName(target);
+                    var stem = Path.GetFileNameWithoutExtension(target);
+                    foreach (var p in Directory.EnumerateFiles(dir))
+                    {
+                        if (string.Equals(p, target, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (genPaths.Contains(p)) continue;
+                        var f = Path.GetFileName(p);
+                        // A sibling counts as a twin if its name is the restored file's full name plus
+                        // a further extension, or if it has the same stem with a different extension.
+                        // For "report.docx", both "report.docx.locked" and "report.enc" match. Stems
+                        // under three characters skip the second test, so "a.txt" never pulls in
+                        // "a.pdf".
+                        var verdächtig = f.StartsWith(name + ".", StringComparison.OrdinalIgnoreCase)
+                            || (stem.Length >= 3 && string.Equals(Path.GetFileNameWithoutExtension(f), stem, StringComparison.OrdinalIgnoreCase));
+                        if (!verdächtig) continue;
+                        // Only files created no earlier than one minute before the generation time are
+                        // moved aside. Older look-alikes stay where they are.
+                        if (File.GetCreationTimeUtc(p) < g.TimeUtc.AddMinutes(-1)) continue;
+                        // Twins go into their own "twins" subtree so they cannot collide with
+                        // moved-away originals under the same relative path.
+                        var aside = Path.Combine(rbDir, "twins", e.Label, Path.GetRelativePath(root, p));
+                        Directory.CreateDirectory(Path.GetDirectoryName(aside)!);
+                        File.Move(p, aside);
+                        items.Add(new RollbackItem(p, aside, "", "twin"));
+                    }
                 }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
-        var j = new RollbackJournal(rbId, generationId, _now(), items);
-        Directory.CreateDirectory(rbDir);
-        File.WriteAllText(Path.Combine(rbDir, "journal.json"), JsonSerializer.Serialize(j, Json));
+        finally
+        {
+            // Written even when a step throws, so what was done up to then is listed and can be undone.
+            j = new RollbackJournal(rbId, generationId, _now(), items);
+            Directory.CreateDirectory(rbDir);
+            File.WriteAllText(Path.Combine(rbDir, "journal.json"), JsonSerializer.Serialize(j, Json));
+        }
         _events.Write(EventLevel.Warning, Source, $"Rollback ausgeführt: {items.Count} Dateien aus Generation {generationId} wiederhergestellt", "Frühere Dateien liegen unter " + rbDir + " (Rücknahme möglich).");
         return j;
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -82,10 +83,36 @@ public sealed class BackupJobTests : IDisposable
     }
 
     [Fact]
-    public async Task Restore_WritesTheWholeGenerationIntoAFreshFolder_EvenForASourceEndingInSlash()
+    public async Task Verify_KeepsARescuePinMadeWhileItHashes()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        _r.T.Write("docs/a.txt", "alpha");
+        var g = await _r.Run();
+        // A pipe in place of the stored copy holds Verify in its hashing until the pin is made.
+        var stored = _r.Gen(g.Id, "files/docs/a.txt");
+        File.Delete(stored);
+        Process.Start("mkfifo", [stored]).WaitForExit();
+
+        var verify = Task.Run(() => _r.Service.Verify(g.Id));
+        var pipe = Task.Run(() => new FileStream(stored, FileMode.Open, FileAccess.Write));
+        Assert.Same(pipe, await Task.WhenAny(pipe, verify));
+        using (var w = await pipe)
+        {
+            Assert.True(_r.Service.PinRescue(g.Id));
+            w.Write("alpha"u8);
+        }
+
+        Assert.True((await verify).Ok);
+        Assert.True(_r.Service.Generations.Single().Rescue);
+    }
+
+    [Fact]
+    public async Task Restore_WritesTheWholeGenerationIntoAFreshFolder_EvenForASourceEndingInSlash_OrTwoOfTheSameName()
     {
         _r.Settings.Backup.Sources[0] = _r.T["docs"] + "/";
+        _r.Settings.Backup.Sources.Add(_r.T["more/docs"]);
         _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("more/docs/a.txt", "more");
         _r.T.Write("docs/sub/b.txt", "bravo");
         await _r.Run();
         _r.T.Write("docs/a.txt", "alpha 2");
@@ -94,8 +121,9 @@ public sealed class BackupJobTests : IDisposable
 
         var (n, folder) = _r.Service.RestoreToFolder(g2.Id, _r.T["restore"]);
 
-        Assert.Equal(2, n);
+        Assert.Equal(3, n);
         Assert.Equal(_r.T["restore/SEC-Wiederherstellung-" + g2.Id], folder);
+        Assert.Equal("more", File.ReadAllText(Path.Combine(folder, "docs-2/a.txt")));
         Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(folder, "docs/a.txt")));
         Assert.Equal("bravo", File.ReadAllText(Path.Combine(folder, "docs/sub/b.txt")));
         Assert.False(File.Exists(_r.Src("sub/b.txt")));
@@ -131,16 +159,38 @@ public sealed class BackupJobTests : IDisposable
     }
 
     [Fact]
-    public async Task Rollback_RefusesADamagedGeneration_AndTouchesNoFile()
+    public async Task Rollback_RefusesADamagedGeneration_OrOneInheritingFromIt_AndTouchesNoFile()
     {
         _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("docs/b.txt", "bravo");
         var g = await _r.Run();
+        _r.T.Write("docs/b.txt", "bravo 2");
+        var g2 = await _r.Run();
         _r.T.Write("docs/a.txt", "now");
         _r.Damage(_r.Gen(g.Id, "files/docs/a.txt"), "bad");
 
         Assert.Throws<InvalidOperationException>(() => _r.Service.Rollback(g.Id));
+        // g2 holds a.txt only by reference to the damaged copy in g.
+        Assert.Throws<InvalidOperationException>(() => _r.Service.Rollback(g2.Id));
         Assert.Equal("now", File.ReadAllText(_r.Src("a.txt")));
         Assert.Empty(_r.Service.Rollbacks());
+    }
+
+    [Fact]
+    public async Task Rollback_ThatThrowsMidway_ListsWhatItSetAside_SoUndoPutsItBack()
+    {
+        _r.T.Write("docs/a.txt", "alpha");
+        _r.T.Write("docs/sub/b.txt", "bravo");
+        var g = await _r.Run();
+        _r.T.Write("docs/a.txt", "encrypted");
+        // A folder now stands where sub/b.txt was, so its copy throws after a.txt (files come before subfolders) was set aside.
+        File.Delete(_r.Src("sub/b.txt"));
+        Directory.CreateDirectory(_r.Src("sub/b.txt"));
+
+        Assert.ThrowsAny<IOException>(() => _r.Service.Rollback(g.Id));
+        Assert.Equal("alpha", File.ReadAllText(_r.Src("a.txt")));
+        Assert.Equal((1, 0), _r.Service.UndoRollback(Assert.Single(_r.Service.Rollbacks())));
+        Assert.Equal("encrypted", File.ReadAllText(_r.Src("a.txt")));
     }
 
     [Fact]
@@ -154,8 +204,10 @@ public sealed class BackupJobTests : IDisposable
 
         Assert.True(_r.Service.PinRescue(g1.Id));
         Assert.True(_r.Service.PinRescue(g2.Id));
+        Assert.True(_r.Service.PinRescue(g2.Id));
         Assert.False(_r.Service.PinRescue("20000101-000000"));
         Assert.Equal([g2.Id], _r.Service.Generations.Where(g => g.Rescue).Select(g => g.Id));
+        Assert.Equal([g2.Id, g1.Id], _r.Service.Generations.Select(g => g.Id));
         var dest = _r.Service.ExportRescueCopy(g2.Id, _r.T["usb"]);
 
         Assert.Equal(_r.T["usb/SEC-Rettungskopie-" + g2.Id], dest);
