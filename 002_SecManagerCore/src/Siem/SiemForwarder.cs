@@ -10,7 +10,9 @@ using SecManager.Core.Events;
 
 namespace SecManager.Core.Siem;
 
-/// <summary>Leitet Sicherheitsmeldungen über Syslog, Splunk HEC oder Webhook weiter. Nur lesend (§2/§15).                                                                                     ///  • Asynchron: SIEM geht vom UI-Kontext — der Sinn ist, es nicht zu spüren.                                                                                                              ///  • Server aus: Letzte 5000 in einer Datei halten und nachschicken, wenn er wiederkommt.</summary>
+/// <summary>Leitet Sicherheitsmeldungen über Syslog, Splunk HEC oder Webhook weiter. Nur lesend.
+///  • Asynchron: SIEM geht vom UI-Kontext — der Sinn ist, es nicht zu spüren.
+///  • Server aus: Letzte 5000 in einer Datei halten und nachschicken, wenn er wiederkommt.</summary>
 public sealed partial class SiemForwarder : IDisposable
 {
     private const int MaxQueue = 5000; // Obergrenze, damit der Puffer bei Langausfall nicht wächst
@@ -30,7 +32,7 @@ public sealed partial class SiemForwarder : IDisposable
 
     /// <summary>Zähler für die Oberfläche: erfolgreich gesendet.</summary>
     public int Sent { get; private set; }
-    /// <summary>Letzter Fehler (Server down/unerreichbar). Sandbox-Review #9.</summary>
+    /// <summary>Letzter Fehler (Server down/unerreichbar).</summary>
     public string? LastError { get; private set; }
     /// <summary>Letzter erfolgreicher Versand beim Collector (lokale Zeit), null = noch keiner.</summary>
     public DateTime? LastSuccess { get; private set; }
@@ -43,7 +45,7 @@ public sealed partial class SiemForwarder : IDisposable
         _queuePath = Path.Combine(dataDir, "siem-queue.jsonl");
     }
 
-    /// <summary>SIEM-Forwarding wirklich aktiv? Sandbox-Review #20: Einschalten ist Premium — der Free-Tier bekommt kein
+    /// <summary>SIEM-Forwarding wirklich aktiv? Einschalten ist Premium — der Free-Tier bekommt kein
     /// Exfiltrations-Kanal. Die iX-Compliance-Zeile (dort bewusst NICHT ans Abo gebunden) liest <see cref="Siem.SiemSettings.Enabled"/>.</summary>
     public bool Active => _settings.Siem.Enabled && _isPremium();
 
@@ -57,7 +59,7 @@ public sealed partial class SiemForwarder : IDisposable
         var ct = _cts.Token;
         _ = Task.Run(() => WorkerAsync(ct), ct);
         // _signal mit einem gefüllten Puffer startet, falls seit dem letzten Lauf Ereignisse beim Shutdown angekommen sind.
-        // Vor alles: sonst wären sie bis zur ersten Zustandsänderung unsichtbar geblieben (Review #20).
+        // Vor alles: sonst wären sie bis zur ersten Zustandsänderung unsichtbar geblieben.
         if (Pending > 0) _signal.Release();
     }
 
@@ -78,7 +80,7 @@ public sealed partial class SiemForwarder : IDisposable
     {
         // Events whose Source is "SIEM" are dropped here, so the test message (built with that
         // Source) and the forwarder's own messages are never queued and forwarded again.
-        if (!Active || e.Source == "SIEM") return;        // am Gate melden, bevor etwas in den Puffer fällt (Review #20)
+        if (!Active || e.Source == "SIEM") return;        // am Gate melden, bevor etwas in den Puffer fällt
         // Unknown level strings rank 0 like Info. With MinLevel "Warning", Info (0 < 1) is
         // skipped, while Warning, Alert and Critical pass. An unrecognised MinLevel lets everything
         // through.
@@ -86,13 +88,13 @@ public sealed partial class SiemForwarder : IDisposable
         lock (_lock)
         {
             _queue.Enqueue(e);
-            while (_queue.Count > MaxQueue) _queue.Dequeue(); // ältestes weg wenn voll — keine Speicherexplosion — Review: still
+            while (_queue.Count > MaxQueue) _queue.Dequeue(); // ältestes weg wenn voll — keine Speicherexplosion
         }
         _signal.Release(); // den schlafenden Warteworker wecken — ohne das dauert jedes Syslog-Ereignis bis zu 15 s
     }
 
     /// <summary>Sendet das Ereignis einmalig (mit dem aktuell gewählten Weg) und meldet Erreichbarkeit bzw. Fehler
-    /// zurück — für „Testmeldung senden" in der Weboberfläche (§15: sehen, ob die eingetragene Zieladresse überhaupt erreicht wird).</summary>
+    /// zurück — für „Testmeldung senden" in der Weboberfläche (sehen, ob die eingetragene Zieladresse überhaupt erreicht wird).</summary>
     public async Task<(bool Ok, string Message)> SendTestAsync()
     {
         var probe = new SecurityEvent(DateTime.Now, SecManager.Core.Events.EventLevel.Info, "SIEM",
@@ -121,7 +123,7 @@ public sealed partial class SiemForwarder : IDisposable
                 if (siem.Mode == "Syslog (UDP)")
                 {
                     using var udp = new UdpClient();
-                    if (data.Length > 8000) data = data[..8000];              // sonst wirft der Versand in die gemeinsame Wiederholung — macht die Warteschlange blockierend — Review #20
+                    if (data.Length > 8000) data = data[..8000];              // sonst wirft der Versand in die gemeinsame Wiederholung — macht die Warteschlange blockierend
                     await udp.SendAsync(data, siem.Host, siem.Port, ct);
                 }
                 else
@@ -172,7 +174,7 @@ public sealed partial class SiemForwarder : IDisposable
             {
                 // Deleting the file once the queue is empty keeps the next Start from loading
                 // events that were already delivered.
-                if (_queue.Count == 0) { if (File.Exists(_queuePath)) File.Delete(_queuePath); return; }  // leere Puffer, keine Ruine — Review (Codex)
+                if (_queue.Count == 0) { if (File.Exists(_queuePath)) File.Delete(_queuePath); return; }  // leere Puffer, keine Ruine
                 Directory.CreateDirectory(Path.GetDirectoryName(_queuePath)!);
                 // One JSON object per line, matching the .jsonl file that LoadQueue reads at
                 // start.
