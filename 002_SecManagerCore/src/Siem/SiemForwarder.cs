@@ -27,7 +27,7 @@ public sealed partial class SiemForwarder : IDisposable
     private readonly object _lock = new();
     private readonly SemaphoreSlim _signal = new(0);
     private CancellationTokenSource? _cts;
-    private int _backoffSeconds = 15;
+    private int _backoffSeconds = IdleSeconds;
     private bool _outageReported;                        // nur die erste Meldung im Ausfall — keine Meldungsflut
 
     /// <summary>Zähler für die Oberfläche: erfolgreich gesendet.</summary>
