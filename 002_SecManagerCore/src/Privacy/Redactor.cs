@@ -131,7 +131,7 @@ public static class Redactor
             // Clips the match to this run's slice of the joined paragraph. For runs "Max " and
             // "Muster" with idx 2 and len 6, the first run becomes "Ma██" and the second "████er".
             int a = Math.Max(idx - acc, 0), b = Math.Min(idx + len - acc, s.Length);
-            if (b > a) t.Value = s[..a] + new string('█', b - a) + s[b..];
+            if (b > a) t.Value = s[..a] + new string(Block, b - a) + s[b..];
             acc += s.Length;
         }
     }
