@@ -66,7 +66,7 @@ public sealed class FileFinder
                     if (content.Length > 0)
                     {
                         // Nur die unterstützten Formate und Dateien bis 50 MiB lesen.
-                        if (!TextExtractor.IsSupported(info.FullName) || info.Length > 52428800L) continue;
+                        if (!TextExtractor.IsSupported(info.FullName) || info.Length > TextExtractor.MaxBytes) continue;
                         try
                         {
                             if (!TextExtractor.Extract(info.FullName, q.Ocr).Any(p =>

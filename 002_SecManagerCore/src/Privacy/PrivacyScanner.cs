@@ -86,7 +86,7 @@ public sealed class PrivacyScanner
                     var info = new FileInfo(f);
                     // Documents may be up to 50 MiB and other files 20 MiB. Larger files are
                     // listed as skipped and not counted.
-                    var limit = IsDocument(f) ? 50L * 1024 * 1024 : MaxFileBytes;
+                    var limit = IsDocument(f) ? TextExtractor.MaxBytes : MaxFileBytes;
                     if (info.Length > limit) { skipped.Add(f + " (zu groß)"); continue; }
 
                     // ToList runs the lazy ScanFile inside the try, so read errors reach the catch
