@@ -41,7 +41,7 @@ public sealed record ExportedEvent(
         Id:       e.EventId,
         TimeUtc:  e.Time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
         Host:     host,
-        Product:  "NEMESIS Shield",
+        Product:  SiemFormatter.Product,
         Version:  version,
         Level:    e.Level.ToString(),
         Severity: SiemFormatter.CefSeverity(e.Level),
