@@ -223,7 +223,7 @@ public sealed class ProfileService
         if (privatePem is not null)
         {
             var pub = ProfileSigner.PublicKeyFromPrivate(privatePem);
-            var sig = new ProfileSignatureData("ES256", ProfileSigner.KeyId(pub), ProfileSigner.Sign(payload, privatePem), pub);
+            var sig = new ProfileSignatureData(ProfileSigner.Algorithm, ProfileSigner.KeyId(pub), ProfileSigner.Sign(payload, privatePem), pub);
             sb.Append(",\n  \"signature\": ").Append(JsonSerializer.Serialize(sig, WriteOpts));
         }
         return sb.Append("\n}\n").ToString();
@@ -265,7 +265,7 @@ public sealed class ProfileService
                 catch (JsonException) { }
                 // The public key is taken from the file itself, so a valid signature only proves
                 // the payload fits that key. Trust comes from the lookup below.
-                if (sig is null || sig.Alg != "ES256" || !ProfileSigner.Verify(raw, sig.Value, sig.PublicKey))
+                if (sig is null || sig.Alg != ProfileSigner.Algorithm || !ProfileSigner.Verify(raw, sig.Value, sig.PublicKey))
                     status = SignatureStatus.Invalid;
                 else
                 {
