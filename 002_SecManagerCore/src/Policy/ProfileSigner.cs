@@ -12,7 +12,7 @@ public static class ProfileSigner
     public const string Algorithm = "ES256";
 
     /// <summary>Erzeugt ein neues Schlüsselpaar (privat als PEM, öffentlich als Base64).</summary>
-    public static (string privatePem, string publicPem) GenerateKeyPair()
+    public static (string privatePem, string publicKey) GenerateKeyPair()
     {
         // P-256 is the curve ES256 requires.
         using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
