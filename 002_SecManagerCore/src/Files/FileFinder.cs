@@ -10,7 +10,7 @@ public sealed record FileQuery(
     long? MinBytes = null, long? MaxBytes = null,
     DateTime? ModifiedAfter = null, DateTime? ModifiedBefore = null,
     int MaxResults = 5000, // harter Abbruch nach so vielen Treffern
-    string ContentText = "", // Fall C: Inhaltssuche (leer = aus)
+    string ContentText = "", // Inhaltssuche (leer = aus)
     IPdfOcr? Ocr = null); // optionale OCR für gescannte PDFs
 
 /// <summary>Ein gefundener Eintrag: Pfad, Größe und Änderungszeit für die Entscheidung.</summary>
@@ -24,7 +24,7 @@ public sealed record FileSearchResult(IReadOnlyList<FoundFile> Files,
     int InaccessibleFolders, bool Truncated, int ContentUnreadable = 0);
 
 /// <summary>
-/// Fall C: Dateien nach Name/Typ/Alter/Größe und optional nach Inhalt finden.
+/// Dateien nach Name/Typ/Alter/Größe und optional nach Inhalt finden.
 /// </summary>
 public sealed class FileFinder
 {
