@@ -98,7 +98,6 @@ public static class Redactor
                 doc.Save(w, System.Xml.Linq.SaveOptions.DisableFormatting);
             }
         }
-        var final = output;
         if (cleanMeta)
         {
             // Metadaten der gespeicherten Datei direkt am Ergebnis löschen
@@ -112,11 +111,11 @@ public static class Redactor
         // Kontrolle der gespeicherten Ausgabedatei, nicht nur der semantischen Absätze
         var residual = new List<string>();
         // The check reads the saved file, so text lost or left over during saving is also caught.
-        foreach (var part in TextExtractor.Extract(final))
+        foreach (var part in TextExtractor.Extract(output))
             if (spec.Ranges(part.Text).Count > 0) residual.Add(part.Where + ": Text noch vorhanden");
-        residual.AddRange(RawResidual(final, removed));
+        residual.AddRange(RawResidual(output, removed));
         // Office results have no rebuilt pages, so 0 is reported.
-        return new RedactionReport(final, areas, 0, residual,
+        return new RedactionReport(output, areas, 0, residual,
             new[] { "Nicht geprüft/geschwärzt: Bilder, eingebettete Objekte, Diagramme, Textfelder in Grafiken und Änderungsverlauf. Bitte Ergebnis ansehen.",
                 "Zahlenwerte in Excel-Zellen (ohne Textformat) werden nicht erkannt." });
     }
