@@ -84,7 +84,7 @@ public static class LinuxSystem
             // Only the first match is read; the file name carries the variable's GUID after the
             // dash.
             var file = Directory.GetFiles(dir, "SecureBoot-*").FirstOrDefault();
-            return file == null ? (bool?)null : Devices.UnixPosture.SecureBootFromEfiVar(File.ReadAllBytes(file));
+            return file == null ? null : Devices.UnixPosture.SecureBootFromEfiVar(File.ReadAllBytes(file));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
@@ -129,7 +129,7 @@ public static class LinuxSystem
         // in view.
         foreach (var f in new[] { "/var/log/dpkg.log", "/var/log/dpkg.log.1" })
         { var t = Read(f); if (t != null) parts.Add(t); }
-        return parts.Count == 0 ? (int?)null
+        return parts.Count == 0 ? null
             : Devices.UnixPosture.PatchAgeDays(string.Join("\n", parts), DateTime.UtcNow);
     }
 
@@ -147,7 +147,7 @@ public static class LinuxSystem
         var (t, s) = Devices.UnixPosture.ParseApt(out_);
         // A negative total means the output could not be read as apt's, and that is unknown, not
         // zero updates.
-        return t < 0 ? ((int, int)?)null : (t, s);
+        return t < 0 ? null : (t, s);
     }
 
     // ====================== screen lock ======================
