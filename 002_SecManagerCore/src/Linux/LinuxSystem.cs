@@ -175,9 +175,9 @@ public static class LinuxSystem
         foreach (var (sess, saver) in schemas)
         {
             var idle = LinuxParsers.ParseGsettingsInt(
-                Gsettings(sess, sess.StartsWith("org.mate") ? "idle-delay" : "idle-delay"));
+                Gsettings(sess, "idle-delay"));
             var locks = LinuxParsers.ParseGsettingsBool(
-                Gsettings(saver, saver.StartsWith("org.mate") ? "lock-enabled" : "lock-enabled"));
+                Gsettings(saver, "lock-enabled"));
             // A desktop counts as answering when either value parses; the other one may still be
             // null.
             if (idle != null || locks != null) return (idle, locks);
