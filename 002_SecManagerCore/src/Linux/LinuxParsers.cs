@@ -125,11 +125,11 @@ public static class LinuxParsers
             .Select(l => l.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries))
             .Where(p => p.Length >= 1 && p[0].Contains('.')).Select(p => p[0]).ToList();
 
-    /// <summary>dpkg-query -W -f '${db:Status-Abbrev}\t${Package}\n'</summary>
-    public static List<(string Name, string Status)> ParsePackages(string text)
+    /// <summary>dpkg-query -W -f '${Package}\t${Version}\n' (or rpm -qa with the same layout): name and version per line.</summary>
+    public static List<(string Name, string Version)> ParsePackages(string text)
         => (text ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(l => l.Split('\t')).Where(p => p.Length >= 2 && p[0].Length > 0)
-            .Select(p => (Name: p[0].Trim(), Status: p[1].Trim())).ToList();
+            .Select(p => (Name: p[0].Trim(), Version: p[1].Trim())).ToList();
 
     /// <summary>Cron entries: non-empty, non-comment, non-assignment lines.</summary>
     public static List<string> ParseCron(string text)
