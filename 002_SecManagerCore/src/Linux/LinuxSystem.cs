@@ -142,9 +142,9 @@ public static class LinuxSystem
     {
         // 40 s, because the dry run resolves the whole package set and takes far longer than the 5
         // s status queries.
-        var out_ = Run("apt-get", "-s -o Debug::NoLocking=1 upgrade", 40000);
-        if (out_ == null) return null;
-        var (t, s) = Devices.UnixPosture.ParseApt(out_);
+        var output = Run("apt-get", "-s -o Debug::NoLocking=1 upgrade", 40000);
+        if (output == null) return null;
+        var (t, s) = Devices.UnixPosture.ParseApt(output);
         // A negative total means the output could not be read as apt's, and that is unknown, not
         // zero updates.
         return t < 0 ? null : (t, s);
