@@ -140,16 +140,16 @@ public sealed class RansomwareDetector : IDisposable
             while (_changes.Count > 0 && now - _changes.Peek().When > Window) _changes.Dequeue();
 
             string? appended = null;
-            bool isOldRename = false;
+            bool appendsToOldName = false;
             // Only renames whose new extension differs from the old one count. For example,
-            // invoice.docx -> invoice.docx.lck gives appended ".lck" and isOldRename true.
-            // report.docx -> report.pdf gives ".pdf" with isOldRename false.
+            // invoice.docx -> invoice.docx.lck gives appended ".lck" and appendsToOldName true.
+            // report.docx -> report.pdf gives ".pdf" with appendsToOldName false.
             if (kind == FileChange.Renamed && Path.GetExtension(path) is { Length: > 0 } ext
                 && !string.Equals(ext, oldExt, StringComparison.OrdinalIgnoreCase))
             {
                 appended = ext;
                 _newExt.Enqueue((now, ext));
-                isOldRename = oldPath != null
+                appendsToOldName = oldPath != null
                               && path.StartsWith(oldPath + ".", StringComparison.OrdinalIgnoreCase);
             }
             while (_newExt.Count > 0 && now - _newExt.Peek().When > Window) _newExt.Dequeue();
@@ -157,7 +157,7 @@ public sealed class RansomwareDetector : IDisposable
             // Clearing everything above 20000 entries caps memory, but it also throws away the
             // slow window's history.
             if (_slow.Count > 20000) _slow.Clear();
-            _slow.Enqueue((now, path, appended, isOldRename));
+            _slow.Enqueue((now, path, appended, appendsToOldName));
             while (_slow.Count > 0 && now - _slow.Peek().When > SlowWindow) _slow.Dequeue();
 
             int distinct = _changes.Select(x => x.Path).Distinct().Count();
@@ -185,7 +185,7 @@ public sealed class RansomwareDetector : IDisposable
             if (now - _lastSlowAlert <= TimeSpan.FromMinutes(10) || now - _lastAlert <= TimeSpan.FromMinutes(5))
                 return;
 
-            int appended2 = _slow.Where(x => x.Appended).Select(x => x.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            int appendedCount = _slow.Where(x => x.Appended).Select(x => x.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // Only renames that added a new extension carry Ext. This counts distinct paths per
             // new extension and takes the largest group, or 0 if there are none.
             int sameSlowExt = _slow.Where(x => x.Ext != null)
@@ -198,13 +198,13 @@ public sealed class RansomwareDetector : IDisposable
             // beurteilt die Regel oben. Langsam heisst ueber das Fenster hinaus gestreckt.
             bool stretched = _slow.Any(x => x.Ext != null && now - x.When > Window);
 
-            if ((stretched && (appended2 >= SlowAppendedThreshold || sameSlowExt >= SlowSameExtThreshold)) || changed >= SlowChangedThreshold)
+            if ((stretched && (appendedCount >= SlowAppendedThreshold || sameSlowExt >= SlowSameExtThreshold)) || changed >= SlowChangedThreshold)
             {
                 _lastSlowAlert = now;
                 _log.Write(EventLevel.Warning, "Ransomware",
                     "Verdacht auf langsame Verschlüsselung: Dateien werden nach und nach umbenannt oder geändert.",
                     $"{changed} Dateien in {SlowWindow.TotalMinutes:0} Min."
-                    + (appended2 > 0 ? $", {appended2}× Endung angehängt" : "")
+                    + (appendedCount > 0 ? $", {appendedCount}× Endung angehängt" : "")
                     + (sameSlowExt > 0 ? $", {sameSlowExt}× gleiche neue Endung" : "")
                     + $", zuletzt: {path}");
             }
