@@ -15,7 +15,7 @@ public sealed class NotificationScheduler : IDisposable
   private readonly Func<bool> _isPremium;
   private readonly Func<int?> _complianceScore;
   private System.Threading.Timer? _timer;
-  private DateTime _nextStatusCheck = DateTime.MinValue;
+  private DateTime _lastStatusCheck = DateTime.MinValue;
 
   public NotificationScheduler(NotificationService n, EventLog log, Func<bool> sigLoaded, Func<DateTime?> sigNewest, Func<DateTime?> lastIntegrity, Func<Task<IReadOnlyList<StatusItem>>> osStatus, Func<bool> isPremium, Func<int?> complianceScore)
   {
@@ -37,11 +37,11 @@ public sealed class NotificationScheduler : IDisposable
 
     // Starting from MinValue guarantees the first call runs. After that, at least 29 minutes must
     // have passed since the last stamp, so a 30-minute tick that lands a little early still runs.
-    if (now - _nextStatusCheck >= TimeSpan.FromMinutes(29))
+    if (now - _lastStatusCheck >= TimeSpan.FromMinutes(29))
     {
       // The stamp is set before the Premium check and before awaiting, so even a non-Premium call
       // uses up the window, and an overlapping call skips.
-      _nextStatusCheck = now;
+      _lastStatusCheck = now;
       // Status-Prüfungen sind nur in Premium
       if (_isPremium())
       {
