@@ -117,7 +117,7 @@ public sealed class NotificationService
 
     /// <summary>
     /// Schreibt eine Nutzerbenachrichtigung. <paramref name="minInterval"/> drosselt
-    /// (gleicher Vorfall nicht öfter als hierzul). Gibt false, wenn deaktiviert oder gedrosselt.
+    /// (gleicher Vorfall nicht öfter als in diesem Abstand). Gibt false, wenn deaktiviert oder gedrosselt.
     /// </summary>
     public bool Notify(string key, NotifyKind kind, EventLevel level, string title, string message, string? target = null, TimeSpan? minInterval = null, DateTime? now = null)
     {
