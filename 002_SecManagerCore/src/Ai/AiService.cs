@@ -7,7 +7,7 @@ using SecManager.Core.Util;
 /// Facade for the AI layer as seen by the UI: analysis, proposal queue, execution.
 /// Owns the singletons (ledger, audit, gateway configuration).
 ///
-/// Evaluation of a recommendation per SPEC v3 §29 uses the same pieces:
+/// Evaluation of a recommendation uses the same pieces:
 /// this service analyzes EXISTING evidence (never creates new telemetry itself), the
 /// pseudonymized, structured payload goes to the provider, and the response is validated,
 /// deduplicated, policy-checked and audited.
@@ -87,7 +87,7 @@ public sealed class AiService : IDisposable
         // rebuilt. The gateway below does the same.
         Executor = new ResponseExecutor(() => settings().Ai,
                                         Path.Combine(dataDir, "quarantine"), Audit, scan);
-        // Execution goes through this one interface (SPEC v3 §21): until the privileged
+        // Execution goes through this one interface: until the privileged
         // service exists the only executor is the local one, which never treats a
         // proposal as authorization.
         _exec = executor ?? Executor;

@@ -2,7 +2,7 @@ namespace SecManager.Core.Ai;
 
 using System.Net;
 
-/// <summary>Local AI configuration (SPEC v3, section 15.3). Stored in AppSettings.Ai.</summary>
+/// <summary>Local AI configuration. Stored in AppSettings.Ai.</summary>
 public sealed class AiSettings
 {
     public const string ProviderNone = "None";
@@ -118,7 +118,7 @@ public static class AiSettingsValidator
     }
 }
 
-/// <summary>Role decides how far autonomy may go (SPEC v3, section 2 and 14).</summary>
+/// <summary>Role decides how far autonomy may go.</summary>
 public static class AiPolicy
 {
     /// <summary>Max autonomy level allowed for the role — UserPC is hard-capped at 3:

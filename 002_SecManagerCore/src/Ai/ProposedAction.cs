@@ -1,6 +1,6 @@
 namespace SecManager.Core.Ai;
 
-/// <summary>One proposed remedial step (SPEC section 10.5).</summary>
+/// <summary>One proposed remedial step.</summary>
 public sealed record ProposedAction(ActionType Type, string Target, string Rationale);
 
 /// <summary>The steps the finding schema and the executor know; NoAction proposes nothing.</summary>
