@@ -39,7 +39,7 @@ public sealed class AiGateway
     {
         var settings = _settings();
         // Provider "None" counts as off even when Enabled is set, and returns without logging.
-        if (!settings.Enabled || settings.Provider == "None")
+        if (!settings.Enabled || settings.Provider == AiSettings.ProviderNone)
             return new(AiOutcome.Disabled, null, "KI ist aus.");
         if (AiSettingsValidator.Validate(settings).Count > 0)
             return Fail(AiOutcome.Disabled, "Ungültige KI-Konfiguration.");
@@ -48,7 +48,7 @@ public sealed class AiGateway
             return new(AiOutcome.Ok, null, "Keine Ereignisse.");
 
         // Keine stillen Kosten: Budget vor dem Aufruf prüfen.
-        if (settings.Provider == "Cloud" && settings.MonthlyBudgetEur > 0 &&
+        if (settings.Provider == AiSettings.ProviderCloud && settings.MonthlyBudgetEur > 0 &&
             settings.InputPricePerMTokEur + settings.OutputPricePerMTokEur > 0 &&
             _ledger.CostEur(settings) >= settings.MonthlyBudgetEur)
             return Fail(AiOutcome.BudgetExceeded, "Monatsbudget erreicht.");
