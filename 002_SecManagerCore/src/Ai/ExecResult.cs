@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace SecManager.Core.Ai;
 
 /// <summary>Ergebnis einer Ausführung – mit Rücknahmecode, falls die Maßnahme umkehrbar ist.</summary>
