@@ -187,7 +187,7 @@ public sealed record EnrollLink(string Url, string Fingerprint, string Code)
 }
 
 /// <summary>
-/// Device-Agent (§66). Enrollment per Code + Fingerprint-Pinning; Check-in mit Geräte-Geheimnis und Posture.
+/// Device-Agent. Enrollment per Code + Fingerprint-Pinning; Check-in mit Geräte-Geheimnis und Posture.
 /// Kein Softwareinventar, keine Ereignisweiterleitung; der VPN-Zustand wird als `unbekannt` gemeldet.
 /// Anstehende Befehle werden je CommandId nur einmal ausgeführt; ihre Ergebnisse bleiben gepuffert,
 /// bis ein Check-in sie erfolgreich übermittelt hat.
@@ -211,14 +211,14 @@ public sealed class DeviceAgent : IDisposable
     public string OsVersion { get; set; } = Environment.OSVersion.Version.ToString();
     /// <summary>Noch nicht übermittelte Befehlsergebnisse; bleiben offline gepuffert.</summary>
     private readonly List<(string id, bool ok, string msg)> _results = new();
-    /// <summary>Führt Befehle via Plattform-Adapter aus (Schritt 3.2); (ok, reason). Wird von der UI verdrahtet.</summary>
+    /// <summary>Führt Befehle via Plattform-Adapter aus; (ok, reason). Wird von der UI verdrahtet.</summary>
     public Func<string, string, (bool ok, string reason)>? OnCommand { get; set; }
 
     public DeviceAgent(string stateFile, IDeviceTransport net, Func<Dictionary<string, string>> posture, string platform = "windows")
     {
         _file = stateFile; _net = net; _posture = posture; Platform = platform;
         try { if (File.Exists(_file)) _s = JsonSerializer.Deserialize<DeviceAgentState>(File.ReadAllText(_file), J) ?? new(); }
-        catch (JsonException) { /* beschädigte Datei ⇒ unenrolled starten (§55.8) */ }
+        catch (JsonException) { /* beschädigte Datei ⇒ unenrolled starten */ }
     }
 
     public DeviceAgentState State { get { lock (_lock) return JsonSerializer.Deserialize<DeviceAgentState>(JsonSerializer.Serialize(_s))!; } }
@@ -227,12 +227,12 @@ public sealed class DeviceAgent : IDisposable
 
     private string Header() { lock (_lock) return _s.Enrolled ? _s.DeviceId + "." + Secret.Unprotect(_s.SecretProtected) : ""; }
 
-    /// <summary>3.1 meldet kein Softwareinventar — `vorhanden` wäre irreführend und wird serverseitig abgelehnt.</summary>
+    /// <summary>Meldet kein Softwareinventar — `vorhanden` wäre irreführend und wird serverseitig abgelehnt.</summary>
     public async Task<(bool ok, string reason)> EnrollAsync(string url, string fingerprint, string code, string? name = null, string? model = null)
     {
         var reqBody = new { code, hostname = Environment.MachineName, platform = Platform, osVersion = OsVersion, agentVersion = Version,
             deviceName = name ?? Environment.MachineName, model = model ?? "", assetTag = "",
-            // Ehrlich nichts gemeldet (§6.11.1 #32). vorhanden darf nur mit Eintraegen gemeldet werden.
+            // Ehrlich nichts gemeldet. vorhanden darf nur mit Eintraegen gemeldet werden.
             softwareInventory = new { status = "unbekannt", reason = "Software-Inventar ist noch nicht implementiert.", entries = Array.Empty<object>() } };
         int st; string? body;
         try { (st, body) = await _net.SendAsync(url, "POST", DeviceApi.Path("enroll"), null, DeviceApi.Json(reqBody), fingerprint).ConfigureAwait(false); }
@@ -253,7 +253,7 @@ public sealed class DeviceAgent : IDisposable
         return (false, DeviceApi.Err(body, "Enrollment nicht möglich."));
     }
 
-    /// <summary>Meldet die VPN-Fähigkeiten per Check-in an den Device-Service (Schritt 3.2); dessen Antwort trägt
+    /// <summary>Meldet die VPN-Fähigkeiten per Check-in an den Device-Service; dessen Antwort trägt
     /// die wg-quick-Konfiguration des Geräts (`vpnConfig`), die zurückgegeben wird.</summary>
     public async Task<(bool ok, string reason)> FetchVpnConfigAsync()
     {
@@ -271,7 +271,7 @@ public sealed class DeviceAgent : IDisposable
         catch (JsonException) { return (false, "Antwort des Device-Service nicht lesbar."); }
     }
 
-    /// <summary>§66.9: lokalen Gerätezustand und gepufferte Ergebnisse löschen + zurück in Ersteinrichtung.</summary>
+    /// <summary>Lokalen Gerätezustand und gepufferte Ergebnisse löschen + zurück in Ersteinrichtung.</summary>
     public void Unenroll() { lock (_lock) { _s = new(); _results.Clear(); Save(); } Changed?.Invoke(); }
 
     /// <summary>Check-in mit Posture und gepufferten Ergebnissen; übernimmt den Takt und führt neue Befehle aus.</summary>
@@ -302,7 +302,7 @@ public sealed class DeviceAgent : IDisposable
             (var st, var body) = await _net.SendAsync(_s.BaseUrl, "POST", DeviceApi.Path("checkin"), Header(), DeviceApi.Json(new
             {
                 agentVersion = Version,
-                // Ergebnisse früherer Befehle, die der Server noch nicht erhalten hat (§66.14).
+                // Ergebnisse früherer Befehle, die der Server noch nicht erhalten hat.
                 results = pending.Select(r => new { id = r.id, ok = r.ok, message = r.msg }).ToArray(),
                 capabilities,
                 posture = new

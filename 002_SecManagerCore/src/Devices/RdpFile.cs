@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace SecManager.Core.Devices;
 
 /// <summary>
-/// Baut den Inhalt der <c>.rdp</c>-Datei für eine registrierte Windows-Maschine (Schritt 4.1, §66.9).
+/// Baut den Inhalt der <c>.rdp</c>-Datei für eine registrierte Windows-Maschine.
 /// Kein Passwort — die Anmeldedaten fragt der RDP-Client ab. Umleitungen von Zwischenablage, Laufwerken
 /// und Geräten sind abgeschaltet.
 /// </summary>

@@ -4,7 +4,7 @@ using System.Security;
 namespace SecManager.Core.Devices;
 
 /// <summary>
-/// Posture-Ermittlung für Linux und macOS (§66, 12.16). Was ein Werkzeug nicht eindeutig liefert, bleibt weg.
+/// Posture-Ermittlung für Linux und macOS. Was ein Werkzeug nicht eindeutig liefert, bleibt weg.
 /// </summary>
 public static class UnixPosture
 {
@@ -72,7 +72,7 @@ public static class UnixPosture
 
     // ── Zusammenführung ──
 
-    /// <summary>Linux-Posture (§66.8.1): Root-Verschlüsselung, Firewall, apt/dpkg, ausgewertete sshd_config, efivars, TPM.</summary>
+    /// <summary>Linux-Posture: Root-Verschlüsselung, Firewall, apt/dpkg, ausgewertete sshd_config, efivars, TPM.</summary>
     public static Dictionary<string, string> CollectLinux(Func<DateTime>? now = null)
     {
         var f = new Dictionary<string, string>();
@@ -106,7 +106,7 @@ public static class UnixPosture
         }
         try
         {
-            // Ohne EFI ⇒ unbekannt (§55.8); EFI ohne SecureBoot-Variable ⇒ aus.
+            // Ohne EFI ⇒ unbekannt; EFI ohne SecureBoot-Variable ⇒ aus.
             var efi = Directory.Exists("/sys/firmware/efi/efivars") ? Directory.GetFiles("/sys/firmware/efi/efivars", "SecureBoot-*").FirstOrDefault() : null;
             if (efi != null) f["secureBoot"] = B(SecureBootFromEfiVar(File.ReadAllBytes(efi)));
             else if (Directory.Exists("/sys/firmware/efi")) f["secureBoot"] = "false";

@@ -6,7 +6,7 @@ using Microsoft.Win32;
 namespace SecManager.Core.Devices;
 
 /// <summary>
-/// Posture-Sammlung des Device-Agent (§66, Schritt 3.1). EIN kombiniertes PowerShell-Skript erfasst die am Gerät
+/// Posture-Sammlung des Device-Agent. EIN kombiniertes PowerShell-Skript erfasst die am Gerät
 /// messbaren Felder; Bildschirmsperre und RDP werden nativ aus der Registry gelesen. Was das Skript nicht liefert,
 /// bleibt weg statt geraten. Nur unter Windows.
 /// </summary>
@@ -24,7 +24,7 @@ public static class WindowsPosture
         "try{$t=Get-CimInstance -Namespace root/cimv2/security/microsoftTpm -ClassName Win32_Tpm -ErrorAction Stop;if($t){$o.tpm=[bool]$t.IsEnabled_InitialValue}}catch{}\n" +
         "foreach($k in $o.Keys){ $k + '=' + ([string]$o[$k]).ToLower() }";
 
-    /// <summary>Parst Skript-Ausgabe `key=wert`; ungültige/fremde Zeilen werden ignoriert (§55.8).</summary>
+    /// <summary>Parst Skript-Ausgabe `key=wert`; ungültige/fremde Zeilen werden ignoriert.</summary>
     public static Dictionary<string, string> ParseLines(IEnumerable<string> lines)
     {
         var r = new Dictionary<string, string>();
@@ -36,7 +36,7 @@ public static class WindowsPosture
         return r;
     }
 
-    /// <summary>Sammelt die Windows-Posture-Felder; die Zahl offener Alarme wird optional mitgegeben (§66).</summary>
+    /// <summary>Sammelt die Windows-Posture-Felder; die Zahl offener Alarme wird optional mitgegeben.</summary>
     public static Dictionary<string, string> Collect(int? openAlerts = null)
     {
         var f = new Dictionary<string, string>();
