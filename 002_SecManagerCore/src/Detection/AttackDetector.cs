@@ -234,7 +234,7 @@ public static class AttackDetector
         // Each other rule group adds its heaviest weight, plus 1 per repeat up to 2, and there are
         // 2 points for every phase beyond the first. For example, defender-off (5) plus
         // service-susp (5) across two phases gives 5 + 5 + 2 = 12, which is Intrusion at "normal".
-        var attack = byRule.Where(g => g.First().Source != "Integrität").Sum(Group) + contexts + 2 * (phases - 1);
+        var attack = byRule.Where(g => g.First().Source != "Integrität").Sum(Group) + contexts + PhaseBonus * (phases - 1);
         // Clusters scoring below the Notice threshold produce no alert at all.
         if (attack < th.Notice) return null;
 
