@@ -67,8 +67,8 @@ public sealed class PersistenceProbe
             // Text after the first bar, e.g. "Aufgabe|\Foo\Bar" gives "\Foo\Bar".
             var item = key[(key.IndexOf('|') + 1)..];
             // Hosts values are always "aktiv", so hosts entries never match and stay at Warning.
-            var neu = kind == "Administrator" || SuspiciousPath.IsMatch(val);
-            _events.Write(neu ? EventLevel.Critical : EventLevel.Warning, Source,
+            var critical = kind == "Administrator" || SuspiciousPath.IsMatch(val);
+            _events.Write(critical ? EventLevel.Critical : EventLevel.Warning, Source,
                 $"{(isNew ? "Neu" : "Geändert")}: {kind} – {item}",
                 val.Length > 400 ? val[..400] : val);
             // Updating the baseline here reports each change only once.
