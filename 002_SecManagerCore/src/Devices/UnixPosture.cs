@@ -76,8 +76,7 @@ public static class UnixPosture
     public static Dictionary<string, string> CollectLinux(Func<DateTime>? now = null)
     {
         var f = new Dictionary<string, string>();
-        var now2 = now ?? (() => DateTime.UtcNow);
-        var current = now2();
+        var current = now?.Invoke() ?? DateTime.UtcNow;
         var rootSource = (Run("findmnt", "-no SOURCE /")?.Trim() ?? "");
         if (rootSource.StartsWith("/dev/"))
         {
