@@ -569,8 +569,7 @@ public sealed class DetectionService : IDisposable
             psi.ArgumentList.Add("-NoProfile");
             psi.ArgumentList.Add("-Command");
             psi.ArgumentList.Add("Start-MpScan -ScanType QuickScan");
-            var p = Process.Start(psi);
-            p?.Dispose();
+            Process.Start(psi)?.Dispose();
             return "Schnellscan gestartet. Das Ergebnis zeigt die Windows-Sicherheit.";
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
