@@ -143,7 +143,7 @@ public sealed class DetectionService : IDisposable
             try { RunOnce(); }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                _events.Write(SecManager.Core.Events.EventLevel.Warning, "Angriffserkennung", "Prüflauf fehlgeschlagen.", ex.GetType().Name);
+                _events.Write(SecManager.Core.Events.EventLevel.Warning, AttackDetector.OwnSource, "Prüflauf fehlgeschlagen.", ex.GetType().Name);
             }
         }, null, TimeSpan.FromSeconds(30), TimeSpan.FromMinutes(min));
     }
@@ -170,7 +170,7 @@ public sealed class DetectionService : IDisposable
                 try { _bridge.Poll(); }
                 catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
                 {
-                    _events.Write(SecManager.Core.Events.EventLevel.Info, "Angriffserkennung",
+                    _events.Write(SecManager.Core.Events.EventLevel.Info, AttackDetector.OwnSource,
                         "Defender-Zustand konnte nicht gelesen werden.", ex.GetType().Name);
                 }
             }
@@ -197,7 +197,7 @@ public sealed class DetectionService : IDisposable
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    _events.Write(SecManager.Core.Events.EventLevel.Info, "Angriffserkennung",
+                    _events.Write(SecManager.Core.Events.EventLevel.Info, AttackDetector.OwnSource,
                         "Windows-Protokolle konnten nicht gelesen werden.", ex.GetType().Name);
                 }
             }
@@ -210,7 +210,7 @@ public sealed class DetectionService : IDisposable
                 try { _probe.Run(); }
                 catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
                 {
-                    _events.Write(SecManager.Core.Events.EventLevel.Info, "Angriffserkennung", "Autostart-Beobachtung fehlgeschlagen.", ex.GetType().Name);
+                    _events.Write(SecManager.Core.Events.EventLevel.Info, AttackDetector.OwnSource, "Autostart-Beobachtung fehlgeschlagen.", ex.GetType().Name);
                 }
             }
 
@@ -293,7 +293,7 @@ public sealed class DetectionService : IDisposable
             {
                 // Critical and above go to the log as Alert, everything else as Warning.
                 _events.Write(a.Severity >= AlertSeverity.Critical ? SecManager.Core.Events.EventLevel.Alert : SecManager.Core.Events.EventLevel.Warning,
-                    "Angriffserkennung",
+                    AttackDetector.OwnSource,
                     $"Angriffserkennung ({SeverityName(a.Severity)}): {a.Title}",
                     a.Summary,
                     "D-" + a.Id[2..] + "-" + ((int)a.Severity));
@@ -505,7 +505,7 @@ public sealed class DetectionService : IDisposable
             Save();
         }
         _events.Write(result.Ok ? SecManager.Core.Events.EventLevel.Info : SecManager.Core.Events.EventLevel.Warning,
-            "Angriffserkennung", "Gegenmaßnahme: " + m.Label, result.Message);
+            AttackDetector.OwnSource, "Gegenmaßnahme: " + m.Label, result.Message);
         Changed?.Invoke();
         return result;
     }
