@@ -227,21 +227,21 @@ public sealed class DetectionService : IDisposable
                     // Vorhandene Warnung mit gleicher Kennung ODER mit
                     // überlappenden Beweisen (erkennungsunabhängig). So bleibt
                     // die Kontinuität, wenn sich der Schlüssel ändert.
-                    var ins = _alerts
+                    var related = _alerts
                         .Where(x => x.Id == c.Id || x.EvidenceIds.Intersect(c.EvidenceIds).Any())
                         .OrderBy(x => x.FirstTime).ToList();
                     // When several stored alerts match, the one with the oldest FirstTime is kept.
                     // The others are set to Resolved and their evidence ids are merged into it.
                     // Example: alerts with evidence {1,2} and {2,3} both overlap a candidate with
                     // {2}. The older one keeps {1,2,3} and the newer one is resolved.
-                    var existing = ins.FirstOrDefault();
+                    var existing = related.FirstOrDefault();
                     var wasNew = existing is null;
                     // A new alert takes the candidate's Id and FirstTime. For an existing alert,
                     // FirstTime is never changed afterwards.
                     existing ??= new DetectionAlert { Id = c.Id, FirstTime = c.FirstTime };
                     if (wasNew) _alerts.Add(existing);
                     // Ältestes Fingerprint als Referenz nehmen, andere verlinken.
-                    foreach (var dup in ins.Skip(1))
+                    foreach (var dup in related.Skip(1))
                     {
                         dup.Status = AlertStatus.Resolved;
                         existing.EvidenceIds = existing.EvidenceIds.Union(dup.EvidenceIds).ToList();
