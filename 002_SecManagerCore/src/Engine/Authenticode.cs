@@ -4,7 +4,7 @@ namespace SecManager.Core.Engine;
 
 /// <summary>
 /// Authenticode signature check via WinVerifyTrust — the same validation the Windows loader runs
-/// when it maps a DLL. This is the trust anchor for §3.6/§4.6/§5.5, and it is deliberately
+/// when it maps a DLL. This is the trust anchor, and it is deliberately
 /// independent of Wagley: a product's self-integrity that relied on Wagley would be circular.
 ///
 /// Revocation checking is off on purpose. A hook runs inside arbitrary processes, possibly
