@@ -17,7 +17,7 @@ public sealed class ClamPatternDetector : IDetector
         if (!patterns.Frozen ||
             (patterns.NdbCount == 0 && patterns.LdbCount == 0 && patterns.SectionCount == 0))
             return [];
-        int len = (int)Math.Min(ctx.Length, 64 * 1024 * 1024);
+        int len = (int)Math.Min(ctx.Length, PatternStore.MaxScanBytes);
         byte[] buf = ArrayPool<byte>.Shared.Rent(Math.Max(len, 16));
         try
         {
