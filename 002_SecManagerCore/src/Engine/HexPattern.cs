@@ -28,7 +28,7 @@ public sealed class HexPattern
     /// </summary>
     public sealed record Alt(Lit[] Options) : El;
     /// <summary>
-    /// After Parse a Gap is never the first or the last element, which M relies on when it reads
+    /// After Parse a Gap is never the first or the last element, which MatchFrom relies on when it reads
     /// Elements[i + 1].
     /// </summary>
     public sealed record Gap(int Min, int Max) : El;               // Max = -1 unbegrenzt
@@ -263,14 +263,14 @@ public sealed class HexPattern
         if (start < 0) return false;
         int steps = 0;
         // The match must also leave TrailingMin bytes before len.
-        return M(0, start, d, len, ref steps, out int end) && end + TrailingMin <= len;
+        return MatchFrom(0, start, d, len, ref steps, out int end) && end + TrailingMin <= len;
     }
 
     /// <summary>
     /// Backtracking over the elements from index i at buffer position pos. On success, end is the
     /// position after the last element.
     /// </summary>
-    private bool M(int i, int pos, byte[] d, int n, ref int steps, out int end)
+    private bool MatchFrom(int i, int pos, byte[] d, int n, ref int steps, out int end)
     {
         end = pos;
         if (++steps > MaxSteps) return false;
@@ -279,12 +279,12 @@ public sealed class HexPattern
         {
             case Lit l:
                 // The bounds check comes first so that Eq never reads past n.
-                return pos + l.Length <= n && Eq(d, pos, l) && M(i + 1, pos + l.Length, d, n, ref steps, out end);
+                return pos + l.Length <= n && Eq(d, pos, l) && MatchFrom(i + 1, pos + l.Length, d, n, ref steps, out end);
             case Alt a:
                 // Options are tried in order, and the first one whose continuation also matches
                 // wins.
                 foreach (Lit l in a.Options)
-                    if (pos + l.Length <= n && Eq(d, pos, l) && M(i + 1, pos + l.Length, d, n, ref steps, out end)) return true;
+                    if (pos + l.Length <= n && Eq(d, pos, l) && MatchFrom(i + 1, pos + l.Length, d, n, ref steps, out end)) return true;
                 return false;
             case Gap g:
             {
@@ -304,12 +304,12 @@ public sealed class HexPattern
                         if (idx < 0) return false;
                         // The loop's j++ resumes the search one byte past this hit.
                         j += idx; if (j > hi) return false;
-                        if (M(i + 1, j, d, n, ref steps, out end)) return true;
+                        if (MatchFrom(i + 1, j, d, n, ref steps, out end)) return true;
                     }
                     return false;
                 }
                 for (int j = lo; j <= hi; j++)
-                    if (M(i + 1, j, d, n, ref steps, out end)) return true;
+                    if (MatchFrom(i + 1, j, d, n, ref steps, out end)) return true;
                 return false;
             }
         }
