@@ -171,15 +171,15 @@ public sealed class PatternStore
             bool fold = mods.Contains('i');
             // "w" alone gives only the wide form. "wa" gives both forms as two entries with the
             // same Sub. Neither gives only the plain form.
-            bool pe = mods.Contains('w') && !mods.Contains('a');
+            bool wideOnly = mods.Contains('w') && !mods.Contains('a');
             bool both = mods.Contains('w') && mods.Contains('a');
-            if (!pe || both)
+            if (!wideOnly || both)
             {
                 var p = HexPattern.Parse(hex, out var serr, fold, false);
                 if (p is null) { Skip("ldb", "Teilsignatur: " + serr); return; }
                 subs.Add(new Entry { P = p, Off = off, Target = target, Name = name, Ldb = ldbIndex, Sub = i - 3, Fold = fold });
             }
-            if (pe || both)
+            if (wideOnly || both)
             {
                 var p = HexPattern.Parse(hex, out var serr, fold, true);
                 if (p is null) { Skip("ldb", "Teilsignatur: " + serr); return; }
@@ -209,18 +209,18 @@ public sealed class PatternStore
     {
         var f = line.Split(':');
         if (f.Length < 3) { Skip(kind, "Format"); return; }
-        long folder = -1;
-        if (f[0] != "*" && !long.TryParse(f[0], out folder)) { Skip(kind, "Format"); return; }
+        long size = -1;
+        if (f[0] != "*" && !long.TryParse(f[0], out size)) { Skip(kind, "Format"); return; }
         var h = f[1].Trim().ToLowerInvariant();
         // Only MD5, SHA1 or SHA256 lengths (32, 40 or 64 hex digits) are accepted.
         if ((h.Length != 32 && h.Length != 40 && h.Length != 64) || !h.All(Uri.IsHexDigit)) { Skip(kind, "Hash"); return; }
         // "*" heißt: der Abschnitt darf jede Größe haben.
-        var szb = Convert.FromHexString(h[..32]);
+        var hashBytes = Convert.FromHexString(h[..32]);
         // Only the first 16 hash bytes enter the key, and Kind keeps the hash types apart. A real
         // size is capped at uint.MaxValue - 1 so it never equals the "*" marker. For example,
         // 5000000000 becomes 4294967294.
-        var k = new SecKey(BitConverter.ToUInt64(szb, 0), BitConverter.ToUInt64(szb, 8),
-            folder < 0 ? uint.MaxValue : (uint)Math.Min(folder, uint.MaxValue - 1),
+        var k = new SecKey(BitConverter.ToUInt64(hashBytes, 0), BitConverter.ToUInt64(hashBytes, 8),
+            size < 0 ? uint.MaxValue : (uint)Math.Min(size, uint.MaxValue - 1),
             (byte)(h.Length == 32 ? 0 : h.Length == 40 ? 1 : 2));
         // A duplicate still counts as accepted.
         if (_sections.ContainsKey(k)) { Ok(kind); return; }   // doppelter Listeneintrag: erster gewinnt
