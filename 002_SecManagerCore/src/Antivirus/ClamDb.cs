@@ -81,7 +81,7 @@ public static class CvdReader
             var pad = (size + 511) / 512 * 512;
 
             // GetExtension keeps the dot, so the set must hold lowercase entries like ".ndb".
-            if (!extensions.Contains((Path.GetExtension(name)).ToLowerInvariant()))
+            if (!extensions.Contains(Path.GetExtension(name).ToLowerInvariant()))
             {
                 Skip(gz, pad);
                 continue;
@@ -251,8 +251,7 @@ public static class CvdUpdateRunner
         if (!set.Success)
             return (false, "cvdupdate nicht eingerichtet (pip install cvdupdate): " + set.Output);
 
-        var (ok, output) = await Run(py, ["-m", "cvdupdate", "update"], ct);
-        return (ok, output);
+        return await Run(py, ["-m", "cvdupdate", "update"], ct);
     }
 
     private static async Task<(bool Success, string Output)> Run(string exe,

@@ -47,8 +47,8 @@ public sealed class LogicalSig
             }
             case Group { IsAnd: false } any:
                 return any.Items.Any(x => Eval(x, counts));
-            case Group:
-                return ((Group)n).Items.All(x => Eval(x, counts));
+            case Group all:
+                return all.Items.All(x => Eval(x, counts));
             default:
                 return false;
         }

@@ -46,7 +46,7 @@ public sealed class PatternStore
     {
         _cov[kind] = (_cov.GetValueOrDefault(kind).OkCount, _cov.GetValueOrDefault(kind).SkippedCount + 1);
         if (!_why.TryGetValue(kind, out var m)) _why[kind] = m = new();
-        m[why] = (m.GetValueOrDefault(why)) + 1;
+        m[why] = m.GetValueOrDefault(why) + 1;
     }
 
     private readonly List<Entry> _entries = [];
@@ -383,7 +383,7 @@ public sealed class PatternStore
         _lowerSrc = null;
         var result = new List<Detection>();
         // Converted to Stopwatch ticks, e.g. 15 * Frequency ticks after now.
-        long deadline = Stopwatch.GetTimestamp() + (long)MaxFileSeconds * Stopwatch.Frequency;
+        long deadline = Stopwatch.GetTimestamp() + MaxFileSeconds * Stopwatch.Frequency;
         if (len < 4 && _sections.Count == 0) return result;
         var pe = PeLayout.TryParse(d, len);
         long entryPoint = pe?.EntryPoint ?? -1;
@@ -401,8 +401,8 @@ public sealed class PatternStore
             {
                 long size = s.RawSize;
                 // Empty sections and sections that start past the data are skipped.
-                if (size == 0 || (long)s.RawPtr >= len) continue;
-                int n = (int)Math.Min(size, len - (long)s.RawPtr);
+                if (size == 0 || s.RawPtr >= len) continue;
+                int n = (int)Math.Min(size, len - s.RawPtr);
                 var b = d.AsSpan((int)s.RawPtr, n);
                 if (n != size) continue; // Abschnitt über das Dateiende hinaus
 
@@ -456,11 +456,10 @@ public sealed class PatternStore
                 if (!idx.Any) return;
                 if (!ScanIndex(idx, data, n, (i, ids) =>
                 {
-                    int ke = PatLen;
                     // ce is true when the 8 bytes after the key fit in the buffer. Otherwise the
                     // anchor is compared directly.
-                    bool ce = i + ke + 8 <= n;
-                    ulong tail = ce ? MemoryMarshal.Read<ulong>(data.AsSpan(i + ke)) : 0;
+                    bool ce = i + PatLen + 8 <= n;
+                    ulong tail = ce ? MemoryMarshal.Read<ulong>(data.AsSpan(i + PatLen)) : 0;
                     foreach (var (id, want, care) in ids)
                     {
                         // want already has zeros wherever care is zero, so masking the data is

@@ -65,7 +65,7 @@ public sealed class PeDetector : IDetector
             }
         }
         var text = Encoding.Latin1.GetString(ctx.Head);
-        if ((new[] { "VirtualAllocEx", "WriteProcessMemory", "CreateRemoteThread" }).All(text.Contains))
+        if (new[] { "VirtualAllocEx", "WriteProcessMemory", "CreateRemoteThread" }.All(text.Contains))
             result.Add(new Detection("Heuristik", "Kombination typischer Prozess-Injection-Funktionen", 30));
         if (text.Contains("SetWindowsHookEx") && text.Contains("GetAsyncKeyState"))
             result.Add(new Detection("Heuristik", "Kombination typischer Keylogger-Funktionen", 25));
