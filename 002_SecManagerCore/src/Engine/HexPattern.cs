@@ -128,9 +128,9 @@ public sealed class HexPattern
             {
                 // For example, "?A" gives value 0x0A and mask 0x0F, so only the low nibble must
                 // match.
-                int vNib = ch == '?' ? 0 : Nib(ch), mNib = hex[i + 1] == '?' ? 0 : Nib(hex[i + 1]);
+                int hiNib = ch == '?' ? 0 : Nib(ch), loNib = hex[i + 1] == '?' ? 0 : Nib(hex[i + 1]);
                 byte m = (byte)((ch == '?' ? 0 : 0xF0) | (hex[i + 1] == '?' ? 0 : 0x0F));
-                cur.Add(((byte)((vNib << 4) | mNib), m));
+                cur.Add(((byte)((hiNib << 4) | loNib), m));
                 i += 2;
                 continue;
             }
