@@ -12,7 +12,7 @@ public sealed class FileContext
     public required string Name { get; init; }    // virus name / original file name
     public required long Length { get; init; }
     public required System.IO.Stream Stream { get; init; }   // positioned at 0
-    public required byte[] Head { get; init; }    // first ≤4096 bytes (sniffing/offset 0)
+    public required byte[] Head { get; init; }    // first ≤1 MiB (sniffing/offset 0)
     public required string Md5 { get; init; }
     public required string Sha1 { get; init; }
     public required string Sha256 { get; init; }

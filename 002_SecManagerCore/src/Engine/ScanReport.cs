@@ -1,6 +1,6 @@
 namespace SecManager.Core.Engine;
 
-/// <summary><see cref="CarveFile"/> records every path it cannot read/open in <paramref name="Skipped"/>
+/// <summary><see cref="ScanEngine.Scan"/> records every path it cannot read/open in <paramref name="Skipped"/>
 /// rather than dropping it silently. A permission-denied/locked/vanished file must never be
 /// reported as equivalent to "verified clean" — <c>Complete == false</c> means the scan scope
 /// was not fully examined.</summary>
