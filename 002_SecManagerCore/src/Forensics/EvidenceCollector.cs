@@ -190,8 +190,8 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
                 {
                     // The first hash covers only the bytes written to the entry, so hashes.sha256
                     // verifies against the ZIP contents. The second covers the whole source file.
-                    var (fileHash, full, partial, taken) = AddFile(zip, entry, c.Path, opts.MaxFileBytes);
-                    hashLines.Add(fileHash + "  " + entry);
+                    var (entryHash, fileHash, partial, taken) = AddFile(zip, entry, c.Path, opts.MaxFileBytes);
+                    hashLines.Add(entryHash + "  " + entry);
                     object? orig = null;
                     if (backup != null && TryPair(c.Path, out var o))
                     {
@@ -217,8 +217,8 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
                         truncated = partial,
                         createdUtc = c.Created.ToString("o"),
                         modifiedUtc = c.Modified.ToString("o"),
-                        sha256 = fileHash,
-                        fileSha256 = full,
+                        sha256 = entryHash,
+                        fileSha256 = fileHash,
                         entropy = Math.Round(c.Entropy, 3),
                         magic = c.Magic,
                         originalPairing = orig
@@ -238,17 +238,17 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
                 try
                 {
                     // Notes are capped at 512 KiB each.
-                    var (file, _, _, lenB) = AddFile(zip, entry, n.Path, 512 * 1024);
+                    var (entryHash, _, _, taken) = AddFile(zip, entry, n.Path, 512 * 1024);
                     noteEntries.Add(new
                     {
                         id,
                         entry,
                         originalFileName = Path.GetFileName(n.Path),
-                        size = lenB,
-                        sha256 = file,
+                        size = taken,
+                        sha256 = entryHash,
                         keywords = NoteText.Matches(n.Text).Select(m => m.Value.ToLowerInvariant()).Distinct().Take(12)
                     });
-                    hashLines.Add(file + "  " + entry);
+                    hashLines.Add(entryHash + "  " + entry);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 { warnings.Add(id + ": Notiz nicht lesbar."); }
@@ -401,23 +401,23 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
     {
         using var src = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         using var dst = zip.CreateEntry(entryName, CompressionLevel.Optimal).Open();
-        using var full = SHA256.Create();
-        using var part = SHA256.Create();
+        using var entryHash = SHA256.Create();
+        using var fileHash = SHA256.Create();
         var buf = new byte[81920];
         long taken = 0, size = 0;
         int n;
         while ((n = src.Read(buf, 0, buf.Length)) > 0)
         {
-            part.TransformBlock(buf, 0, n, null, 0);
+            fileHash.TransformBlock(buf, 0, n, null, 0);
             size += n;
             // Reading continues past the cap so the whole-file hash still sees every byte.
             // Example: with max 1 MiB and a 3 MiB file, 1 MiB is written and Truncated is true.
             int take = (int)Math.Min(n, Math.Max(0, max - taken));
-            if (take > 0) { dst.Write(buf, 0, take); full.TransformBlock(buf, 0, take, null, 0); taken += take; }
+            if (take > 0) { dst.Write(buf, 0, take); entryHash.TransformBlock(buf, 0, take, null, 0); taken += take; }
         }
         // Empty final blocks complete both hashes after streaming.
-        full.TransformFinalBlock([], 0, 0); part.TransformFinalBlock([], 0, 0);
-        return (Convert.ToHexString(full.Hash!).ToLowerInvariant(), Convert.ToHexString(part.Hash!).ToLowerInvariant(), size > taken, taken);
+        entryHash.TransformFinalBlock([], 0, 0); fileHash.TransformFinalBlock([], 0, 0);
+        return (Convert.ToHexString(entryHash.Hash!).ToLowerInvariant(), Convert.ToHexString(fileHash.Hash!).ToLowerInvariant(), size > taken, taken);
     }
     private static void AddText(ZipArchive zip, string name, string text)
     {
