@@ -139,7 +139,7 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
         // An inner document extension, as in "report.docx.locked", bypasses the count rule, but
         // the entropy test still applies.
         var encrypted = cands.Where(c => !c.Exe && (HasKnownInnerExt(c) || keep(c)))
-            .Where(probablyEncrypted).ToList();
+            .Where(ProbablyEncrypted).ToList();
         // Executables are only hashed and listed, never packed, and at most 50 are kept.
         var exes = cands.Where(c => c.Exe && c.Created.ToLocalTime() >= since).Take(50).ToList();
 
@@ -260,8 +260,8 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
 
             var times = encrypted.Select(c => c.Modified).OrderBy(t => t).ToList();
             // Timestamps are bucketed by whole minute. With no candidates the maximum is 0.
-            int maxMin = times.GroupBy(t => new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0)).Select(g => g.Count()).DefaultIfEmpty(0).Max();
-            var byExtC = encrypted.GroupBy(c => c.Ext).ToDictionary(g => g.Key, g => g.Count());
+            int maxPerMinute = times.GroupBy(t => new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0)).Select(g => g.Count()).DefaultIfEmpty(0).Max();
+            var encryptedByExt = encrypted.GroupBy(c => c.Ext).ToDictionary(g => g.Key, g => g.Count());
             var manifest = new
             {
                 schema = Schema,
@@ -280,10 +280,10 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
                 summary = new
                 {
                     encryptedCandidates = encrypted.Count,
-                    byExtension = byExtC,
+                    byExtension = encryptedByExt,
                     firstUtc = times.FirstOrDefault().ToString("o"),
                     lastUtc = times.LastOrDefault().ToString("o"),
-                    maxFilesPerMinute = maxMin,
+                    maxFilesPerMinute = maxPerMinute,
                     ransomNotes = noteEntries.Count,
                     entropyMean = encrypted.Count == 0 ? 0 : Math.Round(encrypted.Average(c => c.Entropy), 3)
                 },
@@ -307,13 +307,13 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
             AddText(zip, "iocs.json", JsonSerializer.Serialize(new
             {
                 schema = "secevidence-iocs/1",
-                extensions = byExtC.Keys,
+                extensions = encryptedByExt.Keys,
                 encryptionDetectedInNames = encrypted.Count(HasKnownInnerExt) > encrypted.Count / 2,
                 ransomNoteFilenames = noteEntries.Select(x => ((dynamic)x).originalFileName),
                 ransomNoteSha256 = noteEntries.Select(x => ((dynamic)x).sha256),
                 magicPrefix = encrypted.GroupBy(c => c.Magic.Length >= 8 ? c.Magic[..8] : c.Magic).ToDictionary(g => g.Key, g => g.Count()),
                 entropyMean = manifest.summary.entropyMean,
-                maxFilesPerMinute = maxMin,
+                maxFilesPerMinute = maxPerMinute,
             }, new JsonSerializerOptions { WriteIndented = true }));
             if (opts.IncludeEvents)
             {
@@ -461,7 +461,7 @@ public sealed partial class EvidenceCollector(Func<AppSettings> settings, EventL
     }
 
     // Small files need less entropy to count as encrypted
-    private static bool probablyEncrypted(Cand c)
+    private static bool ProbablyEncrypted(Cand c)
     {
         // Files of 4096 bytes or more need at least 7.0.
         return c.Size >= 64 && c.Entropy >= (c.Size >= 4096 ? 7.0 : 5.5);
