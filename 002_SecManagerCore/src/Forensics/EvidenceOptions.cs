@@ -10,11 +10,11 @@ public sealed class EvidenceOptions
     public bool IncludeEvents { get; set; } = true;
     public int MaxSamples { get; set; } = 25;
     /// <summary>
-    /// Per-file cap of 10 MiB, or 10,485,760 bytes.
+    /// Per-file cap of 10 MiB.
     /// </summary>
     public long MaxFileBytes { get; set; } = 10 * 1024 * 1024;
     /// <summary>
-    /// Cap on total bytes of 150 MiB, or 157,286,400 bytes.
+    /// Cap on total bytes of 150 MiB.
     /// </summary>
     public long MaxTotalBytes { get; set; } = 150L * 1024 * 1024;
 }
