@@ -54,10 +54,10 @@ public static partial class ElevatedActions
             return true;
         }
         if (ResponseExecutor.IsProtected(full)) return true;
-        var winDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         // The trailing separator keeps sibling folders whose names only start with "Microsoft"
         // from matching.
-        return full.StartsWith(System.IO.Path.Combine(winDir, "Microsoft") + "\\",
+        return full.StartsWith(System.IO.Path.Combine(programData, "Microsoft") + "\\",
             StringComparison.OrdinalIgnoreCase);
     }
 
