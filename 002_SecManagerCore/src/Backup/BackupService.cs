@@ -508,8 +508,8 @@ public sealed partial class BackupService : IDisposable
     /// <summary>Einen ausgeführten Rollback zurücknehmen.</summary>
     public (int Reverted, int Skipped) UndoRollback(string rollbackId)
     {
-        var jP = Path.Combine(_dataDir, "rollback", rollbackId, "journal.json");
-        var j = JsonSerializer.Deserialize<RollbackJournal>(File.ReadAllText(jP)) ?? throw new InvalidOperationException("Journal nicht lesbar.");
+        var journalPath = Path.Combine(_dataDir, "rollback", rollbackId, "journal.json");
+        var j = JsonSerializer.Deserialize<RollbackJournal>(File.ReadAllText(journalPath)) ?? throw new InvalidOperationException("Journal nicht lesbar.");
         int reverted = 0, skipped = 0;
         foreach (var it in j.Items)
         {
@@ -643,13 +643,13 @@ public sealed partial class BackupService : IDisposable
     /// </summary>
     public string MetadataJson()
     {
-        var shape = Isolation();
+        var isolation = Isolation();
         return JsonSerializer.Serialize(new
         {
             format = "secbackup/1",
             computer = Environment.MachineName,
             timeUtc = _now().ToString("o"),
-            separate = new { ok = shape.Separate, reason = shape.Description },
+            separate = new { ok = isolation.Separate, reason = isolation.Description },
             keeping = new { generations = _settings().Backup.KeepGenerations, intervalHours = _settings().Backup.IntervalHours },
             generations = Generations.Select(g => new { id = g.Id, timeUtc = g.TimeUtc.ToString("o"), kind = g.Kind,
                 reason = g.Reason, files = g.Files, stored = g.Stored, bytes = g.Bytes,
