@@ -51,7 +51,7 @@ public sealed class SelfElevatingRunner : IElevatedRunner
             {
                 UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden,
                 ArgumentList = { "--elevated", base64, resultPath },
-            })!;
+            });
             if (p is null) return new(false, "Hilfsprozess konnte nicht gestartet werden.");
             // A shadow copy gets 180 seconds and other actions 90. A timed network cut returns
             // within this through its interim result.
