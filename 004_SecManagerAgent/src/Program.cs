@@ -175,7 +175,7 @@ public static class Program
             case "posture":
             {
                 var posture = OperatingSystem.IsWindows()
-                    ? (Dictionary<string, string>)WindowsPosture.Collect()
+                    ? WindowsPosture.Collect()
                     : UnixPosture.Collect();
                 foreach (var k in posture.OrderBy(k => k.Key))
                     Console.WriteLine(k.Key + " = " + k.Value);
