@@ -50,8 +50,7 @@ public static class Program
             ? (() => WindowsPosture.Collect()) : UnixPosture.Collect;
         return new DeviceAgent(file, net, posture, PlatformId)
         {
-            OsVersion = OsVersionText()
-            ,
+            OsVersion = OsVersionText(),
             OnCommand = (type, msg) =>
             {
                 Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] {M("Befehl vom Master", "command from master")}: {type}");
