@@ -130,7 +130,7 @@ public partial class DashboardView : UserControl, IRefreshable
         }
 
         // Ereignisse (letzte 24 Std.)
-        var evRecent = Services.Events.Recent(300).Where(x => x.Level != EventLevel.Info && (System.DateTime.Now - x.Time).TotalHours < 24).ToList();
+        var evRecent = Services.Events.Recent(300).Where(x => x.Level != EventLevel.Info && (DateTime.Now - x.Time).TotalHours < 24).ToList();
         // Only non-Info events under 24 hours old are counted, taken from the 300 returned by
         // `Recent`.
         int alerts = evRecent.Count(x => x.Level >= EventLevel.Alert);
@@ -219,7 +219,7 @@ public partial class DashboardView : UserControl, IRefreshable
     /// qualify, the placeholder line is shown.
     /// </summary>
     private void ShowEvents() => Events.ItemsSource = Services.Events.Recent(40)
-        .Where(x => x.Level != Core.Events.EventLevel.Info).Take(6)
+        .Where(x => x.Level != EventLevel.Info).Take(6)
         .Select(x => $"{x.Time:dd.MM. HH:mm} [{x.Level}] {x.Message}").ToList() is { Count: > 0 } ev
         ? ev : (IEnumerable<string>)["Keine Warnungen."];
 }
